@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Threading;
 using SynoLix;
+using Size = System.Drawing.Size;
 
 namespace BsbKapMaps
 {
