@@ -181,6 +181,8 @@ namespace Example
                 object old = settings[key], value = text;
                 if (old is string[])
                 {
+                    if (!((string[])old).Contains(text))
+                        continue;
                     List<string> items = ((string[])old).Where(s => s != text).ToList();
                     items.Insert(0, text);
                     value = items.ToArray();
