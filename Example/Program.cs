@@ -266,10 +266,14 @@ namespace Example
             }
             else
             {
+                // linear between two reference points, in Mercator's y where the map is in Mercator
+                bool mercator = string.Equals(source.MapProjection, "Mercator", StringComparison.OrdinalIgnoreCase);
+                Func<double, double> toY = lat => mercator ? Math.Log(Math.Tan(Math.PI / 4 + lat * Math.PI / 360)) : lat;
+                Func<double, double> toLat = y => mercator ? Math.Atan(Math.Sinh(y)) * 180 / Math.PI : y;
                 stReferencePoint a = refs[0];
                 stReferencePoint b = refs.Skip(1).FirstOrDefault(r => r.x != a.x && r.y != a.y);
                 toLonLat = (px, py) => (a.longitude + (px - a.x) * (b.longitude - a.longitude) / (b.x - a.x),
-                    a.latitude + (py - a.y) * (b.latitude - a.latitude) / (b.y - a.y));
+                    toLat(toY(a.latitude) + (py - a.y) * (toY(b.latitude) - toY(a.latitude)) / (b.y - a.y)));
             }
             Func<double, double, stReferencePoint> corner = (px, py) =>
             {
