@@ -236,6 +236,11 @@ namespace Example
             }
             try
             {
+                if (level < 0 || level >= source.LevelNames.Length)
+                {
+                    Console.WriteLine("the levels of " + args[0] + " are 0 to " + (source.LevelNames.Length - 1));
+                    return false;
+                }
                 return Export(source, level, new Rectangle(left, top, right - left, bottom - top), saver, args[7]);
             }
             finally
@@ -339,7 +344,7 @@ namespace Example
                     Thread.Sleep(100);
                     continue;
                 }
-                if (bmp != null)
+                if (bmp != null || Network.Offline)
                     return bmp;
                 lock (arrived)
                 {

@@ -459,7 +459,7 @@ namespace GoogleMapsClassic
 
 		protected override MapSourcePluginWebBase.stTileDownload GenerateTileStructure(int x, int y, int level)
 		{
-			MapSourcePluginWebBase.stTileDownload result = default(MapSourcePluginWebBase.stTileDownload);
+			MapSourcePluginWebBase.stTileDownload result = new MapSourcePluginWebBase.stTileDownload();
 			result.X = x;
 			result.Y = y;
 			result.level = level;

@@ -82,7 +82,7 @@ namespace MicrosoftMaps
 					int posTileEnd = m_startHtml.IndexOf(',', posTile);
 					if (posTileEnd != -1)
 					{
-						string strTile = m_startHtml.Substring(posTile + 18, posTileEnd - posTile - 18);
+						string strTile = m_startHtml.Substring(posTile + 15, posTileEnd - posTile - 15);
 						int.TryParse(strTile, out tileGeneration);
 					}
 				}

@@ -1,0 +1,108 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using SynoLix;
+using Xunit;
+
+namespace Tests
+{
+    public class WebTests
+    {
+        public WebTests()
+        {
+            WebMaps.Use();
+        }
+
+        [Fact]
+        public void BingAerialIsMadeFromFourTilesOfTheNextLevel()
+        {
+            IMapSourcePlugin aerial = Host.Source<IMapSourcePlugin>("www.bing.com/maps|Aerial");
+            using (Bitmap image = WebMaps.Export("www.bing.com/maps|Aerial", 2, 1, 2))
+            {
+                Color[] quadrants = { image.GetPixel(64, 64), image.GetPixel(192, 64), image.GetPixel(64, 192), image.GetPixel(192, 192) };
+                Assert.Equal(4, new System.Collections.Generic.HashSet<int>(Array.ConvertAll(quadrants, c => c.ToArgb() & 0xF0F0F0)).Count);
+            }
+            MapSourcePluginWebBase.stTileDownload part = WebMaps.TileStructure(aerial, 2, 4, 3);
+            Assert.True(CachedFiles.IsCachedFile(part.cacheFilename));
+            // quadkey of x 2, y 4 at level 3 (zoom 4) and the tile generation of the start page
+            Assert.Matches(@"^http://ak\.t[0-3]\.tiles\.virtualearth\.net/tiles/a0210\.jpeg\?g=1234&", part.downloadUrl);
+        }
+
+        [Fact]
+        public void BingRoadAndAerialWithLabels()
+        {
+            foreach (string name in new[] { "www.bing.com/maps|Road", "www.bing.com/maps|Aerial with labels" })
+                using (Bitmap image = WebMaps.Export(name, 0, 1, 1))
+                    Assert.True(WebMaps.IsTile(image), name);
+        }
+
+        [Fact]
+        public void SigPacTopograficoMaps()
+        {
+            using (Bitmap image = WebMaps.Export("SigPac Topografico maps", 3, 1, 1))
+                Assert.True(WebMaps.IsTile(image));
+            Assert.Equal(1, WebMaps.Requests("sigpac.magrama.es/sdg/raster/mtn2000@3857/8."));
+        }
+
+        [Fact]
+        public void KtimatologioAsksGetMapBoundingBoxesAndDownsamples()
+        {
+            IMapSourcePlugin source = Host.Source<IMapSourcePlugin>("Ktimatologio S.A. orthophotographs maps");
+            Assert.True(source.Start());
+            Assert.Equal(1, WebMaps.Requests("REQUEST=GetCapabilities"));
+            using (Bitmap image = WebMaps.Export("Ktimatologio S.A. orthophotographs maps", 4, 0, 0))
+                Assert.True(WebMaps.IsTile(image));
+            MapSourcePluginWebBase.stTileDownload tile = WebMaps.TileStructure(source, 0, 0, 5);
+            Assert.Contains("REQUEST=GetMap&layers=KTBASEMAP&srs=EPSG:4326&width=", tile.downloadUrl);
+            Assert.Contains("&bbox=19.153,", tile.downloadUrl);
+            // level 4 is made from level 5: its four tiles were fetched and cached
+            Assert.True(CachedFiles.IsCachedFile(tile.cacheFilename, WebMaps.TileStructure(source, 1, 1, 5).cacheFilename));
+        }
+
+        [Fact]
+        public void OfflineTilesComeFromTheCacheAndNothingIsFetched()
+        {
+            WebMaps.Export("OpenStreetMap", 3, 2, 2).Dispose();
+            int requests = WebMaps.Requests("tile.openstreetmap.org/3/");
+            Network.Offline = true;
+            try
+            {
+                using (Bitmap image = WebMaps.Export("OpenStreetMap", 3, 2, 2, 2, 1))
+                {
+                    Assert.True(WebMaps.IsTile(image));
+                    Assert.Equal(Color.Black.ToArgb(), image.GetPixel(384, 128).ToArgb() | 0x0F0F0F ^ 0x0F0F0F);
+                }
+            }
+            finally
+            {
+                Network.Offline = false;
+            }
+            Assert.Equal(requests, WebMaps.Requests("tile.openstreetmap.org/3/"));
+        }
+
+        [Fact]
+        public void ATileAskedForTwiceIsFetchedOnceAndABrokenImageIsNotHandedOn()
+        {
+            IMapSourcePlugin source = Host.Source<IMapSourcePlugin>("OpenStreetMap");
+            int calls = 0;
+            delegateTileDownloaded callback = (x, y, level, bmp) => Interlocked.Increment(ref calls);
+            Assert.Null(source.GetTileBitmap(5, 6, 4, callback));
+            Assert.Null(source.GetTileBitmap(5, 6, 4, callback));
+            for (int wait = 0; wait < 100 && calls == 0; wait++)
+                Thread.Sleep(100);
+            Thread.Sleep(300);
+            Assert.Equal(1, calls);
+            Assert.Equal(1, WebMaps.Requests("tile.openstreetmap.org/4/5/6.png"));
+
+            // hiking.sk answers tiles with 403 without its session cookie: no image, no callback
+            IMapSourcePlugin hiking = Host.Source<IMapSourcePlugin>("Turistická mapa .sk|turistická mapa");
+            calls = 0;
+            Assert.Null(hiking.GetTileBitmap(3, 3, 0, callback));
+            for (int wait = 0; wait < 50 && WebMaps.Requests("/layers/tzt/10/000/000/003/") == 0; wait++)
+                Thread.Sleep(100);
+            Thread.Sleep(300);
+            Assert.Equal(0, calls);
+        }
+    }
+}
