@@ -116,6 +116,8 @@ namespace Tests
             try
             {
                 Assert.Equal((200, 200), (source.TileSize.Width, source.TileSize.Height));
+                // a tile of the full level once the map is prepared on its background thread
+                Capture(() => Assert.True(Example.Program.Export(source, 2, new Rectangle(4, 3, 1, 1), Host.Saver("GpsDash map"), Path.ChangeExtension(map, ".mcx"))));
             }
             finally
             {

@@ -95,13 +95,17 @@ namespace Tests
             Assert.Equal(1, calls);
             Assert.Equal(1, WebMaps.Requests("tile.openstreetmap.org/4/5/6.png"));
 
-            // hiking.sk answers tiles with 403 without its session cookie: no image, no callback
-            IMapSourcePlugin hiking = Host.Source<IMapSourcePlugin>("Turistická mapa .sk|turistická mapa");
+            // a server that has no such tile answers with a page, not an image: no callback
+            string folder = Host.TempFolder();
+            File.WriteAllText(Path.Combine(folder, "missing.xml"), "<layer><name>Missing</name><tile width=\"256\" height=\"256\"/><url>http://tiles.example/%level/%x/%y</url>" +
+                "<zoomlevels><z id=\"1\">z1</z></zoomlevels><calibration><tiles level=\"1\" horizontal=\"2\" vertical=\"2\"/></calibration></layer>");
+            IMapSourcePlugin missing = new GMapsApiMaps.UserDefined(folder, 0, 0);
             calls = 0;
-            Assert.Null(hiking.GetTileBitmap(3, 3, 0, callback));
-            for (int wait = 0; wait < 50 && WebMaps.Requests("/layers/tzt/10/000/000/003/") == 0; wait++)
+            Assert.Null(missing.GetTileBitmap(1, 1, 0, callback));
+            for (int wait = 0; wait < 50 && WebMaps.Requests("tiles.example/1/1/1 ") == 0; wait++)
                 Thread.Sleep(100);
             Thread.Sleep(300);
+            Assert.Equal(1, WebMaps.Requests("tiles.example/1/1/1 "));
             Assert.Equal(0, calls);
         }
     }

@@ -8,7 +8,8 @@ It answers the start pages that the map sources parse (Bing tile generations, St
 Geoportail layer list, Ktimatologio capabilities, the hiking.sk cookie, Google's pages).
 On start it prints the environment for a run: http_proxy, https_proxy and an XDG_CONFIG_HOME
 whose Mono trust store holds the CA (cert-sync --user). It stops by itself after --seconds.
-With --captcha, Google tile requests are sent to Google's "sorry" page, which answers 503.
+Other paths are not found (404). With --captcha, Google tile requests are sent to Google's
+"sorry" page, which answers 503.
 """
 import argparse, hashlib, http.server, json, os, socketserver, ssl, struct, subprocess, sys, tempfile, threading, zlib
 from urllib.parse import urlsplit, parse_qs
@@ -19,6 +20,8 @@ GEOPORTAIL_LAYERS = ['ORTHOIMAGERY.ORTHOPHOTOS', 'GEOGRAPHICALGRIDSYSTEMS.MAPS.S
                      'GEOGRAPHICALGRIDSYSTEMS.PLANIGN', 'GEOGRAPHICALGRIDSYSTEMS.MAPS.SCAN25TOUR', 'GEOGRAPHICALGRIDSYSTEMS.MAPS.SCAN-EXPRESS.NIVEAUXGRIS',
                      'GEOGRAPHICALGRIDSYSTEMS.FRANCERASTER', 'ELEVATION.SLOPES', 'GEOGRAPHICALGRIDSYSTEMS.MAPS.SCAN50.1950',
                      'ORTHOIMAGERY.ORTHOPHOTOS.1950-1965', 'GEOGRAPHICALGRIDSYSTEMS.CASSINI', 'GEOGRAPHICALGRIDSYSTEMS.ETATMAJOR40']
+# servers whose tiles are not 256 x 256
+TILE_SIZES = {'www.turistautak.hu': (410, 300)}
 
 
 def png(width, height, seed):
@@ -71,7 +74,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def log_message(self, format, *args):
         if self.server.verbose:
-            sys.stderr.write('%s %s\n' % (self.tunnel_host or '', format % args))
+            message = format % args
+            if self.tunnel_host:
+                message = message.replace(' /', ' https://%s/' % self.tunnel_host, 1)
+            sys.stderr.write(message + '\n')
 
     def do_CONNECT(self):
         host = self.path.split(':')[0]
@@ -131,10 +137,15 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.answer(503, b'<html><body>Our systems have detected unusual traffic. <form>captcha</form></body></html>', 'text/html')
         if host == 'maps.google.com' or (host.endswith('google.com') and path in ('/', '/lochp')):
             return html('<html><head><title>Google Maps</title></head><body>Map data \u00a92024 Google</body></html>')
-        if self.server.captcha and host.endswith('google.com'):
+        google_tile = host.endswith(('google.com', 'googleapis.com')) and path.startswith(('/vt', '/kh'))
+        if self.server.captcha and google_tile:
             return self.answer(302, b'', 'text/html', [('Location', 'https://www.google.com/sorry/index?continue=' + host)])
-        size = lambda name: int(query.get(name, query.get(name.upper(), ['256']))[0])
-        self.answer(200, png(size('width'), size('height'), host + path + '?' + url.query), 'image/png')
+        wms = url.query.lower()
+        if not (google_tile or host.endswith('.tiles.virtualearth.net') or path.lower().endswith(('.png', '.jpg', '.jpeg', '.gif', '.img')) or 'request=getmap' in wms or 'request=gettile' in wms):
+            return self.answer(404, b'<html><body>Not found</body></html>', 'text/html')
+        width, height = TILE_SIZES.get(host, (256, 256))
+        size = lambda name, default: int(query.get(name, query.get(name.upper(), [default]))[0])
+        self.answer(200, png(size('width', width), size('height', height), host + path + '?' + url.query), 'image/png')
 
 
 class Server(socketserver.ThreadingMixIn, http.server.HTTPServer):
