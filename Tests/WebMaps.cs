@@ -16,10 +16,18 @@ namespace Tests
 
         static WebMaps()
         {
+            WebRequest.DefaultWebProxy = new WebProxy(Launch(""));
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.Issuer.Contains("SynoLix web map stand-in CA");
+            CachedFiles.Root = Host.TempFolder();
+        }
+
+        /// <summary>Starts a stand-in with the options; returns its proxy address.</summary>
+        public static string Launch(string options)
+        {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(folder, "stubs", "webmaps", "server.py")))
                 folder = Path.GetDirectoryName(folder);
-            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", "webmaps", "server.py") + "\" --verbose --seconds 1200 --state \"" + Host.TempFolder() + "\"")
+            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", "webmaps", "server.py") + "\" --verbose --seconds 1200 --state \"" + Host.TempFolder() + "\" " + options)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -29,10 +37,7 @@ namespace Tests
             server.ErrorDataReceived += (s, e) => { lock (m_requests) if (e.Data != null) m_requests.Add(e.Data); };
             server.BeginErrorReadLine();
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch (InvalidOperationException) { } };
-            string proxy = server.StandardOutput.ReadLine().Split(' ')[1].Substring("http_proxy=".Length);
-            WebRequest.DefaultWebProxy = new WebProxy(proxy);
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.Issuer.Contains("SynoLix web map stand-in CA");
-            CachedFiles.Root = Host.TempFolder();
+            return server.StandardOutput.ReadLine().Split(' ')[1].Substring("http_proxy=".Length);
         }
 
         /// <summary>Starts the stand-in (once) before a test uses a web source.</summary>

@@ -24,19 +24,22 @@ GEOPORTAIL_LAYERS = ['ORTHOIMAGERY.ORTHOPHOTOS', 'GEOGRAPHICALGRIDSYSTEMS.MAPS.S
 TILE_SIZES = {'www.turistautak.hu': (410, 300)}
 
 
-def png(width, height, seed):
-    """A tile: a colour from the seed, a darker frame and a diagonal, so it is a real picture of its address."""
+def png(width, height, seed, labels=False):
+    """A tile: a colour from the seed, a darker frame and a diagonal, so it is a real picture of its address.
+    A label tile (for drawing on another map) is transparent but for its frame and diagonal."""
     h = hashlib.sha1(seed.encode()).digest()
-    fill, dark = bytes(h[0:3]), bytes(c // 2 for c in h[0:3])
+    fill, dark = bytes(h[0:3]) + b'\xff', bytes(c // 2 for c in h[0:3]) + b'\xff'
+    if labels:
+        fill = b'\x00\x00\x00\x00'
     rows = []
     for y in range(height):
         row = bytearray(fill * width)
         for x in range(width):
             if x < 2 or y < 2 or x >= width - 2 or y >= height - 2 or x == y:
-                row[3 * x:3 * x + 3] = dark
+                row[4 * x:4 * x + 4] = dark
         rows.append(b'\x00' + bytes(row))
     chunk = lambda t, d: struct.pack('>I', len(d)) + t + d + struct.pack('>I', zlib.crc32(t + d) & 0xffffffff)
-    return (b'\x89PNG\r\n\x1a\n' + chunk(b'IHDR', struct.pack('>IIBBBBB', width, height, 8, 2, 0, 0, 0))
+    return (b'\x89PNG\r\n\x1a\n' + chunk(b'IHDR', struct.pack('>IIBBBBB', width, height, 8, 6, 0, 0, 0))
             + chunk(b'IDAT', zlib.compress(b''.join(rows))) + chunk(b'IEND', b''))
 
 
@@ -145,7 +148,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.answer(404, b'<html><body>Not found</body></html>', 'text/html')
         width, height = TILE_SIZES.get(host, (256, 256))
         size = lambda name, default: int(query.get(name, query.get(name.upper(), [default]))[0])
-        self.answer(200, png(size('width', width), size('height', height), host + path + '?' + url.query), 'image/png')
+        labels = 'lyrs=h' in self.path or '12m1!1e4' in self.path
+        self.answer(200, png(size('width', width), size('height', height), host + path + '?' + url.query, labels), 'image/png')
 
 
 class Server(socketserver.ThreadingMixIn, http.server.HTTPServer):
