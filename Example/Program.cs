@@ -397,6 +397,7 @@ namespace Example
             Thread.Sleep(wait * 1000);
             if (output != null)
                 FormMainUI.StoreWaypointsTracks(output);
+            device.IsActive = false;
             return true;
         }
     }

@@ -30,6 +30,11 @@ namespace Tests
             return Example.Program.Savers.First(s => s.Name == name);
         }
 
+        public static IDevicePlugin Device(string name)
+        {
+            return Example.Program.Devices.First(d => d.Name == name);
+        }
+
         public static string TempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "synolix-tests", Guid.NewGuid().ToString("N"));
