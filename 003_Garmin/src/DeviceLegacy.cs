@@ -228,7 +228,7 @@ namespace GarminDevice
                         bg = new BackgroundWorker();
                         bg.DoWork += new DoWorkEventHandler(FindDevice_DoWork);
                     }
-                    if (!bg.IsBusy)
+                    if (!bg.IsBusy && !m_isActive)
                         bg.RunWorkerAsync();
                 }
                 else
