@@ -20,6 +20,11 @@ namespace Tests
             Example.Program.LoadPlugins(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UserDefinedMaps"));
         }
 
+        /// <summary>Loads the host (once) before a test uses its plug-ins or its main window.</summary>
+        public static void Use()
+        {
+        }
+
         public static T Source<T>(string name) where T : IMapSourcePlugin
         {
             return (T)Example.Program.Sources.First(s => Example.Program.SourceName(s) == name);

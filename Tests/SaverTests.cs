@@ -11,7 +11,7 @@ namespace Tests
     /// <summary>Each saver writes its files from the host's export of the upper half of a MbTiles world (-180..180, 85.05..0).</summary>
     public class SaverTests
     {
-        public static string ExportTopHalf(string saver, string file, params string[] options)
+        internal static string ExportTopHalf(string saver, string file, params string[] options)
         {
             string folder = Host.TempFolder();
             string mbtiles = Host.MakeMbTiles(folder);
@@ -33,7 +33,7 @@ namespace Tests
             return double.Parse(text, CultureInfo.InvariantCulture);
         }
 
-        public static void AssertImage(string file, int width, int height)
+        internal static void AssertImage(string file, int width, int height)
         {
             using (Bitmap image = new Bitmap(file))
             {

@@ -288,7 +288,7 @@ namespace GarminDevice
             {
                 foreach (ToolStripItem item in items)
                 {
-                    item.Enabled = false;
+                    item.Enabled = item == items[6]; // Disconnect stays: it stops PVT, which keeps the link busy
                 }
             }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 // Data types of the Garmin Device Interface Specification, laid out as they go over the link
 // (little-endian, packed); variable-length strings are blocks of 256 bytes (51 in track headers),
 // cut to their length when sent.

@@ -11,9 +11,10 @@ position moving from a start point, and turns off on command.
   point the UsbLink setting at it: GARMIN_USB_DEVICE=<that path>.
 - Mass storage (--storage DIR): DIR/Garmin/GarminDevice.xml and DIR/Garmin/GPX/, bind-mounted on
   itself (root) so that it is listed as a drive.
+With --noise N, every Nth serial packet is NAK'd as if the line had garbled it.
 It stops by itself after --seconds.
 """
-import argparse, math, os, pty, struct, subprocess, sys, termios, threading, time, tty, queue
+import argparse, math, os, pty, signal, struct, subprocess, sys, termios, threading, time, tty, queue
 
 DLE, ETX, ACK, NAK = 0x10, 0x03, 0x06, 0x15
 PID_COMMAND, PID_XFER_CMPLT, PID_RECORDS, PID_TRK_DATA, PID_WPT_DATA, PID_PVT, PID_TRK_HDR = 10, 12, 27, 34, 35, 51, 99
@@ -153,7 +154,13 @@ class Link:
 class SerialLink(Link):
     def __init__(self, device, path):
         self.acks = queue.Queue()
+        self.received = 0
         Link.__init__(self, device, path)
+
+    def noisy(self):
+        """With --noise N, every Nth packet is taken as garbled by the line."""
+        self.received += 1
+        return self.device.args.noise and self.received % self.device.args.noise == 0
 
     @staticmethod
     def frame(pid, data):
@@ -208,7 +215,7 @@ class SerialLink(Link):
                 good = len(body) >= 2 and body[0] == len(body) - 2 and (pid + sum(body)) & 0xFF == 0
                 if pid in (ACK, NAK):
                     self.acks.put(pid if good else NAK)
-                elif not good:
+                elif not good or self.noisy():
                     os.write(self.master, self.frame(NAK, bytes([pid, 0])))
                 else:
                     os.write(self.master, self.frame(ACK, bytes([pid, 0])))
@@ -263,7 +270,9 @@ def main():
     parser.add_argument('--speed', type=float, default=20.0, help='metres a second, for PVT')
     parser.add_argument('--interval', type=float, default=1.0, help='seconds between PVT records')
     parser.add_argument('--seconds', type=float, default=600, help='stop after this many seconds')
+    parser.add_argument('--noise', type=int, default=0, help='NAK every Nth serial packet, as if the line garbled it')
     args = parser.parse_args()
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     device = Device(args)
     links = []
     try:
