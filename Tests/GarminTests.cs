@@ -58,7 +58,8 @@ namespace Tests
                 List<string> args = new List<string> { device.Name, item, "--wait", "2" };
                 if (gpx != null)
                     args.AddRange(new[] { "--gpx", gpx });
-                Assert.True(Example.Program.Device(args.ToArray()), output.ToString());
+                // on a thread without the test runner's synchronization context, as the host's own main thread
+                Assert.True(System.Threading.Tasks.Task.Run(() => Example.Program.Device(args.ToArray())).Result, output.ToString());
             }
             finally
             {
