@@ -75,13 +75,14 @@ namespace Tests
         {
             string usb = Path.Combine(Host.TempFolder(), "garmin-usb");
             Environment.SetEnvironmentVariable("GARMIN_USB_DEVICE", usb);
-            using (StandIn standIn = new StandIn("--serial /dev/ttyUSB7 --usb " + usb + " --interval 0.2 --noise 5"))
+            // each test's device has its own model name: the host finds devices by their names
+            using (StandIn standIn = new StandIn("--serial /dev/ttyUSB7 --usb " + usb + " --interval 0.2 --noise 5 --model " + kind.Name))
             {
                 IDevicePlugin device = Example.Program.Devices.Single(d => d.GetType() == kind);
                 Assert.True(device.IsEnabled);
 
                 Run(device, "Import Waypoints");
-                Assert.Equal("Garmin eTrex Stand-in Software Version 3.10", device.Name);
+                Assert.Equal("Garmin " + kind.Name + " Software Version 3.10", device.Name);
                 Waypoint home = FormMainUI.GetWaypoints().Last(w => w.name == "HOME");
                 Assert.Equal((50.0, 14.0, 35.0, "start", "house"), (Math.Round(home.latitude, 6), Math.Round(home.longitude, 6), home.elevation, home.description, home.symbol));
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Diagnostics;
+using System.IO.Compression;
 using Xunit;
 
 namespace Tests
@@ -95,8 +96,24 @@ namespace Tests
         public void SmartComGpsWritesMapAndOgf2()
         {
             string map = ExportTopHalf("SmartComGPS map", "smart.map");
-            Assert.True(File.Exists(Path.ChangeExtension(map, ".ogf2")));
             Assert.Equal("OziExplorer Map Data File Version 2.2", File.ReadLines(map).First());
+            // the full level and its six reductions, read back by the SmartComGPS source
+            SynoLix.IMapFileSourcePlugin source = Host.Source<SynoLix.IMapFileSourcePlugin>("SmartComGPS map");
+            Assert.True(source.StartWithFile(Path.ChangeExtension(map, ".ogf2")));
+            try
+            {
+                Assert.Equal(7, source.LevelNames.Length);
+                // level 5 is the first reduction: half the size, one tile
+                source.CurrentLevel = 5;
+                source.GetProjectionTilesCount(out int width, out int height, out bool fullGlobe);
+                Assert.Equal((1, 1), (width, height));
+                using (Bitmap reduced = source.GetTileBitmap(0, 0, 5, null))
+                    Host.AssertColor(Host.TileColor(1, 0), reduced.GetPixel(192, 32), 40);
+            }
+            finally
+            {
+                source.Finish();
+            }
         }
 
         [Fact]
@@ -121,6 +138,42 @@ namespace Tests
             Assert.Equal(new[] { "tb_0_0.jpg", "tb_256_0.jpg" }, File.ReadAllLines(Path.Combine(folder, "tb.set")));
             Assert.True(File.Exists(Path.Combine(folder, "set", "tb_256_0.jpg")));
             Assert.False(File.Exists(Path.ChangeExtension(map, ".tar")));
+        }
+
+        [Fact]
+        public void KmzHonoursMaxTileSizeAndCount()
+        {
+            string folder = Host.TempFolder();
+            string kmz = Path.Combine(folder, "map.kmz");
+            try
+            {
+                Host.Export("MbTiles", "0", "0", "0", "2", "2", "Opengis kmz map", kmz, "--map", Host.MakeMbTiles(folder),
+                    "--set", "Max_Tile_Size=256", "--set", "Max_Tile_Count=3", "--set", "Image_Format=Png");
+            }
+            finally
+            {
+                Example.Program.SetSetting("Max_Tile_Size=1024");
+                Example.Program.SetSetting("Max_Tile_Count=100");
+                Example.Program.SetSetting("Image_Format=Jpg");
+            }
+            using (ZipArchive archive = ZipFile.OpenRead(kmz))
+            {
+                string kml = new StreamReader(archive.GetEntry("doc.kml").Open()).ReadToEnd();
+                ZipArchiveEntry[] images = archive.Entries.Where(e => e.FullName != "doc.kml").ToArray();
+                Assert.Equal(3, images.Length);
+                foreach (ZipArchiveEntry entry in images)
+                {
+                    Assert.EndsWith(".Png", entry.FullName);
+                    Assert.Contains(entry.FullName, kml);
+                    using (Stream stream = entry.Open())
+                    using (MemoryStream copy = new MemoryStream())
+                    {
+                        stream.CopyTo(copy);
+                        using (Bitmap image = new Bitmap(copy))
+                            Assert.Equal(new System.Drawing.Size(256, 256), image.Size);
+                    }
+                }
+            }
         }
 
         [Fact]

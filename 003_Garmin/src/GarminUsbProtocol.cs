@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace GarminDevice
 {
@@ -17,7 +18,7 @@ namespace GarminDevice
             return setting.Split(new char[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries).Where(File.Exists).ToArray();
         }
 
-        public static Stream Open(string name)
+        public static FileStream Open(string name)
         {
             return new FileStream(name, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, false);
         }
@@ -34,7 +35,7 @@ namespace GarminDevice
         const int Timeout = 1000;
 
         private readonly string m_name;
-        private Stream m_stream;
+        private FileStream m_stream;
 
         public GarminUsbProtocol(string name) : base(name)
         {
@@ -127,20 +128,19 @@ namespace GarminDevice
             return data != null;
         }
 
+        [DllImport("libc")] static extern int poll(int[] fds, uint count, int timeout);
+
         private byte[] ReadExactly(int count)
         {
             byte[] buffer = new byte[count];
             int done = 0;
             while (done < count)
             {
-                IAsyncResult read = m_stream.BeginRead(buffer, done, count - done, null, null);
-                if (!read.AsyncWaitHandle.WaitOne(Timeout))
-                {
-                    // nothing came: the pending read is dropped with the link
-                    CloseLink();
+                // wait for data (POLLIN) on the device file, as long as the link allows
+                int[] fds = { (int)m_stream.SafeFileHandle.DangerousGetHandle(), 1 };
+                if (poll(fds, 1, Timeout) <= 0)
                     return null;
-                }
-                int n = m_stream.EndRead(read);
+                int n = m_stream.Read(buffer, done, count - done);
                 if (n <= 0)
                     return null;
                 done += n;

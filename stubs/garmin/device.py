@@ -43,7 +43,7 @@ class Device:
         self.started = time.time()
 
     def product(self):
-        data = struct.pack('<Hh', 421, 310) + b'eTrex Stand-in Software Version 3.10\x00'
+        data = struct.pack('<Hh', 421, 310) + (self.args.model + ' Software Version 3.10\x00').encode()
         protocols = [('P', 0), ('L', 1), ('A', 10), ('A', 100), ('D', 108), ('A', 301), ('D', 310), ('D', 301), ('A', 800), ('D', 800)]
         return [(PID_PRODUCT_DATA, data), (PID_PROTOCOLS, b''.join(struct.pack('<cH', t.encode(), n) for t, n in protocols))]
 
@@ -265,6 +265,7 @@ def main():
     parser.add_argument('--serial', default='/dev/ttyUSB9', help="path of the serial port link ('' for none)")
     parser.add_argument('--usb', default='', help='path of the USB device link')
     parser.add_argument('--storage', default='', help='folder to make and bind-mount as a mass storage device')
+    parser.add_argument('--model', default='eTrex Stand-in', help='the model name the device reports')
     parser.add_argument('--lat', type=float, default=50.0)
     parser.add_argument('--lon', type=float, default=14.0)
     parser.add_argument('--speed', type=float, default=20.0, help='metres a second, for PVT')
