@@ -24,12 +24,13 @@ namespace Tests
             FormMainUI.StoreWaypointsTracks(stored);
             FormMainUI.LoadWaypointsTracks(new[] { stored });
 
+            // the stored file holds the whole lists, which come back once more
             List<Waypoint> all = FormMainUI.GetWaypoints();
-            Assert.Equal(waypoints + 2, all.Count);
+            Assert.Equal(2 * (waypoints + 1), all.Count);
             Waypoint back = all.Last();
             Assert.Equal(("Home", "door", "Flag", 48.5, -2.25, 12.5), (back.name, back.description, back.symbol, back.latitude, back.longitude, back.elevation));
             Track track = FormMainUI.GetTracks().Last();
-            Assert.Equal(tracks + 2, FormMainUI.GetTracks().Count);
+            Assert.Equal(2 * (tracks + 1), FormMainUI.GetTracks().Count);
             Assert.Equal("Walk", track.name);
             Assert.Equal(new[] { 2, 1 }, track.segments.Select(s => s.points.Length));
             Assert.Equal(new DateTime(2020, 5, 1, 10, 0, 0, DateTimeKind.Utc), track.segments[0].points[0].timestamp.ToUniversalTime());
