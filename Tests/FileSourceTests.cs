@@ -12,22 +12,6 @@ namespace Tests
     /// <summary>Round trips: a map saved by the program's saver opens in its source and gives the pixels it was made from.</summary>
     public class FileSourceTests
     {
-        static string Capture(Action action)
-        {
-            StringWriter output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return output.ToString();
-        }
-
         /// <summary>Opens the file in the source and exports its whole full-resolution level as a GpsDash map; checks pixels and corners.</summary>
         static void AssertOpensWithItsPixels(string sourceName, string file, double north = 85.0511, double south = 0, double west = -180, double east = 180)
         {
@@ -40,7 +24,7 @@ namespace Tests
                 int level = source.LevelNames.Length - 1;
                 source.CurrentLevel = level;
                 source.GetProjectionTilesCount(out int width, out int height, out bool fullGlobe);
-                Capture(() => Assert.True(Example.Program.Export(source, level, new Rectangle(0, 0, width, height), Host.Saver("GpsDash map"), mcx)));
+                Host.Capture(_ => Assert.True(Example.Program.Export(source, level, new Rectangle(0, 0, width, height), Host.Saver("GpsDash map"), mcx)));
             }
             finally
             {
@@ -92,11 +76,11 @@ namespace Tests
             string[] lines = File.ReadAllLines(map);
             string lonely = Path.Combine(Host.TempFolder(), "lonely.map");
             File.WriteAllLines(lonely, lines);
-            Assert.Contains("Bitmap image file not found!", Capture(() => Assert.False(source.StartWithFile(lonely))));
+            Assert.Contains("Bitmap image file not found!", Host.Capture(_ => Assert.False(source.StartWithFile(lonely))));
 
             lines[10] = "Point02,xy,     ,     ,in, deg,    ,        ,,    ,        ,, grid,   ,           ,           ,";
             File.WriteAllLines(map, lines);
-            Assert.Contains("Reference points are missing", Capture(() => Assert.False(source.StartWithFile(map))));
+            Assert.Contains("Reference points are missing", Host.Capture(_ => Assert.False(source.StartWithFile(map))));
         }
 
         [Fact]
@@ -117,7 +101,7 @@ namespace Tests
             {
                 Assert.Equal((200, 200), (source.TileSize.Width, source.TileSize.Height));
                 // a tile of the full level once the map is prepared on its background thread
-                Capture(() => Assert.True(Example.Program.Export(source, 2, new Rectangle(4, 3, 1, 1), Host.Saver("GpsDash map"), Path.ChangeExtension(map, ".mcx"))));
+                Host.Capture(_ => Assert.True(Example.Program.Export(source, 2, new Rectangle(4, 3, 1, 1), Host.Saver("GpsDash map"), Path.ChangeExtension(map, ".mcx"))));
             }
             finally
             {

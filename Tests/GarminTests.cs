@@ -27,14 +27,7 @@ namespace Tests
 
             public StandIn(string options)
             {
-                string folder = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(folder, "stubs", "garmin", "device.py")))
-                    folder = Path.GetDirectoryName(folder);
-                m_process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", "garmin", "device.py") + "\" --seconds 300 " + options)
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                });
+                m_process = Host.StartStandIn("garmin/device.py", "--seconds 300 " + options);
                 ManualResetEvent ready = new ManualResetEvent(false);
                 m_process.OutputDataReceived += (s, e) => { lock (Output) if (e.Data != null) Output.Add(e.Data); ready.Set(); };
                 m_process.BeginOutputReadLine();
@@ -50,22 +43,11 @@ namespace Tests
 
         static string Run(IDevicePlugin device, string item, string gpx = null)
         {
-            StringWriter output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                List<string> args = new List<string> { device.Name, item, "--wait", "2" };
-                if (gpx != null)
-                    args.AddRange(new[] { "--gpx", gpx });
-                // on a thread without the test runner's synchronization context, as the host's own main thread
-                Assert.True(System.Threading.Tasks.Task.Run(() => Example.Program.Device(args.ToArray())).Result, output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return output.ToString();
+            List<string> args = new List<string> { device.Name, item, "--wait", "2" };
+            if (gpx != null)
+                args.AddRange(new[] { "--gpx", gpx });
+            // on a thread without the test runner's synchronization context, as the host's own main thread
+            return Host.Capture(output => Assert.True(System.Threading.Tasks.Task.Run(() => Example.Program.Device(args.ToArray())).Result, output.ToString()));
         }
 
         [Theory]
@@ -113,20 +95,13 @@ namespace Tests
                 string pvt = Run(device, "PVT");
                 string[] positions = pvt.Split('\n').Where(l => l.StartsWith("Live position Garmin PVT: 50.")).Distinct().ToArray();
                 Assert.True(positions.Length >= 3, pvt);
-                StringWriter afterDisconnect = new StringWriter();
-                TextWriter old = Console.Out;
-                Console.SetOut(afterDisconnect);
-                try
+                string afterDisconnect = Host.Capture(output =>
                 {
                     device.GetMenu().Single(i => i.Text == "Disconnect").PerformClick();
-                    for (int wait = 0; wait < 50 && !afterDisconnect.ToString().Contains("Live position Garmin PVT: none"); wait++)
+                    for (int wait = 0; wait < 50 && !output.ToString().Contains("Live position Garmin PVT: none"); wait++)
                         Thread.Sleep(100);
-                }
-                finally
-                {
-                    Console.SetOut(old);
-                }
-                Assert.Contains("Live position Garmin PVT: none", afterDisconnect.ToString());
+                });
+                Assert.Contains("Live position Garmin PVT: none", afterDisconnect);
 
                 Run(device, "Turn off");
                 Thread.Sleep(500);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -95,19 +96,42 @@ namespace Tests
         /// <summary>Runs the host's export command and returns what it printed.</summary>
         public static string Export(params string[] args)
         {
+            return Capture(output =>
+            {
+                if (!Example.Program.Export(args))
+                    throw new Exception("export failed: " + output);
+            });
+        }
+
+        /// <summary>What the program prints (status texts, messages, live positions) while the action runs.</summary>
+        public static string Capture(Action<StringWriter> action)
+        {
             StringWriter output = new StringWriter();
             TextWriter old = Console.Out;
             Console.SetOut(output);
             try
             {
-                if (!Example.Program.Export(args))
-                    throw new Exception("export failed: " + output);
+                action(output);
             }
             finally
             {
                 Console.SetOut(old);
             }
             return output.ToString();
+        }
+
+        /// <summary>Starts a stand-in script of stubs/ (path below stubs/) with python3, its output redirected.</summary>
+        public static Process StartStandIn(string script, string options)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "stubs", script)))
+                folder = Path.GetDirectoryName(folder);
+            return Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", script) + "\" " + options)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            });
         }
 
         public static void AssertColor(Color expected, Color actual, int tolerance = 12)

@@ -15,14 +15,7 @@ namespace Tests
         /// <summary>Starts the NMEA 0183 stand-in of stubs/ (a fix every 0.2 s, every third sentence spoilt) and points the device's settings at it.</summary>
         static void StartReceiver()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "stubs", "nmea", "server.py")))
-                folder = Path.GetDirectoryName(folder);
-            Process receiver = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", "nmea", "server.py") + "\" --port 0 --seconds 30 --interval 0.2 --corrupt 3 --lat 50 --lon 14")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            });
+            Process receiver = Host.StartStandIn("nmea/server.py", "--port 0 --seconds 30 --interval 0.2 --corrupt 3 --lat 50 --lon 14");
             string port = receiver.StandardOutput.ReadLine().Split(':').Last();
             Type settings = typeof(Nmea0183Device.FormStatus).Assembly.GetType("Nmea0183Device.Properties.Settings");
             object values = settings.GetProperty("Default").GetValue(null);
@@ -37,20 +30,10 @@ namespace Tests
             StartReceiver();
             IDevicePlugin device = Host.Device("NMEA 0183");
             Assert.True(device.IsEnabled);
-            StringWriter output = new StringWriter();
-            TextWriter old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                Assert.True(Example.Program.Device(new[] { "NMEA 0183", "Status", "--wait", "2" }));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            string[] lines = output.ToString().Split('\n').Where(l => l.StartsWith("Live position NMEA 0183: ")).ToArray();
+            string output = Host.Capture(_ => Assert.True(Example.Program.Device(new[] { "NMEA 0183", "Status", "--wait", "2" })));
+            string[] lines = output.Split('\n').Where(l => l.StartsWith("Live position NMEA 0183: ")).ToArray();
             double[] latitudes = lines.Where(l => l.Contains("°N")).Select(l => double.Parse(Regex.Match(l, @": ([\d.]+)°N").Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
-            Assert.True(latitudes.Length >= 8, output.ToString());
+            Assert.True(latitudes.Length >= 8, output);
             // moving north-east from 50°N; a spoilt sentence (latitude 90°+) is never taken
             Assert.All(latitudes, lat => Assert.InRange(lat, 50, 50.01));
             Assert.True(latitudes.Last() > latitudes.First());

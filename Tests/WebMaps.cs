@@ -24,16 +24,7 @@ namespace Tests
         /// <summary>Starts a stand-in with the options; returns its proxy address.</summary>
         public static string Launch(string options)
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "stubs", "webmaps", "server.py")))
-                folder = Path.GetDirectoryName(folder);
-            ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(folder, "stubs", "webmaps", "server.py") + "\" --verbose --seconds 1200 --state \"" + Host.TempFolder() + "\" " + options)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            Process server = Process.Start(start);
+            Process server = Host.StartStandIn("webmaps/server.py", "--verbose --seconds 1200 --state \"" + Host.TempFolder() + "\" " + options);
             server.ErrorDataReceived += (s, e) => { lock (m_requests) if (e.Data != null) m_requests.Add(e.Data); };
             server.BeginErrorReadLine();
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch (InvalidOperationException) { } };
