@@ -35,6 +35,7 @@ namespace Tests
         [InlineData("WaymarkedTrails|Waymarked Trails: Slopes", 2, 1, 1, "tile.waymarkedtrails.org/slopes/2/1/1.png")]
         [InlineData("Geoportail.Gouv.Fr|Plan IGN", 2, 1, 1, "layer=GEOGRAPHICALGRIDSYSTEMS.PLANIGN&style=normal&tilematrixset=PM&Service=WMTS&Request=GetTile&Version=1.0.0&Format=image%2Fpng&TileMatrix=2&TileCol=1&TileRow=1")]
         [InlineData("Geoportail.Gouv.Fr|Photographies aériennes", 3, 4, 2, "layer=ORTHOIMAGERY.ORTHOPHOTOS&style=normal&tilematrixset=PM&Service=WMTS&Request=GetTile&Version=1.0.0&Format=image%2Fjpeg&TileMatrix=3&TileCol=4&TileRow=2")]
+        [InlineData("Geoportail.Gouv.Fr|Cartes IGN classiques", 3, 4, 2, "layer=GEOGRAPHICALGRIDSYSTEMS.MAPS&style=normal&tilematrixset=PM&Service=WMTS&Request=GetTile&Version=1.0.0&Format=image%2Fpng&TileMatrix=3&TileCol=4&TileRow=2")]
         [InlineData("Preglednik.Arkod.Hr|Orto-Foto", 3, 10, 3, "preglednik.arkod.hr/images/DOF_OUT/HA/0A/HA0A0E.jpg")]
         [InlineData("Preglednik.Arkod.Hr|Topografska", 0, 2, 0, "preglednik.arkod.hr/images/TK25_OUT/H7/H722.jpg")]
         [InlineData("Strava Heatmap|All Hot", 2, 1, 1, ".strava.com/tiles/all/hot/2/1/1.png?v=7")]
@@ -86,13 +87,6 @@ namespace Tests
             bergfex.CurrentLevel = 9;
             bergfex.GetTilesCropFrame(out left, out top, out right, out bottom);
             Assert.Equal((0, 0, 1 << 18, 1 << 18), (left, top, right, bottom));
-        }
-
-        [Fact]
-        public void GeoportailLayerMissingFromTheListDoesNotStart()
-        {
-            // the stand-in's list lacks the classic IGN maps, which need a key
-            Assert.False(Host.Source<IMapSourcePlugin>("Geoportail.Gouv.Fr|Cartes IGN classiques").Start());
         }
 
         [Fact]
