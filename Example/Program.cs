@@ -317,7 +317,11 @@ namespace Example
                     }
                     var nw = toLonLat(x * tileSize.Width, y * tileSize.Height);
                     var se = toLonLat((x + 1) * tileSize.Width, (y + 1) * tileSize.Height);
-                    saver.AddMapTile(new Point((x - tiles.Left) * tileSize.Width, (y - tiles.Top) * tileSize.Height), bmp,
+                    // the savers read 24-bit RGB tiles
+                    Bitmap rgb = new Bitmap(bmp.Width, bmp.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    using (Graphics g = Graphics.FromImage(rgb))
+                        g.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    saver.AddMapTile(new Point((x - tiles.Left) * tileSize.Width, (y - tiles.Top) * tileSize.Height), rgb,
                         new RectangleD(nw.X, nw.Y, se.X - nw.X, se.Y - nw.Y));
                 }
             }

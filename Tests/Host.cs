@@ -48,10 +48,10 @@ namespace Tests
             return folder;
         }
 
-        /// <summary>A tile whose colour tells where it is.</summary>
+        /// <summary>A tile whose colour tells where it is; RGBA, as web map tiles come.</summary>
         public static Bitmap Tile(int x, int y, int size = 256)
         {
-            Bitmap bmp = new Bitmap(size, size, PixelFormat.Format24bppRgb);
+            Bitmap bmp = new Bitmap(size, size, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(bmp))
                 g.Clear(TileColor(x, y));
             return bmp;
