@@ -116,9 +116,9 @@ namespace SynoLix
                 {
                     Waypoint waypoint = new Waypoint();
                     ReadPoint(wpt, ns, out waypoint.latitude, out waypoint.longitude, out waypoint.elevation);
-                    waypoint.name = ChildText(wpt, ns, "name");
-                    waypoint.description = ChildText(wpt, ns, "desc");
-                    waypoint.symbol = ChildText(wpt, ns, "sym");
+                    waypoint.name = ChildText(wpt, ns, "name") ?? "";
+                    waypoint.description = ChildText(wpt, ns, "desc") ?? "";
+                    waypoint.symbol = ChildText(wpt, ns, "sym") ?? "";
                     waypoint.originalFrom = file;
                     waypoint.visible = true;
                     waypoints.Add(waypoint);
@@ -127,7 +127,7 @@ namespace SynoLix
                 foreach (XmlElement trk in doc.SelectNodes("/g:gpx/g:trk", ns))
                 {
                     Track track = new Track();
-                    track.name = ChildText(trk, ns, "name");
+                    track.name = ChildText(trk, ns, "name") ?? "";
                     List<TrackSegment> segments = new List<TrackSegment>();
                     foreach (XmlElement trkseg in trk.SelectNodes("g:trkseg", ns))
                     {
@@ -217,7 +217,7 @@ namespace SynoLix
 
         static void WriteChild(XmlWriter writer, string name, string value)
         {
-            if (value != null)
+            if (!string.IsNullOrEmpty(value))
                 writer.WriteElementString(name, value);
         }
     }

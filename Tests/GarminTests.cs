@@ -77,19 +77,23 @@ namespace Tests
                 string gpx = Path.Combine(Host.TempFolder(), "out.gpx");
                 File.WriteAllText(gpx, "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"t\" xmlns=\"http://www.topografix.com/GPX/1/1\">" +
                     "<wpt lat=\"48.5\" lon=\"-2.25\"><ele>12.5</ele><name>BOAT</name><desc>harbour</desc><sym>Anchor</sym></wpt>" +
+                    "<wpt lat=\"47.5\" lon=\"1.5\"><name>WELL</name></wpt>" +
                     "<trk><name>Ride</name><trkseg><trkpt lat=\"48.1\" lon=\"2.1\"><ele>100</ele><time>2020-05-01T10:00:00Z</time></trkpt>" +
                     "<trkpt lat=\"48.2\" lon=\"2.2\"><ele>101</ele><time>2020-05-01T10:01:00Z</time></trkpt></trkseg>" +
-                    "<trkseg><trkpt lat=\"48.3\" lon=\"2.3\"><ele>102</ele><time>2020-05-01T10:05:00Z</time></trkpt></trkseg></trk></gpx>");
+                    "<trkseg><trkpt lat=\"48.3\" lon=\"2.3\"><ele>102</ele><time>2020-05-01T10:05:00Z</time></trkpt></trkseg></trk>" +
+                    "<trk><trkseg><trkpt lat=\"47.1\" lon=\"1.1\"><time>2020-05-01T11:00:00Z</time></trkpt></trkseg></trk></gpx>");
                 Run(device, "Export Waypoints", gpx);
                 Run(device, "Export Tracks");
                 Run(device, "Import Waypoints");
-                Waypoint boat = FormMainUI.GetWaypoints().Last(w => w.name == "BOAT");
+                Waypoint boat = FormMainUI.GetWaypoints().Last(w => w.name == "BOAT" && w.originalFrom == device.Name);
                 Assert.Equal((48.5, -2.25, 12.5, "harbour"), (Math.Round(boat.latitude, 6), Math.Round(boat.longitude, 6), boat.elevation, boat.description));
+                Assert.Contains(FormMainUI.GetWaypoints(), w => w.name == "WELL" && w.originalFrom == device.Name);
                 Run(device, "Import Tracks");
-                Track ride = FormMainUI.GetTracks().Last(t => t.name == "Ride");
+                Track ride = FormMainUI.GetTracks().Last(t => t.name == "Ride" && t.originalFrom == device.Name);
                 Assert.Equal(new[] { 2, 1 }, ride.segments.Select(s => s.points.Length));
                 Assert.Equal(new DateTime(2020, 5, 1, 10, 5, 0, DateTimeKind.Utc), ride.segments[1].points[0].timestamp);
                 Assert.Equal(48.3, ride.segments[1].points[0].latitude, 6);
+                Assert.Contains(FormMainUI.GetTracks(), t => t.name == "" && t.originalFrom == device.Name && Math.Round(t.segments[0].points[0].latitude, 6) == 47.1);
 
                 // live positions until Disconnect
                 string pvt = Run(device, "PVT");
