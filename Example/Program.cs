@@ -228,6 +228,11 @@ namespace Example
                 return false;
             }
             int level = int.Parse(args[1]), left = int.Parse(args[2]), top = int.Parse(args[3]), right = int.Parse(args[4]), bottom = int.Parse(args[5]);
+            if (map != null && !((IMapFileSourcePlugin)source).IsMyFile(map))
+            {
+                Console.WriteLine("not a file of " + SourceName(source) + ": " + map);
+                return false;
+            }
             bool started = map != null ? ((IMapFileSourcePlugin)source).StartWithFile(map) : source.Start();
             if (!started)
             {
@@ -293,6 +298,11 @@ namespace Example
                 { "Source", "Map source: " + SourceName(source) },
                 { "Copyright", "Copyright: " + source.Copyright },
                 { "Level", "Level: " + source.LevelNames[level] } });
+            if (!saver.CheckAllowedProjections(new string[] { source.MapProjection }))
+            {
+                Console.WriteLine(saver.Name + " can't save a map in the " + source.MapProjection + " projection");
+                return false;
+            }
             if (!saver.Start(filename, width, height, new string[] { source.MapProjection, source.ProjectionParameters, source.MapDatum }))
                 return false;
 
@@ -378,6 +388,11 @@ namespace Example
             if (device == null)
             {
                 Console.WriteLine("no device " + args[0]);
+                return false;
+            }
+            if (!device.IsEnabled)
+            {
+                Console.WriteLine("device " + args[0] + " can't be used now");
                 return false;
             }
             ManualResetEvent changed = new ManualResetEvent(false);

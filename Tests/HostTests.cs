@@ -84,6 +84,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ExportRefusesAMapFileOfAnotherKind()
+        {
+            string folder = Host.TempFolder();
+            Exception refused = Assert.Throws<Exception>(() => Host.Export("OziExplorer map", "0", "0", "0", "1", "1", "GpsDash map", Path.Combine(folder, "o.mcx"), "--map", Host.MakeMbTiles(folder)));
+            Assert.Contains("not a file of OziExplorer map", refused.Message);
+        }
+
+        [Fact]
         public void ExportLargerThanTheSaverAllowsIsRefused()
         {
             string folder = Host.TempFolder();
