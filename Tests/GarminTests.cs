@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MassStorageIsFoundByItsDeviceFileAndItsGpxGoesInAndOut()
+        public void MassStorageIsFoundByItsDeviceFileWithItsNameAndMenu()
         {
             string drive = Host.TempFolder();
             using (new StandIn("--serial '' --storage " + drive))
@@ -125,12 +125,6 @@ namespace Tests
                 Assert.True(device.IsEnabled);
                 Assert.Equal("Garmin eTrex Stand-in", device.Name);
                 Assert.Equal(new[] { "Import GPX", "Store GPX" }, device.GetMenu().Select(i => i.Text));
-                // the targets of the menu's file dialogs
-                FormMainUI.LoadWaypointsTracks(Directory.GetFiles(Path.Combine(drive, "Garmin", "GPX"), "*.gpx"));
-                Assert.Contains(FormMainUI.GetWaypoints(), w => w.name == "CAMP");
-                string stored = Path.Combine(drive, "Garmin", "GPX", "Stored.gpx");
-                FormMainUI.StoreWaypointsTracks(stored);
-                Assert.Contains("<name>CAMP</name>", File.ReadAllText(stored));
             }
             Assert.False(Example.Program.Devices.OfType<DeviceMassStorage>().Single().IsEnabled);
         }

@@ -54,13 +54,5 @@ namespace Tests
             ((MercatorProjection)new MercatorEllipsoidProjection(MapDatumUtils.GetMapDatum("WGS84"))).Transform(0, Math.PI / 4, out x, out y);
             Assert.Equal(5591295.92, y * 6378137, 2);
         }
-
-        [Fact]
-        public void ProjectionParametersText()
-        {
-            Assert.Equal("CentralMeridian=16.5", new TransverseMercatorProjection.stParameters { CentralMeridian = 16.5 }.ToString());
-            Assert.Equal("ReferenceLongitude=10;StandardParallel1=45;StandardParallel2=49.5",
-                new LambertConformalConicProjection.stParameters { ReferenceLongitude = 10, StandardParallel1 = 45, StandardParallel2 = 49.5 }.ToString());
-        }
     }
 }

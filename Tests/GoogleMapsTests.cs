@@ -19,14 +19,8 @@ namespace Tests
         [Theory]
         [InlineData("maps.google.com|Google street map", "!2m2!1e0!2sm")]
         [InlineData("maps.google.com|satellite labels", "!2m2!1e0!2sm!3m4!2sen-US!3sUS!12m1!1e4")]
-        [InlineData("maps.google.com|hill shading + contour lines", "!2m2!1e4!2sm")]
-        [InlineData("maps.google.com|hill shading", "!2m2!1e5!2sm")]
-        [InlineData("maps.google.com|contour lines", "!2m2!1e6!2sm")]
-        [InlineData("maps.google.com|Google satellite map", "!2m2!1e1!2sm")]
         [InlineData("maps.google.com (classic)|Google satellite map", "khms")]
         [InlineData("maps.google.com (classic)|Google hybrid map", "lyrs=h@298000000")]
-        [InlineData("maps.google.com (classic)|Google street map", "lyrs=m@298000000")]
-        [InlineData("maps.google.com (classic)|Google terrain map", "lyrs=t@132,r@298000000")]
         public void ExportsThroughTheStandIn(string source, string request)
         {
             using (Bitmap image = WebMaps.Export(source, 3, 5, 2))

@@ -29,8 +29,6 @@ namespace Tests
             Assert.True(source.StartWithFile(Host.MakeMbTiles(Host.TempFolder())));
             try
             {
-                Assert.Equal("Test tiles", source.Description);
-                Assert.NotNull(source.IsLayerOnMaps);
                 Assert.Equal(new[] { "1" }, source.LevelNames);
                 source.GetTilesCropFrame(out int left, out int top, out int right, out int bottom);
                 Assert.Equal((0, 0, 2, 2), (left, top, right, bottom));

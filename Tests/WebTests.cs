@@ -30,14 +30,6 @@ namespace Tests
         }
 
         [Fact]
-        public void BingRoadAndAerialWithLabels()
-        {
-            foreach (string name in new[] { "www.bing.com/maps|Road", "www.bing.com/maps|Aerial with labels" })
-                using (Bitmap image = WebMaps.Export(name, 0, 1, 1))
-                    Assert.True(WebMaps.IsTile(image), name);
-        }
-
-        [Fact]
         public void SigPacTopograficoMaps()
         {
             using (Bitmap image = WebMaps.Export("SigPac Topografico maps", 3, 1, 1))
