@@ -60,6 +60,8 @@ namespace GarminDevice
             if (!ReadLink(out pid, out data) || pid != PacketID.Pid_Baudrate_Changed || data.Length < 4)
                 return;
             int baudRate = (int)BitConverter.ToUInt32(data, 0);
+            // the device answers the rate that its clock makes: near the high rate (within 5 %) is the high rate, anything else the normal one
+            baudRate = Math.Abs(baudRate - HighBaudRate) <= HighBaudRate / 20 ? HighBaudRate : NormalBaudRate;
             m_port.SetBaudRate(baudRate);
             m_highSpeed = baudRate != NormalBaudRate;
         }

@@ -20,6 +20,7 @@ DLE, ETX, ACK, NAK = 0x10, 0x03, 0x06, 0x15
 PID_COMMAND, PID_XFER_CMPLT, PID_RECORDS, PID_TRK_DATA, PID_WPT_DATA, PID_PVT, PID_TRK_HDR = 10, 12, 27, 34, 35, 51, 99
 PID_CHANGE_BAUD, PID_BAUD_CHANGED, PID_PROTOCOLS, PID_PRODUCT_RQST, PID_PRODUCT_DATA = 48, 49, 253, 254, 255
 CMD_ABORT, CMD_TRK, CMD_WPT, CMD_OFF, CMD_START_PVT, CMD_STOP_PVT = 0, 6, 7, 8, 49, 50
+UART_CLOCK = 1841712  # Hz: its baud rates are this / 16 / a whole divider (115107 for 115200, 9592 for 9600)
 GARMIN_EPOCH = 631065600  # 1989-12-31 00:00 UTC
 SEMI = 2 ** 31 / 180.0
 
@@ -66,7 +67,8 @@ class Device:
             if pid == PID_PRODUCT_RQST:
                 return self.product()
             if pid == PID_CHANGE_BAUD:
-                return [(PID_BAUD_CHANGED, data[:4])]
+                divider = max(1, round(UART_CLOCK / 16 / struct.unpack_from('<I', data)[0]))
+                return [(PID_BAUD_CHANGED, struct.pack('<I', round(UART_CLOCK / 16 / divider)))]
             if pid == PID_COMMAND:
                 command = struct.unpack_from('<H', data)[0]
                 if command == CMD_WPT:
