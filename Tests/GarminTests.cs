@@ -215,6 +215,19 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData(101, 62, "dive1", 4)]
+        [InlineData(103, 58, "house", 1)]
+        [InlineData(107, 58, "house", 1)]
+        public void OneByteSymbolsEncodeAndDecode(ushort dataType, int symbolOffset, string symbol, int code)
+        {
+            RecordingLink link = new RecordingLink(dataType, 312, 301);
+            link.SetWaypoints(new[] { new stWaypoint { ident = "REEF", comment = "", symbol = symbol } });
+            Assert.Equal(code, link.Sent[1].Value[symbolOffset]);
+            link.Echo();
+            Assert.Equal(symbol, link.GetWaypoints().Single().symbol);
+        }
+
+        [Theory]
         [InlineData(310, 0xFF)]
         [InlineData(312, 16)]
         public void TrackHeadersEncodeAndDecode(ushort header, int transparentCode)

@@ -2,9 +2,10 @@
 """Stand-in for a Garmin GPS (a device is not rebuilt here).
 
 A simulated device speaking the Garmin link and application protocols (L001, A010, A100/D108,
-A301/D310+D301, A800/D800): it answers the product request with its product data and protocol
-array, sends the waypoints and tracks it holds, keeps those it is sent, streams PVT records for a
-position moving from a start point, and turns off on command.
+A301/D310+D301, A800/D800; it also reports the waypoint category protocol A101/D120, never asked
+for): it answers the product request with its product data and protocol array, sends the
+waypoints and tracks it holds, keeps those it is sent, streams PVT records for a position moving
+from a start point, and turns off on command.
 - Serial: a pseudo-terminal linked as a serial port name Mono lists (--serial, /dev/ttyUSB9 by
   default, made and removed here; needs root), with DLE framing, checksums and ACK/NAK.
 - USB: the same device behind the Garmin USB packet framing, on a pseudo-terminal linked at --usb;
@@ -45,7 +46,7 @@ class Device:
 
     def product(self):
         data = struct.pack('<Hh', 421, 310) + (self.args.model + ' Software Version 3.10\x00').encode()
-        protocols = [('P', 0), ('L', 1), ('A', 10), ('A', 100), ('D', 108), ('A', 301), ('D', 310), ('D', 301), ('A', 800), ('D', 800)]
+        protocols = [('P', 0), ('L', 1), ('A', 10), ('A', 100), ('D', 108), ('A', 101), ('D', 120), ('A', 301), ('D', 310), ('D', 301), ('A', 800), ('D', 800)]
         return [(PID_PRODUCT_DATA, data), (PID_PROTOCOLS, b''.join(struct.pack('<cH', t.encode(), n) for t, n in protocols))]
 
     @staticmethod

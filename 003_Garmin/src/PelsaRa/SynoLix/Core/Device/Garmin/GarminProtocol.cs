@@ -496,7 +496,7 @@ namespace GarminDevice
 					else // Transfer protocols
 					{
 						iRoute = i;
-						if (prot[i].data >= 100 && prot[i].data < 200) WaypointProtocol = prot[i].data;
+						if (prot[i].data == 100) WaypointProtocol = prot[i].data;
 						if (prot[i].data >= 200 && prot[i].data < 300) RouteProtocol = prot[i].data;
 						if (prot[i].data >= 300 && prot[i].data < 400) TrackProtocol = prot[i].data;
 						if (prot[i].data >= 500 && prot[i].data < 600) AlmanacProtocol = prot[i].data;
@@ -504,7 +504,7 @@ namespace GarminDevice
 				}
 				else if (prot[i].tag == 'D') // Device-specific protocols
 				{
-					if (prot[iRoute].data >= 100 && prot[iRoute].data < 200)
+					if (prot[iRoute].data == 100)
 					{
 						// Protocol 1: Waypoint data type
 						WaypointDataProtocol = prot[i].data;
@@ -853,7 +853,7 @@ namespace GarminDevice
 					wpt2.cmnt = String2Bytes(wpt.comment, 40);
 					wpt2.dst = 1.0E+25F;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt2.smbl = (byte)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt2.smbl = (byte)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
 						wpt2.smbl = 18;
 					data = this.StructureToByteArray(wpt2);
@@ -878,7 +878,7 @@ namespace GarminDevice
 					wpt4.unused = 0;
 					wpt4.cmnt = String2Bytes(wpt.comment, 40);
 					if (Enum.IsDefined(typeof(Symbol103), wpt.symbol.ToLower()))
-						wpt4.smbl = (byte)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
+						wpt4.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
 					else
 						wpt4.smbl = 18;
 					wpt4.dspl = 0;
@@ -933,7 +933,7 @@ namespace GarminDevice
 					wpt8.unused = 0;
 					wpt8.cmnt = String2Bytes(wpt.comment, 40);
 					if (Enum.IsDefined(typeof(Symbol103), wpt.symbol.ToLower()))
-						wpt8.smbl = (byte)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
+						wpt8.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
 					else
 						wpt8.smbl = 18;
 					wpt8.dspl = 0;
