@@ -37,6 +37,22 @@ namespace Tests
             Assert.NotEqual(0, WebMaps.Requests(request));
         }
 
+        /// <summary>A Geoportail layer that its layer list lacks.</summary>
+        class UnlistedGeoportailLayer : GMapsApiMaps.GeoportailGouvFr
+        {
+            public UnlistedGeoportailLayer()
+            {
+                Layer = "NOT.IN.THE.LIST";
+            }
+        }
+
+        [Fact]
+        public void GeoportailLayerMissingFromTheListStopsOnlyItself()
+        {
+            Assert.False(new UnlistedGeoportailLayer().Start());
+            Assert.True(Host.Source<IMapSourcePlugin>("Geoportail.Gouv.Fr|Plan IGN").Start());
+        }
+
         [Fact]
         public void TuristautakShadingTileIsOnePixelLarger()
         {

@@ -118,7 +118,6 @@ namespace GMapsApiMaps
                 ImgFormat = parsed[Layer].imgformat.Replace("/", "%2F");
                 return true;
             }
-            badWebResponse = true;
             return false;
         }
         public void Finish()
