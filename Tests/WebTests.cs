@@ -27,6 +27,10 @@ namespace Tests
             Assert.True(CachedFiles.IsCachedFile(part.cacheFilename));
             // quadkey of x 2, y 4 at level 3 (zoom 4) and the tile generation of the start page
             Assert.Matches(@"^http://ak\.t[0-3]\.tiles\.virtualearth\.net/tiles/a0210\.jpeg\?g=1234&", part.downloadUrl);
+            // Road, started after Aerial, has the generations of the same page
+            IMapSourcePlugin road = Host.Source<IMapSourcePlugin>("www.bing.com/maps|Road");
+            Assert.True(road.Start());
+            Assert.Contains("&og=567&", WebMaps.TileStructure(road, 2, 4, 3).downloadUrl);
         }
 
         [Fact]
@@ -50,6 +54,9 @@ namespace Tests
             Assert.Contains("&bbox=19.153,", tile.downloadUrl);
             // level 4 is made from level 5: its four tiles were fetched and cached
             Assert.True(CachedFiles.IsCachedFile(tile.cacheFilename, WebMaps.TileStructure(source, 1, 1, 5).cacheFilename));
+            // the finest level is downloaded itself
+            using (Bitmap finest = WebMaps.Export("Ktimatologio S.A. orthophotographs maps", 9, 0, 0))
+                Assert.True(WebMaps.IsTile(finest));
         }
 
         [Fact]

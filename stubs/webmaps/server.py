@@ -120,7 +120,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         path, query = url.path or '/', parse_qs(url.query)
         html = lambda text, headers=(): self.answer(200, text.encode(), 'text/html; charset=utf-8', headers)
         if host == 'www.bing.com' and path.startswith('/maps'):
-            return html('<script>var config = {tilegeneration:1234,odmtilegeneration:567,};</script>')
+            return html('<script>var config = {odmtilegeneration:567,tilegeneration:1234,};</script>')
         if host == 'www.strava.com' and path.startswith('/heatmap'):
             return html('<script>new Strava.Initializer();\nvar version = 7;\n</script>')
         if host == 'www.geoportail.gouv.fr' and path.startswith('/wp-json/'):

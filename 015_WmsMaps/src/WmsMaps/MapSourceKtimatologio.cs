@@ -188,7 +188,7 @@ namespace WmsMaps {
 
 		protected override stTileDownload[] GetDownsampleTileStructures(int x, int y, int level) {
 
-			if (level <= 3 || level == 5)
+			if (level <= 3 || level == 5 || level == 9)
 				return null;
 
 			stTileDownload[] tiles = new stTileDownload[4];

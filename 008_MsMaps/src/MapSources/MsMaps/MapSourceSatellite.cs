@@ -54,8 +54,8 @@ namespace MicrosoftMaps
 		//************************************************************
 		// plugin functions
 
-		protected int odmGeneration = 999;
-		protected int tileGeneration = 999;
+		protected static int odmGeneration = 999;
+		protected static int tileGeneration = 999;
 
 		static string m_startHtml;
 		public bool Start()
@@ -76,7 +76,8 @@ namespace MicrosoftMaps
 						int.TryParse(strOdm, out odmGeneration);
 					}
 				}
-				int posTile = m_startHtml.IndexOf("tilegeneration:");
+				Match matchTile = Regex.Match(m_startHtml, "(?<!odm)tilegeneration:");
+				int posTile = matchTile.Success ? matchTile.Index : -1;
 				if (posTile != -1)
 				{
 					int posTileEnd = m_startHtml.IndexOf(',', posTile);
