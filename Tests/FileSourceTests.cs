@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using SynoLix;
 using Xunit;
@@ -68,6 +70,47 @@ namespace Tests
         }
 
         [Fact]
+        public void OziExplorerMapClosedRightAfterOpeningEndsItsPreparation()
+        {
+            string map = SaverTests.ExportTopHalf("OziExplorer map", "ozi.map");
+            // the host closes the map at once when it lacks the level
+            Assert.Contains("the levels of", Host.Capture(_ => Assert.False(Example.Program.Export(new[] { "OziExplorer map", "9", "0", "0", "1", "1", "GpsDash map", map + ".mcx", "--map", map }))));
+            // the background thread that the opening started makes no blocks for the closed map and ends its wait state
+            Thread.Sleep(1000);
+            Assert.False(FormMainUI.WaitState);
+        }
+
+        [Fact]
+        public void TiMapServesTilesAfterLevelChangesWhileItRescales()
+        {
+            string folder = Host.TempFolder();
+            using (Bitmap image = new Bitmap(512, 256, PixelFormat.Format24bppRgb))
+                image.Save(Path.Combine(folder, "map.png"), ImageFormat.Png);
+            string tix = Path.Combine(folder, "map.tix");
+            File.WriteAllText(tix, "<timap><name>Test</name><projection>Mercator</projection><tiles width=\"512\" height=\"256\"><file>map.png</file></tiles>" +
+                "<calibration><point x=\"0\" y=\"0\" latitude=\"50\" longitude=\"14\"/><point x=\"512\" y=\"256\" latitude=\"49\" longitude=\"15\"/></calibration></timap>");
+            IMapFileSourcePlugin source = Host.Source<IMapFileSourcePlugin>("TI map");
+            Assert.True(source.StartWithFile(tix));
+            bool served = false;
+            Host.Capture(_ =>
+            {
+                // the user zooms in and out while the map asks for the tiles of each level
+                int column = 0;
+                for (DateTime end = DateTime.Now.AddSeconds(3); DateTime.Now < end; column++)
+                    for (int level = 2; level < 4; level++)
+                    {
+                        source.CurrentLevel = level;
+                        source.GetTileBitmap(column, 0, level, null);
+                    }
+                source.GetTileBitmap(0, 0, 1, (x, y, level, bmp) => served = true);
+                for (int wait = 0; wait < 50 && !served; wait++)
+                    Thread.Sleep(100);
+            });
+            Assert.True(served);
+            Assert.True(Task.Run(() => source.Finish()).Wait(5000));
+        }
+
+        [Fact]
         public void OziExplorerMapWithoutItsImageOrPointsDoesNotOpen()
         {
             string map = SaverTests.ExportTopHalf("OziExplorer map", "ozi.map");
@@ -117,11 +160,13 @@ namespace Tests
             AssertOpensWithItsPixels("SmartComGPS map", Path.ChangeExtension(map, ".ogf2"));
         }
 
-        [Fact]
-        public void TiMapOpensWithItsPixelsAndCalibration()
+        [Theory]
+        [InlineData(PixelFormat.Format24bppRgb, "14", 14)]
+        [InlineData(PixelFormat.Format32bppArgb, "-0 30", -0.5)]
+        public void TiMapOpensWithItsPixelsAndCalibration(PixelFormat format, string longitude, double west)
         {
             string folder = Host.TempFolder();
-            using (Bitmap image = new Bitmap(512, 256, PixelFormat.Format24bppRgb))
+            using (Bitmap image = new Bitmap(512, 256, format))
             {
                 using (Graphics g = Graphics.FromImage(image))
                 {
@@ -132,8 +177,8 @@ namespace Tests
             }
             string tix = Path.Combine(folder, "map.tix");
             File.WriteAllText(tix, "<timap><name>Test</name><projection>Mercator</projection><tiles width=\"512\" height=\"256\"><file>map.png</file></tiles>" +
-                "<calibration><point x=\"0\" y=\"0\" latitude=\"50 30\" longitude=\"14\"/><point x=\"512\" y=\"256\" utm=\"33U 500000 5538630.70\"/></calibration></timap>");
-            AssertOpensWithItsPixels("TI map", tix, 50.5, 50, 14, 15);
+                "<calibration><point x=\"0\" y=\"0\" latitude=\"50 30\" longitude=\"" + longitude + "\"/><point x=\"512\" y=\"256\" utm=\"33U 500000 5538630.70\"/></calibration></timap>");
+            AssertOpensWithItsPixels("TI map", tix, 50.5, 50, west, 15);
         }
     }
 }

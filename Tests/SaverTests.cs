@@ -77,6 +77,28 @@ namespace Tests
         }
 
         [Fact]
+        public void BsbKapWritesNoRowsBelowTheImage()
+        {
+            string kap = Path.Combine(Host.TempFolder(), "short.kap");
+            SynoLix.IMapSavePlugin saver = Host.Saver("BSB.KAP map");
+            saver.ReferencePoints = new[] { new SynoLix.stReferencePoint { latitude = 50, longitude = 14 }, new SynoLix.stReferencePoint { x = 256, y = 300, latitude = 49, longitude = 15 } };
+            saver.TileSize = new SynoLix.Size(256, 256);
+            saver.PrepareValues(new System.Collections.Generic.Dictionary<string, string>());
+            Assert.True(saver.Start(kap, 256, 300, new[] { "Mercator", null, "WGS 84" }));
+            for (int y = 0; y < 2; y++)
+                using (Bitmap tile = new Bitmap(256, 256, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+                {
+                    using (Graphics g = Graphics.FromImage(tile))
+                        g.Clear(Host.TileColor(0, y));
+                    saver.AddMapTile(new Point(0, 256 * y), tile, new SynoLix.RectangleD(14, 50 - y * 0.85, 1, y - 0.85));
+                }
+            saver.Finish();
+            // 300 row offsets and the offset of the index itself
+            byte[] bytes = File.ReadAllBytes(kap);
+            Assert.Equal(bytes.Length - 4 * 301, (bytes[bytes.Length - 4] << 24) | (bytes[bytes.Length - 3] << 16) | (bytes[bytes.Length - 2] << 8) | bytes[bytes.Length - 1]);
+        }
+
+        [Fact]
         public void OziExplorerWritesMapFileAndImageInTheChosenFormat()
         {
             string map = ExportTopHalf("OziExplorer map", "ozi.map", "--set", "Image_Format=Gif");
@@ -120,6 +142,8 @@ namespace Tests
         public void TrekBuddyPacksTarWithTmiIndex()
         {
             string map = ExportTopHalf("TrekBuddy map", "tb.map");
+            // exported once more over the first export
+            Host.Export("MbTiles", "0", "0", "0", "2", "1", "TrekBuddy map", map, "--map", Path.Combine(Path.GetDirectoryName(map), "test.mbtiles"));
             string tar = Path.ChangeExtension(map, ".tar");
             Process gnuTar = Process.Start(new ProcessStartInfo("tar", "tf \"" + tar + "\"") { RedirectStandardOutput = true, UseShellExecute = false });
             string[] entries = gnuTar.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);

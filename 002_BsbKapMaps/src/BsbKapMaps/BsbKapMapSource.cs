@@ -275,12 +275,16 @@ namespace BsbKapMaps
         /// Turn off the map plugin
         /// </summary>
         public void Finish() {
-            if (m_fileStream != null) {
-                m_fileStream.Close();
-                m_fileStream = null;
+            // after the tile that the background thread works on
+            lock (this) {
+                if (m_fileStream != null) {
+                    m_fileStream.Close();
+                    m_fileStream = null;
+                }
+                m_bitmapSize = Size.Empty;
+                m_backgroundRunning = false;
+                m_downloadStack = null;
             }
-            m_bitmapSize = Size.Empty;
-            m_backgroundRunning = false;
             while (m_maxCachedRowBlocks > 0) {
                 Thread.Sleep(100);
                 Application.DoEvents();
@@ -431,7 +435,9 @@ namespace BsbKapMaps
         private List<KeyValuePair<int, Bitmap>> m_bitmapBlocks = new List<KeyValuePair<int, Bitmap>>();
 
         private void BackgroundLoop(object state) {
-            m_maxCachedRowBlocks = cRowBlockCacheBytes / (m_bitmapSize.Width * cTileSize * 4);
+            lock (this)
+                if (m_backgroundRunning) // not finished yet
+                    m_maxCachedRowBlocks = cRowBlockCacheBytes / (m_bitmapSize.Width * cTileSize * 4);
             while (m_backgroundRunning) {
                 if (m_downloadStack == null)
                     Thread.Sleep(100);

@@ -392,7 +392,7 @@ namespace BsbKapMaps
                         i --;
                     }
                 }
-                for (int l = 0; l < m_maxTileHeight; l ++)
+                for (int l = 0; l < m_maxTileHeight && y + l < m_imageSize.Height; l ++)
                 {
                     rowTable.Add((uint)fs.Position);
 

@@ -159,19 +159,23 @@ namespace OziExplorerMaps
 		
 		public void Finish()
 		{
-			// free the resources now
-			if (m_bitmapBlocks!=null) {
-				for(int yi=0; yi<m_bitmapBlocks.GetLength(0); yi++) {
-					for(int xi=0; xi<m_bitmapBlocks.GetLength(1); xi++) {
-						m_bitmapBlocks[yi, xi].Dispose();
+			// wait for the background thread to finish the blocks or the tile it works on
+			lock (this) {
+				// free the resources now
+				if (m_bitmapBlocks!=null) {
+					for(int yi=0; yi<m_bitmapBlocks.GetLength(0); yi++) {
+						for(int xi=0; xi<m_bitmapBlocks.GetLength(1); xi++) {
+							m_bitmapBlocks[yi, xi].Dispose();
+						}
 					}
+					m_bitmapBlocks = null;
 				}
-				m_bitmapBlocks = null;
+				// ensure we will not start obtaining tile image from another thread
+				m_tileSize = new SynoLix.Size(0, 0);
+				m_downloadStack = null;
+				// and free the thread
+				m_backgroundRunning = false;
 			}
-			// ensure we will not start obtaining tile image from another thread
-			m_tileSize = new SynoLix.Size(0, 0);
-			// and free the thread
-			m_backgroundRunning = false;
 		}
 
 
@@ -267,6 +271,8 @@ namespace OziExplorerMaps
 		{
 			int oldCursor = FormMainUI.StatusText("Preparing and rescalling map " + m_MapName);
 			FormMainUI.WaitState = true;
+			// no blocks once the map is finished
+			lock (this) if (m_backgroundRunning)
 			using (Bitmap orig = (Bitmap)Image.FromFile(m_bitmapFile)) {
 				// make smaller blocks to cache them for faster display
 				m_blockMultiplier = (int)Math.Sqrt(Math.Max(orig.Width, orig.Height) / (Math.Max(m_tileSize.Width, m_tileSize.Height)*4*MaxZoomDivider));

@@ -101,6 +101,7 @@ namespace TIMaps
 			}
 
 			m_mapSize = new Size(0, 0);
+			m_tileSize = new SynoLix.Size(256, 256); // Finish of an earlier map set it to 0
 			// try to parse xml
 			if (!ParseXml(filename))
 				return false;
@@ -335,6 +336,7 @@ namespace TIMaps
 				RectangleF destRectF = new RectangleF(0, 0, m_tileSize.Width, m_tileSize.Height);
 				RectangleF srcRectF = new RectangleF(margin, margin, downloadWidth, downloadHeight);
 				g.DrawImage(downloadBitmap, destRectF, srcRectF, GraphicsUnit.Pixel);
+				downloadBitmap.Dispose();
 				CachedFiles.SaveCacheBitmap(item.cacheFilename, bitmap);
 			}
 			g.Dispose();
@@ -376,7 +378,11 @@ namespace TIMaps
 			int statID = 0;
 			while (m_backgroundRunning)
 			{
-				if (m_downloadStack == null)
+				// a copy: changing the level clears the stack on another thread
+				List<stTileDownload> downloadStack;
+				lock (this)
+					downloadStack = m_downloadStack == null ? null : new List<stTileDownload>(m_downloadStack);
+				if (downloadStack == null)
 				{
 					if (statID != 0)
 					{
@@ -387,7 +393,7 @@ namespace TIMaps
 					continue;
 				}
 
-				string statMess = "Rescalling map tiles +" + m_downloadStack.Count;
+				string statMess = "Rescalling map tiles +" + downloadStack.Count;
 				if (statID == 0)
 					statID = FormMainUI.StatusText(statMess);
 				else
@@ -395,7 +401,7 @@ namespace TIMaps
 
 				if (m_downloadStack != null)
 				{
-					stTileDownload item = m_downloadStack[0];
+					stTileDownload item = downloadStack[0];
 					GetTileBitmapBackground(item);
 					lock (this)
 					{
@@ -430,7 +436,7 @@ namespace TIMaps
 
 					FormMainUI.StatusText(statID, "Creating temporary cache files " + m_mapName);
 					BitmapData downloadImage = downloadBitmap.LockBits(
-						new Rectangle(0, 0, downloadBitmap.Width, downloadBitmap.Height), ImageLockMode.ReadOnly, downloadBitmap.PixelFormat);
+						new Rectangle(0, 0, downloadBitmap.Width, downloadBitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 
 					byte[] buffer = new byte[downloadImage.Stride * m_tileSize.Height];
 					int bitmapSkipLine = tf.bitmapOffset.Y % m_tileSize.Height;
@@ -719,7 +725,7 @@ namespace TIMaps
 				return double.NaN;
 			if (arr.Length > 2 && !double.TryParse(arr[2], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out sec))
 				return double.NaN;
-			return (Math.Abs(degree) + min / 60 + sec / 3600) * Math.Sign(degree);
+			return (Math.Abs(degree) + min / 60 + sec / 3600) * (arr[0].StartsWith("-") ? -1 : 1);
 		}
 
 		public string[] LevelNames

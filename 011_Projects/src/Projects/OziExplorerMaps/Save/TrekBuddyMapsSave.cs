@@ -52,7 +52,7 @@ namespace OziExplorerMaps
                 string TarPath;
 
                 TarPath = Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + ".tar";
-                m_TarStream = new FileStream(TarPath, FileMode.CreateNew, FileAccess.Write);
+                m_TarStream = new FileStream(TarPath, FileMode.Create, FileAccess.Write);
                 m_fileTar = new TarWriter(m_TarStream);
             }
             else

@@ -241,7 +241,10 @@ namespace SynoLix
 		{
 			byte[] buf = ReadTileBytes(ptrs, addHeader);
 			MemoryStream ms = new MemoryStream(buf);
-			Bitmap img = new Bitmap(ms);
+			// a copy, as a bitmap needs its stream as long as it lives
+			Bitmap img;
+			using (Bitmap decoded = new Bitmap(ms))
+				img = new Bitmap(decoded);
 			ms.Close();
 			ms.Dispose();
 
