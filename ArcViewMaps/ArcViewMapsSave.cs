@@ -159,7 +159,7 @@ public class ArcViewMapsSave : MyPluginSettings, IMapSavePlugin {
 			MercatorEllipsoidProjection mercatorEllipsoid = new MercatorEllipsoidProjection (MapDatumUtils.GetMapDatum ("WGS84"));
 			double x, y;
 
-			((MercatorProjection)mercatorEllipsoid).Transform((lons[0] / 180) * Math.PI, (lats[0] / 180) * Math.PI, out x, out y);
+			mercatorEllipsoid.Transform((lons[0] / 180) * Math.PI, (lats[0] / 180) * Math.PI, out x, out y);
 
 			lons[0] = (x * ellipsoid.earthSemiMajorAxis);
 			lats[0] = (y * ellipsoid.earthSemiMajorAxis);
