@@ -82,9 +82,9 @@ namespace BsbKapMaps
                 cube2 = Copy();
                 int width = tR - fR + 1;
                 int height = tG - fG + 1;
-                int deep = tB - fB + 1;
+                int depth = tB - fB + 1;
                 int p, sum;
-                if (width > height && width > deep)
+                if (width > height && width > depth)
                 {
                     for (p = fR, sum = 0; p <= tR; p++)
                     {
@@ -95,7 +95,7 @@ namespace BsbKapMaps
                     cube1.tR = (byte)(p - 1);
                     cube2.fR = (byte)p;
                 }
-                else if (height > deep)
+                else if (height > depth)
                 {
                     for (p = fG, sum = 0; p <= tG; p++)
                     {
@@ -375,12 +375,12 @@ namespace BsbKapMaps
                             bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, bmp.PixelFormat);
                         byte[] clr = new byte[bmp.Width * bmp.Height * 3];
                         Marshal.Copy(bmpData.Scan0, clr, 0, clr.Length);
-                        int x, offset, xx;
-                        for (x = 0, offset = 0; x < bmp.Height; x ++)
+                        int ty, offset, tx;
+                        for (ty = 0, offset = 0; ty < bmp.Height; ty ++)
                         {
-                            for (xx = 0; xx < bmp.Width; xx ++)
+                            for (tx = 0; tx < bmp.Width; tx ++)
                             {
-                                tile[x + toffset][xx + t.position.X] =
+                                tile[ty + toffset][tx + t.position.X] =
                                     (byte)(FromPalette(clr[offset + 2], clr[offset + 1], clr[offset], palette) + 1);
                                 offset += 3;
                             }
@@ -449,7 +449,7 @@ namespace BsbKapMaps
             return settings;
         }
 
-        private int sqr(int val)
+        private int Square(int val)
         {
             return val * val;
         }
@@ -460,7 +460,7 @@ namespace BsbKapMaps
             for (int i = 0; i < palette.Length; i ++)
             {
                 int myMetric;
-                myMetric = sqr(r - palette[i][0]) + sqr(g - palette[i][1]) + sqr(b - palette[i][2]);
+                myMetric = Square(r - palette[i][0]) + Square(g - palette[i][1]) + Square(b - palette[i][2]);
                 if (myMetric < metric)
                 {
                     result = i;

@@ -57,7 +57,7 @@ namespace BsbKapMaps
         public int MenuOrder { get { return 1; } }
 
         private byte[,] palette = new byte[128, 3];
-        private string m_MapName;
+        private string m_mapName;
         private Size m_bitmapSize;
         private float m_resolution;
         private string m_mapProjection;
@@ -124,13 +124,13 @@ namespace BsbKapMaps
                 return false;
             }
 
-            string t = string.Empty;
+            string tag = string.Empty;
             foreach (string s in header) {
                 string line = s;
                 if (line.StartsWith("    "))
-                    line = t + line.Substring(4);
+                    line = tag + line.Substring(4);
                 else
-                    t = line.Substring(0, 4);
+                    tag = line.Substring(0, 4);
 
                 if (line.IndexOf('!') >= 0)
                     line = line.Substring(0, line.IndexOf('!')).Trim();
@@ -143,13 +143,13 @@ namespace BsbKapMaps
                     x = line.IndexOf("NA=");
                     if (x >= 0) {
                         string[] parms = line.Substring(x + 3).Split(',');
-                        m_MapName = parms[0];
+                        m_mapName = parms[0];
                     }
                     x = line.IndexOf("NU=");
                     if (x >= 0) {
                         string[] parms = line.Substring(x + 3).Split(',');
                         if (!string.IsNullOrEmpty(parms[0]))
-                            m_MapName += " / " + parms[0];
+                            m_mapName += " / " + parms[0];
                     }
                 }
                 if (line.StartsWith("REF/")) {
@@ -328,7 +328,7 @@ namespace BsbKapMaps
         /// it is better to provide some more user friendly names.
         /// </remarks>
         public string[] LevelNames {
-            get { return new string[] { m_MapName }; }
+            get { return new string[] { m_mapName }; }
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ namespace BsbKapMaps
                         break;
                     if (row != null) {
                         for (int x = 0; x < bitmap.Width; x++) {
-                            int c = (int)row[x];
+                            int c = row[x];
                             p[l] = palette[c, 2];
                             p[l + 1] = palette[c, 1];
                             p[l + 2] = palette[c, 0];
