@@ -39,7 +39,7 @@ namespace GarminDevice
         private FormWait()
         {
             InitializeComponent();
-            label1.Text = string.Empty;
+            labelMessage.Text = string.Empty;
         }
 
         bool m_closed;
@@ -55,7 +55,7 @@ namespace GarminDevice
             }
             else
             {
-                label1.Text = message;
+                labelMessage.Text = message;
             }
         }
 

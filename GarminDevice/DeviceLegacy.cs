@@ -30,17 +30,17 @@ namespace GarminDevice
             List<Waypoint> loadWaypoints = new List<Waypoint>();
             for (int index = 0; index < waypts.Length; index++)
             {
-                Waypoint wps = new Waypoint();
-                wps.name = waypts[index].ident;
-                wps.latitude = (double)waypts[index].position.lat * 180.0 / (double)0x80000000;
-                wps.longitude = (double)waypts[index].position.lon * 180.0 / (double)0x80000000;
-                wps.description = waypts[index].comment;
-                wps.symbol = waypts[index].symbol;
-                wps.elevation = waypts[index].alt;
-                wps.originalFrom = m_name;
-                wps.visible = true;
-                wps.modified = false;
-                loadWaypoints.Add(wps);
+                Waypoint waypoint = new Waypoint();
+                waypoint.name = waypts[index].ident;
+                waypoint.latitude = waypts[index].position.lat * 180.0 / 0x80000000;
+                waypoint.longitude = waypts[index].position.lon * 180.0 / 0x80000000;
+                waypoint.description = waypts[index].comment;
+                waypoint.symbol = waypts[index].symbol;
+                waypoint.elevation = waypts[index].alt;
+                waypoint.originalFrom = m_name;
+                waypoint.visible = true;
+                waypoint.modified = false;
+                loadWaypoints.Add(waypoint);
             }
             FormMainUI.LoadWaypoints(loadWaypoints);
         }
@@ -72,8 +72,8 @@ namespace GarminDevice
                         segments.Add(currentPoints);
                     }
                     TrackPoint point = new TrackPoint();
-                    point.latitude = (double)tracks[index].points[pointIndex].position.lat * 180.0 / (double)0x80000000;
-                    point.longitude = (double)tracks[index].points[pointIndex].position.lon * 180.0 / (double)0x80000000;
+                    point.latitude = tracks[index].points[pointIndex].position.lat * 180.0 / 0x80000000;
+                    point.longitude = tracks[index].points[pointIndex].position.lon * 180.0 / 0x80000000;
                     point.elevation = tracks[index].points[pointIndex].alt;
                     point.timestamp = GarminProtocol.ConvertTime(tracks[index].points[pointIndex].time);
                     currentPoints.Add(point);
@@ -119,8 +119,8 @@ namespace GarminDevice
                 stWaypoint pt = new stWaypoint();
                 pt.ident = waypoints[index].name;
                 pt.position = new Semicircle_Type();
-                pt.position.lat = (int)(waypoints[index].latitude / 180.0 * (double)0x80000000);
-                pt.position.lon = (int)(waypoints[index].longitude / 180.0 * (double)0x80000000);
+                pt.position.lat = (int)(waypoints[index].latitude / 180.0 * 0x80000000);
+                pt.position.lon = (int)(waypoints[index].longitude / 180.0 * 0x80000000);
                 pt.comment = waypoints[index].description;
                 pt.symbol = waypoints[index].symbol;
                 pt.alt = (float)waypoints[index].elevation;
@@ -156,8 +156,8 @@ namespace GarminDevice
                         stTrackPoint point = new stTrackPoint();
                         point.new_segment = (index == 0);
                         point.position = new Semicircle_Type();
-                        point.position.lat = (int)(segment.points[index].latitude / 180.0 * (double)0x80000000);
-                        point.position.lon = (int)(segment.points[index].longitude / 180.0 * (double)0x80000000);
+                        point.position.lat = (int)(segment.points[index].latitude / 180.0 * 0x80000000);
+                        point.position.lon = (int)(segment.points[index].longitude / 180.0 * 0x80000000);
                         point.alt = (float)segment.points[index].elevation;
                         point.time = GarminProtocol.ConvertTime(segment.points[index].timestamp);
                         sourceTrack.points.Add(point);
@@ -211,10 +211,10 @@ namespace GarminDevice
 
         public virtual bool IsEnabled
         {
-            get { return bg == null || !bg.IsBusy; }
+            get { return m_findDeviceWorker == null || !m_findDeviceWorker.IsBusy; }
         }
 
-        BackgroundWorker bg = null;
+        BackgroundWorker m_findDeviceWorker = null;
         bool m_isActive = false;
         public bool IsActive
         {
@@ -223,13 +223,13 @@ namespace GarminDevice
             {
                 if (value)
                 {
-                    if (bg == null)
+                    if (m_findDeviceWorker == null)
                     {
-                        bg = new BackgroundWorker();
-                        bg.DoWork += new DoWorkEventHandler(FindDevice_DoWork);
+                        m_findDeviceWorker = new BackgroundWorker();
+                        m_findDeviceWorker.DoWork += new DoWorkEventHandler(FindDevice_DoWork);
                     }
-                    if (!bg.IsBusy && !m_isActive)
-                        bg.RunWorkerAsync();
+                    if (!m_findDeviceWorker.IsBusy && !m_isActive)
+                        m_findDeviceWorker.RunWorkerAsync();
                 }
                 else
                 {

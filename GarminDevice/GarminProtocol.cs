@@ -13,7 +13,7 @@ namespace GarminDevice
 		#region Fields
 
 		private bool isBusy;
-		private Product_Data_Type PrData;
+		private Product_Data_Type ProductData;
 
 		#region Link Protocol
 
@@ -47,9 +47,9 @@ namespace GarminDevice
 		#region Abstract Functions
 		protected abstract bool OpenLink();
 		protected abstract void CloseLink();
-		protected abstract bool WriteLink(byte PacketID, byte[] data);
+		protected abstract bool WriteLink(byte packetId, byte[] data);
 		protected abstract bool WriteLinkCommand(UInt16 command);
-		protected abstract bool ReadLink(out byte PacketID, out byte[] data);
+		protected abstract bool ReadLink(out byte packetId, out byte[] data);
 		#endregion
 
 		#region Conversion Functions
@@ -196,7 +196,7 @@ namespace GarminDevice
 			if (value == 0x7FFFFFFF || value == UInt32.MaxValue)
 				return DateTime.MinValue;
 
-			DateTime time = new DateTime((Int64)value * 10000000L, DateTimeKind.Utc);
+			DateTime time = new DateTime(value * TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 			time = time.AddDays(726466.0);
 			return time;
 		}
@@ -206,7 +206,7 @@ namespace GarminDevice
 				return 0x7FFFFFFF;
 
 			value = value.ToUniversalTime().AddDays(-726466.0);
-			UInt32 time = (UInt32)(value.Ticks / 10000000L);
+			UInt32 time = (UInt32)(value.Ticks / TimeSpan.TicksPerSecond);
 			return time;
 		}
 		public bool PresenceCheck(out string name)
@@ -218,14 +218,14 @@ namespace GarminDevice
 				try
 				{
 					Protocol_Data_Type[] protocolData;
-					if (!GetProductData(out this.PrData, out protocolData))
+					if (!GetProductData(out this.ProductData, out protocolData))
 						return false;
 				}
 				finally { isBusy = false; }
 			}
 
-			if (PrData != null)
-				name = PrData.descriptions[0];
+			if (ProductData != null)
+				name = ProductData.descriptions[0];
 			return true;
 		}
 
@@ -250,12 +250,12 @@ namespace GarminDevice
 			if (isBusy)
 				return null;
 
-			stWaypoint[] waypointsl;
+			stWaypoint[] waypoints;
 			isBusy = true;
 			try
 			{
 				FormWait.Create();
-				if (GetWaypoints(out waypointsl)) return waypointsl;
+				if (GetWaypoints(out waypoints)) return waypoints;
 			}
 			finally { isBusy = false; FormWait.Close(); }
 			return null;
@@ -306,11 +306,11 @@ namespace GarminDevice
 					return false;
 
 				WriteLinkCommand(CommandID.Cmnd_Start_Pvt_Data);
-				byte PacketID; byte[] data;
-				ReadLink(out PacketID, out data);
+				byte packetId; byte[] data;
+				ReadLink(out packetId, out data);
 				CloseLink();
 
-				if (PacketID != this.PacketID.Pid_Pvt_Data)
+				if (packetId != this.PacketID.Pid_Pvt_Data)
 					return false;
 
 				var pvt = ByteArrayToStructure<D800_Pvt_Data_Type>(data, 0);
@@ -332,11 +332,11 @@ namespace GarminDevice
 				if (!OpenLink())
 					return false;
 
-				byte PacketID; byte[] data;
-				ReadLink(out PacketID, out data);
+				byte packetId; byte[] data;
+				ReadLink(out packetId, out data);
 				CloseLink();
 
-				if (PacketID != this.PacketID.Pid_Pvt_Data)
+				if (packetId != this.PacketID.Pid_Pvt_Data)
 					return false;
 
 				var pvt = ByteArrayToStructure<D800_Pvt_Data_Type>(data, 0);
@@ -480,7 +480,7 @@ namespace GarminDevice
 
 		private void SetProtocols(Protocol_Data_Type[] prot)
 		{
-			int iRoute = 0;
+			int applicationIndex = 0;
 			for (int i = 0; i < prot.Length; i++)
 			{
 				if (prot[i].tag == 'L') // Physical link protocols
@@ -495,7 +495,7 @@ namespace GarminDevice
 					}
 					else // Transfer protocols
 					{
-						iRoute = i;
+						applicationIndex = i;
 						if (prot[i].data == 100) WaypointProtocol = prot[i].data;
 						if (prot[i].data >= 200 && prot[i].data < 300) RouteProtocol = prot[i].data;
 						if (prot[i].data >= 300 && prot[i].data < 400) TrackProtocol = prot[i].data;
@@ -504,25 +504,25 @@ namespace GarminDevice
 				}
 				else if (prot[i].tag == 'D') // Device-specific protocols
 				{
-					if (prot[iRoute].data == 100)
+					if (prot[applicationIndex].data == 100)
 					{
 						// Protocol 1: Waypoint data type
 						WaypointDataProtocol = prot[i].data;
 					}
-					if (prot[iRoute].data >= 200 && prot[iRoute].data < 300)
+					if (prot[applicationIndex].data >= 200 && prot[applicationIndex].data < 300)
 					{
 						// Protocol 2: Route with 106-108 protocol
 						if (prot[i].data >= 200 && prot[i].data < 210) RouteHeaderProtocol = prot[i].data;
 						if (prot[i].data >= 210 && prot[i].data < 300) RouteLinkProtocol = prot[i].data;
 						if (prot[i].data >= 100 && prot[i].data < 200) RouteWaypointProtocol = prot[i].data;
 					}
-					if (prot[iRoute].data >= 300 && prot[iRoute].data < 400)
+					if (prot[applicationIndex].data >= 300 && prot[applicationIndex].data < 400)
 					{
 						// Protocol 3: Track log data type
 						if (prot[i].data >= 300 && prot[i].data < 310) TrackPointProtocol = prot[i].data;
 						if (prot[i].data >= 310 && prot[i].data < 400) TrackHeaderProtocol = prot[i].data;
 					}
-					if (prot[iRoute].data >= 500 && prot[iRoute].data < 600) // Protocol 5: Almanac data type
+					if (prot[applicationIndex].data >= 500 && prot[applicationIndex].data < 600) // Protocol 5: Almanac data type
 					{
 						AlmanacDataProtocol = prot[i].data;
 					}
@@ -543,10 +543,10 @@ namespace GarminDevice
 			if (this.PacketID.Pid_Command_Data != 0)	// Ready to accept commands
 				WriteLinkCommand(CommandID.Cmnd_Abort_Transfer);	// Must get ready first
 
-			WriteLink(254, null);
-			byte PacketID; byte[] data;
-			ReadLink(out PacketID, out data);
-			if (PacketID != 255) //255 Pid_Product_Data
+			WriteLink((byte)L000.Pid_Product_Rqst, null);
+			byte packetId; byte[] data;
+			ReadLink(out packetId, out data);
+			if (packetId != (byte)L000.Pid_Product_Data)
 			{
 				CloseLink();
 				return false;
@@ -562,11 +562,11 @@ namespace GarminDevice
 			}
 
 			SetLinkProtocol(01);                                     // Application layer packet ID for L001 link protocol    
-			while (ReadLink(out PacketID, out data))
+			while (ReadLink(out packetId, out data))
 			{
-				if (PacketID == 248) //248 Pid_Ext_Product_Data
+				if (packetId == (byte)L000.Pid_Ext_Product_Data)
 					break;
-				if (PacketID == 253) //253 Pid_Protocol_Array
+				if (packetId == (byte)L000.Pid_Protocol_Array)
 				{
 					int size = 3;
 					int elements = data.Length;
@@ -595,11 +595,11 @@ namespace GarminDevice
 				return 0;
 
 			WriteLinkCommand(CommandID.Cmnd_Get_Serial_Number);
-			byte[] data; byte PacketID;
-			ReadLink(out PacketID, out data);
+			byte[] data; byte packetId;
+			ReadLink(out packetId, out data);
 			CloseLink();
 
-			if (PacketID == this.PacketID.Pid_Serial_Number)
+			if (packetId == this.PacketID.Pid_Serial_Number)
 				serial = BitConverter.ToUInt32(data, 0);
 			return serial;
 		}
@@ -625,11 +625,11 @@ namespace GarminDevice
 				return false;
 
 			WriteLinkCommand(CommandID.Cmnd_Transfer_Time);
-			byte PacketID; 
-			ReadLink(out PacketID, out data);
+			byte packetId; 
+			ReadLink(out packetId, out data);
 			CloseLink();
 
-			if (PacketID != this.PacketID.Pid_Date_Time_Data)
+			if (packetId != this.PacketID.Pid_Date_Time_Data)
 				return false;
 			return true;
 		}
@@ -641,11 +641,11 @@ namespace GarminDevice
 				return false;
 
 			WriteLinkCommand(CommandID.Cmnd_Transfer_Posn);
-			byte PacketID; 
-			ReadLink(out PacketID, out data);
+			byte packetId; 
+			ReadLink(out packetId, out data);
 			CloseLink();
 
-			if (PacketID != this.PacketID.Pid_Position_Data)
+			if (packetId != this.PacketID.Pid_Position_Data)
 				return false;
 			return true;
 		}
@@ -658,172 +658,172 @@ namespace GarminDevice
 			switch (WaypointDataProtocol)
 			{
 				case  100:
-					var wpt1 = this.ByteArrayToStructure<D100_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt1.ident).Trim();
-					wpt.position = wpt1.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt1.cmnt).Trim();
+					var wpt100 = this.ByteArrayToStructure<D100_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt100.ident).Trim();
+					wpt.position = wpt100.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt100.cmnt).Trim();
 					break;
 				case  101:
-					var wpt2 = this.ByteArrayToStructure<D101_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt2.ident).Trim();
-					wpt.position = wpt2.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt2.cmnt).Trim();
-					wpt.dist = wpt2.dst;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt2.smbl);
+					var wpt101 = this.ByteArrayToStructure<D101_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt101.ident).Trim();
+					wpt.position = wpt101.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt101.cmnt).Trim();
+					wpt.dist = wpt101.dst;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt101.smbl);
 					break;
 				case  102:
-					var wpt3 = this.ByteArrayToStructure<D102_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt3.ident).Trim();
-					wpt.position = wpt3.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt3.cmnt).Trim();
-					wpt.dist = wpt3.dst;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt3.smbl);
+					var wpt102 = this.ByteArrayToStructure<D102_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt102.ident).Trim();
+					wpt.position = wpt102.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt102.cmnt).Trim();
+					wpt.dist = wpt102.dst;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt102.smbl);
 					break;
 				case  103:
-					var wpt4 = this.ByteArrayToStructure<D103_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt4.ident).Trim();
-					wpt.position = wpt4.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt4.cmnt).Trim();
-					wpt.symbol = Enum.GetName(typeof(Symbol103), wpt4.smbl);
-					wpt.dspl = wpt4.dspl;
+					var wpt103 = this.ByteArrayToStructure<D103_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt103.ident).Trim();
+					wpt.position = wpt103.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt103.cmnt).Trim();
+					wpt.symbol = Enum.GetName(typeof(Symbol103), wpt103.smbl);
+					wpt.dspl = wpt103.dspl;
 					break;
 				case  104:
-					var wpt5 = this.ByteArrayToStructure<D104_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt5.ident).Trim();
-					wpt.position = wpt5.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt5.cmnt).Trim();
-					wpt.dist = wpt5.dst;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt5.smbl);
-					wpt.dspl = wpt5.dspl;
+					var wpt104 = this.ByteArrayToStructure<D104_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt104.ident).Trim();
+					wpt.position = wpt104.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt104.cmnt).Trim();
+					wpt.dist = wpt104.dst;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt104.smbl);
+					wpt.dspl = wpt104.dspl;
 					break;
 				case  105:
-					var wpt6 = this.ByteArrayToStructure<D105_Wpt_Type>(data, 0);
-					wpt.position = wpt6.posn;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt6.smbl);
-					SplitStrings0(wpt6.ident, out wpt.ident);
+					var wpt105 = this.ByteArrayToStructure<D105_Wpt_Type>(data, 0);
+					wpt.position = wpt105.posn;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt105.smbl);
+					SplitStrings0(wpt105.ident, out wpt.ident);
 					break;
 				case  106:
-					var wpt7 = this.ByteArrayToStructure<D106_Wpt_Type>(data, 0);
-					wpt.wpt_class = wpt7.wpt_class;
-					wpt.subclass = Encoding.ASCII.GetString(wpt7.subclass).Trim();
-					wpt.position = wpt7.posn;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt7.smbl);
-					SplitStrings0(wpt7.ident, out wpt.ident, out wpt.comment);
+					var wpt106 = this.ByteArrayToStructure<D106_Wpt_Type>(data, 0);
+					wpt.wpt_class = wpt106.wpt_class;
+					wpt.subclass = Encoding.ASCII.GetString(wpt106.subclass).Trim();
+					wpt.position = wpt106.posn;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt106.smbl);
+					SplitStrings0(wpt106.ident, out wpt.ident, out wpt.comment);
 					break;
 				case  107:
-					var wpt8 = this.ByteArrayToStructure<D107_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt8.ident).Trim();
-					wpt.position = wpt8.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt8.cmnt).Trim();
-					wpt.symbol = Enum.GetName(typeof(Symbol103), wpt8.smbl);
-					wpt.dspl = wpt8.dspl;
-					wpt.dist = wpt8.dst;
-					wpt.color = Byte2Color(typeof(WptColor107), wpt8.color);
+					var wpt107 = this.ByteArrayToStructure<D107_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt107.ident).Trim();
+					wpt.position = wpt107.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt107.cmnt).Trim();
+					wpt.symbol = Enum.GetName(typeof(Symbol103), wpt107.smbl);
+					wpt.dspl = wpt107.dspl;
+					wpt.dist = wpt107.dst;
+					wpt.color = Byte2Color(typeof(WptColor107), wpt107.color);
 					break;
 				case  108:
-					var wpt9 = this.ByteArrayToStructure<D108_Wpt_Type>(data, 0);
-					wpt.wpt_class = wpt9.wpt_class;
-					wpt.color = Byte2Color(typeof(WptColor108), wpt9.color);
-					wpt.dspl = wpt9.dspl;
-					wpt.attr = wpt9.attr;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt9.smbl);
-					wpt.subclass = Encoding.ASCII.GetString(wpt9.subclass).Trim();
-					wpt.position = wpt9.posn;
-					wpt.alt = wpt9.alt;
-					wpt.dpth = wpt9.dpth;
-					wpt.dist = wpt9.dist;
-					wpt.state = Encoding.ASCII.GetString(wpt9.state).Trim();
-					wpt.cc = Encoding.ASCII.GetString(wpt9.cc).Trim();
-					SplitStrings0(wpt9.ident, out wpt.ident, out wpt.comment, out wpt.facility, out wpt.city, out wpt.addr, out wpt.cross_road);
+					var wpt108 = this.ByteArrayToStructure<D108_Wpt_Type>(data, 0);
+					wpt.wpt_class = wpt108.wpt_class;
+					wpt.color = Byte2Color(typeof(WptColor108), wpt108.color);
+					wpt.dspl = wpt108.dspl;
+					wpt.attr = wpt108.attr;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt108.smbl);
+					wpt.subclass = Encoding.ASCII.GetString(wpt108.subclass).Trim();
+					wpt.position = wpt108.posn;
+					wpt.alt = wpt108.alt;
+					wpt.dpth = wpt108.dpth;
+					wpt.dist = wpt108.dist;
+					wpt.state = Encoding.ASCII.GetString(wpt108.state).Trim();
+					wpt.cc = Encoding.ASCII.GetString(wpt108.cc).Trim();
+					SplitStrings0(wpt108.ident, out wpt.ident, out wpt.comment, out wpt.facility, out wpt.city, out wpt.addr, out wpt.cross_road);
 					break;
 				case  109:
-					var wpt10 = this.ByteArrayToStructure<D109_Wpt_Type>(data, 0);
-					wpt.wpt_class = wpt10.wpt_class;
-					wpt.color = Byte2Color(typeof(WptColor110), (byte)(wpt10.dspl_color & 0x1F));
-					wpt.attr = wpt10.attr;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt10.smbl);
-					wpt.subclass = Encoding.ASCII.GetString(wpt10.subclass).Trim();
-					wpt.position = wpt10.posn;
-					wpt.alt = wpt10.alt;
-					wpt.dpth = wpt10.dpth;
-					wpt.dist = wpt10.dist;
-					wpt.state = Encoding.ASCII.GetString(wpt10.state).Trim();
-					wpt.cc = Encoding.ASCII.GetString(wpt10.cc).Trim();
-					SplitStrings0(wpt10.ident, out wpt.ident, out wpt.comment, out wpt.facility, out wpt.city, out wpt.addr, out wpt.cross_road);
+					var wpt109 = this.ByteArrayToStructure<D109_Wpt_Type>(data, 0);
+					wpt.wpt_class = wpt109.wpt_class;
+					wpt.color = Byte2Color(typeof(WptColor110), (byte)(wpt109.dspl_color & 0x1F));
+					wpt.attr = wpt109.attr;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt109.smbl);
+					wpt.subclass = Encoding.ASCII.GetString(wpt109.subclass).Trim();
+					wpt.position = wpt109.posn;
+					wpt.alt = wpt109.alt;
+					wpt.dpth = wpt109.dpth;
+					wpt.dist = wpt109.dist;
+					wpt.state = Encoding.ASCII.GetString(wpt109.state).Trim();
+					wpt.cc = Encoding.ASCII.GetString(wpt109.cc).Trim();
+					SplitStrings0(wpt109.ident, out wpt.ident, out wpt.comment, out wpt.facility, out wpt.city, out wpt.addr, out wpt.cross_road);
 					break;
 				case 110:
-					var wpt11 = this.ByteArrayToStructure<D110_Wpt_Type>(data, 0);
-					wpt.wpt_class = wpt11.wpt_class;
-					wpt.color = Byte2Color(typeof(WptColor110), (byte)(wpt11.dspl_color & 0x1F));
-					wpt.attr = wpt11.attr;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt11.smbl);
-					wpt.subclass = Encoding.ASCII.GetString(wpt11.subclass).Trim();
-					wpt.position = wpt11.posn;
-					wpt.alt = wpt11.alt;
-					wpt.dpth = wpt11.dpth;
-					wpt.dist = wpt11.dist;
-					wpt.state = Encoding.ASCII.GetString(wpt11.state).Trim();
-					wpt.cc = Encoding.ASCII.GetString(wpt11.cc).Trim();
-					SplitStrings0(wpt11.ident, out wpt.ident, out wpt.comment, out wpt.facility, out wpt.city, out wpt.addr, out wpt.cross_road);
+					var wpt110 = this.ByteArrayToStructure<D110_Wpt_Type>(data, 0);
+					wpt.wpt_class = wpt110.wpt_class;
+					wpt.color = Byte2Color(typeof(WptColor110), (byte)(wpt110.dspl_color & 0x1F));
+					wpt.attr = wpt110.attr;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt110.smbl);
+					wpt.subclass = Encoding.ASCII.GetString(wpt110.subclass).Trim();
+					wpt.position = wpt110.posn;
+					wpt.alt = wpt110.alt;
+					wpt.dpth = wpt110.dpth;
+					wpt.dist = wpt110.dist;
+					wpt.state = Encoding.ASCII.GetString(wpt110.state).Trim();
+					wpt.cc = Encoding.ASCII.GetString(wpt110.cc).Trim();
+					SplitStrings0(wpt110.ident, out wpt.ident, out wpt.comment, out wpt.facility, out wpt.city, out wpt.addr, out wpt.cross_road);
 					break;
 				case 120:
-					var cat121 = this.ByteArrayToStructure<D120_Wpt_Cat_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(cat121.name).Trim();
+					var cat120 = this.ByteArrayToStructure<D120_Wpt_Cat_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(cat120.name).Trim();
 					break;
 				case 150:
-					var wpt12 = this.ByteArrayToStructure<D150_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt12.ident).Trim();
-					wpt.cc = Encoding.ASCII.GetString(wpt12.cc).Trim();
-					wpt.wpt_class = wpt12.wpt_class;
-					wpt.position = wpt12.posn;
-					wpt.alt = wpt12.alt;
-					wpt.city = Encoding.ASCII.GetString(wpt12.city).Trim();
-					wpt.state = Encoding.ASCII.GetString(wpt12.state).Trim();
-					wpt.facility = Encoding.ASCII.GetString(wpt12.name).Trim();
-					wpt.comment = Encoding.ASCII.GetString(wpt12.cmnt).Trim();
+					var wpt150 = this.ByteArrayToStructure<D150_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt150.ident).Trim();
+					wpt.cc = Encoding.ASCII.GetString(wpt150.cc).Trim();
+					wpt.wpt_class = wpt150.wpt_class;
+					wpt.position = wpt150.posn;
+					wpt.alt = wpt150.alt;
+					wpt.city = Encoding.ASCII.GetString(wpt150.city).Trim();
+					wpt.state = Encoding.ASCII.GetString(wpt150.state).Trim();
+					wpt.facility = Encoding.ASCII.GetString(wpt150.name).Trim();
+					wpt.comment = Encoding.ASCII.GetString(wpt150.cmnt).Trim();
 					break;
 				case 151: // 'A100'
 				case 152: // 'A100'
-					var wpt13 = this.ByteArrayToStructure<D151_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt13.ident).Trim();
-					wpt.position = wpt13.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt13.cmnt).Trim();
-					wpt.dist = wpt13.dst;
-					wpt.facility = Encoding.ASCII.GetString(wpt13.name).Trim();
-					wpt.city = Encoding.ASCII.GetString(wpt13.city).Trim();
-					wpt.state = Encoding.ASCII.GetString(wpt13.state).Trim();
-					wpt.alt = wpt13.alt;
-					wpt.cc = Encoding.ASCII.GetString(wpt13.cc).Trim();
-					wpt.wpt_class = wpt13.wpt_class;
+					var wpt151 = this.ByteArrayToStructure<D151_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt151.ident).Trim();
+					wpt.position = wpt151.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt151.cmnt).Trim();
+					wpt.dist = wpt151.dst;
+					wpt.facility = Encoding.ASCII.GetString(wpt151.name).Trim();
+					wpt.city = Encoding.ASCII.GetString(wpt151.city).Trim();
+					wpt.state = Encoding.ASCII.GetString(wpt151.state).Trim();
+					wpt.alt = wpt151.alt;
+					wpt.cc = Encoding.ASCII.GetString(wpt151.cc).Trim();
+					wpt.wpt_class = wpt151.wpt_class;
 					break;
 				case 154:
-					var wpt14 = this.ByteArrayToStructure<D154_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt14.ident).Trim();
-					wpt.position = wpt14.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt14.cmnt).Trim();
-					wpt.dist = wpt14.dst;
-					wpt.facility = Encoding.ASCII.GetString(wpt14.name).Trim();
-					wpt.city = Encoding.ASCII.GetString(wpt14.city).Trim();
-					wpt.state = Encoding.ASCII.GetString(wpt14.state).Trim();
-					wpt.alt = wpt14.alt;
-					wpt.cc = Encoding.ASCII.GetString(wpt14.cc).Trim();
-					wpt.wpt_class = wpt14.wpt_class;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt14.smbl);
+					var wpt154 = this.ByteArrayToStructure<D154_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt154.ident).Trim();
+					wpt.position = wpt154.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt154.cmnt).Trim();
+					wpt.dist = wpt154.dst;
+					wpt.facility = Encoding.ASCII.GetString(wpt154.name).Trim();
+					wpt.city = Encoding.ASCII.GetString(wpt154.city).Trim();
+					wpt.state = Encoding.ASCII.GetString(wpt154.state).Trim();
+					wpt.alt = wpt154.alt;
+					wpt.cc = Encoding.ASCII.GetString(wpt154.cc).Trim();
+					wpt.wpt_class = wpt154.wpt_class;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt154.smbl);
 					break;
 				case 155:
-					var wpt15 = this.ByteArrayToStructure<D155_Wpt_Type>(data, 0);
-					wpt.ident = Encoding.ASCII.GetString(wpt15.ident).Trim();
-					wpt.position = wpt15.posn;
-					wpt.comment = Encoding.ASCII.GetString(wpt15.cmnt).Trim();
-					wpt.dist = wpt15.dst;
-					wpt.facility = Encoding.ASCII.GetString(wpt15.name).Trim();
-					wpt.city = Encoding.ASCII.GetString(wpt15.city).Trim();
-					wpt.state = Encoding.ASCII.GetString(wpt15.state).Trim();
-					wpt.alt = wpt15.alt;
-					wpt.cc = Encoding.ASCII.GetString(wpt15.cc).Trim();
-					wpt.wpt_class = wpt15.wpt_class;
-					wpt.symbol = Enum.GetName(typeof(Symbol), wpt15.smbl);
-					wpt.dspl = wpt15.dspl;
+					var wpt155 = this.ByteArrayToStructure<D155_Wpt_Type>(data, 0);
+					wpt.ident = Encoding.ASCII.GetString(wpt155.ident).Trim();
+					wpt.position = wpt155.posn;
+					wpt.comment = Encoding.ASCII.GetString(wpt155.cmnt).Trim();
+					wpt.dist = wpt155.dst;
+					wpt.facility = Encoding.ASCII.GetString(wpt155.name).Trim();
+					wpt.city = Encoding.ASCII.GetString(wpt155.city).Trim();
+					wpt.state = Encoding.ASCII.GetString(wpt155.state).Trim();
+					wpt.alt = wpt155.alt;
+					wpt.cc = Encoding.ASCII.GetString(wpt155.cc).Trim();
+					wpt.wpt_class = wpt155.wpt_class;
+					wpt.symbol = Enum.GetName(typeof(Symbol), wpt155.smbl);
+					wpt.dspl = wpt155.dspl;
 					break;
 				default:
 					return false;
@@ -838,183 +838,183 @@ namespace GarminDevice
 			switch (WaypointDataProtocol)
 			{
 				case 100:
-					var wpt1 = new D100_Wpt_Type();
-					wpt1.ident = String2Bytes(wpt.ident, 6);
-					wpt1.posn = wpt.position;
-					wpt1.unused = 0;
-					wpt1.cmnt = String2Bytes(wpt.comment, 40);
-					data = this.StructureToByteArray(wpt1);
+					var wpt100 = new D100_Wpt_Type();
+					wpt100.ident = String2Bytes(wpt.ident, 6);
+					wpt100.posn = wpt.position;
+					wpt100.unused = 0;
+					wpt100.cmnt = String2Bytes(wpt.comment, 40);
+					data = this.StructureToByteArray(wpt100);
 					break;
 				case 101:
-					var wpt2 = new D101_Wpt_Type();
-					wpt2.ident = String2Bytes(wpt.ident, 6);
-					wpt2.posn = wpt.position;
-					wpt2.unused = 0;
-					wpt2.cmnt = String2Bytes(wpt.comment, 40);
-					wpt2.dst = 1.0E+25F;
+					var wpt101 = new D101_Wpt_Type();
+					wpt101.ident = String2Bytes(wpt.ident, 6);
+					wpt101.posn = wpt.position;
+					wpt101.unused = 0;
+					wpt101.cmnt = String2Bytes(wpt.comment, 40);
+					wpt101.dst = 1.0E+25F;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt2.smbl = (byte)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt101.smbl = (byte)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt2.smbl = 18;
-					data = this.StructureToByteArray(wpt2);
+						wpt101.smbl = (byte)Symbol.wpt_dot;
+					data = this.StructureToByteArray(wpt101);
 					break;
 				case 102:
-					var wpt3 = new D102_Wpt_Type();
-					wpt3.ident = String2Bytes(wpt.ident, 6);
-					wpt3.posn = wpt.position;
-					wpt3.unused = 0;
-					wpt3.cmnt = String2Bytes(wpt.comment, 40);
-					wpt3.dst = 1.0E+25F;
+					var wpt102 = new D102_Wpt_Type();
+					wpt102.ident = String2Bytes(wpt.ident, 6);
+					wpt102.posn = wpt.position;
+					wpt102.unused = 0;
+					wpt102.cmnt = String2Bytes(wpt.comment, 40);
+					wpt102.dst = 1.0E+25F;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt3.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt102.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt3.smbl = 18;
-					data = this.StructureToByteArray(wpt3);
+						wpt102.smbl = (ushort)Symbol.wpt_dot;
+					data = this.StructureToByteArray(wpt102);
 					break;
 				case 103:
-					var wpt4 = new D103_Wpt_Type();
-					wpt4.ident = String2Bytes(wpt.ident, 6);
-					wpt4.posn = wpt.position;
-					wpt4.unused = 0;
-					wpt4.cmnt = String2Bytes(wpt.comment, 40);
+					var wpt103 = new D103_Wpt_Type();
+					wpt103.ident = String2Bytes(wpt.ident, 6);
+					wpt103.posn = wpt.position;
+					wpt103.unused = 0;
+					wpt103.cmnt = String2Bytes(wpt.comment, 40);
 					if (Enum.IsDefined(typeof(Symbol103), wpt.symbol.ToLower()))
-						wpt4.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
+						wpt103.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
 					else
-						wpt4.smbl = 18;
-					wpt4.dspl = 0;
-					data = this.StructureToByteArray(wpt4);
+						wpt103.smbl = 18;
+					wpt103.dspl = 0;
+					data = this.StructureToByteArray(wpt103);
 					break;
 				case 104:
-					var wpt5 = new D104_Wpt_Type();
-					wpt5.ident = String2Bytes(wpt.ident, 6);
-					wpt5.posn = wpt.position;
-					wpt5.unused = 0;
-					wpt5.cmnt = String2Bytes(wpt.comment, 40);
-					wpt5.dst = 1.0E+25F;
+					var wpt104 = new D104_Wpt_Type();
+					wpt104.ident = String2Bytes(wpt.ident, 6);
+					wpt104.posn = wpt.position;
+					wpt104.unused = 0;
+					wpt104.cmnt = String2Bytes(wpt.comment, 40);
+					wpt104.dst = 1.0E+25F;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt5.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt104.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt5.smbl = 18;
-					wpt5.dspl = 3;
-					data = this.StructureToByteArray(wpt5);
+						wpt104.smbl = (ushort)Symbol.wpt_dot;
+					wpt104.dspl = 3;
+					data = this.StructureToByteArray(wpt104);
 					break;
 				case 105:
-					var wpt6 = new D105_Wpt_Type();
-					wpt6.posn = wpt.position;
+					var wpt105 = new D105_Wpt_Type();
+					wpt105.posn = wpt.position;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt6.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt105.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt6.smbl = 18;
-					wpt6.ident = MergeStrings(wpt.ident);
-					int len = wpt6.ident.Length;
-					Array.Resize(ref wpt6.ident, 256);
-					data = this.StructureToByteArray(wpt6);
+						wpt105.smbl = (ushort)Symbol.wpt_dot;
+					wpt105.ident = MergeStrings(wpt.ident);
+					int len = wpt105.ident.Length;
+					Array.Resize(ref wpt105.ident, 256);
+					data = this.StructureToByteArray(wpt105);
 					Array.Resize(ref data, data.Length - (256 - len));
 					break;
 				case 106:
-					var wpt7 = new D106_Wpt_Type();
-					wpt7.wpt_class = 0;
-					wpt7.subclass = new byte[13];
-					wpt7.posn = wpt.position;
+					var wpt106 = new D106_Wpt_Type();
+					wpt106.wpt_class = 0;
+					wpt106.subclass = new byte[13];
+					wpt106.posn = wpt.position;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt7.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt106.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt7.smbl = 18;
-					wpt7.ident = MergeStrings(wpt.ident, null);
-					len = wpt7.ident.Length;
-					Array.Resize(ref wpt7.ident, 256);
-					data = this.StructureToByteArray(wpt7);
+						wpt106.smbl = (ushort)Symbol.wpt_dot;
+					wpt106.ident = MergeStrings(wpt.ident, null);
+					len = wpt106.ident.Length;
+					Array.Resize(ref wpt106.ident, 256);
+					data = this.StructureToByteArray(wpt106);
 					Array.Resize(ref data, data.Length - (256 - len));
 					break;
 				case 107:
-					var wpt8 = new D107_Wpt_Type();
-					wpt8.ident = String2Bytes(wpt.ident, 6);
-					wpt8.posn = wpt.position;
-					wpt8.unused = 0;
-					wpt8.cmnt = String2Bytes(wpt.comment, 40);
+					var wpt107 = new D107_Wpt_Type();
+					wpt107.ident = String2Bytes(wpt.ident, 6);
+					wpt107.posn = wpt.position;
+					wpt107.unused = 0;
+					wpt107.cmnt = String2Bytes(wpt.comment, 40);
 					if (Enum.IsDefined(typeof(Symbol103), wpt.symbol.ToLower()))
-						wpt8.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
+						wpt107.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
 					else
-						wpt8.smbl = 18;
-					wpt8.dspl = 0;
-					wpt8.dst = 1.0E+25F;
-					wpt8.color = Color2Byte(typeof(WptColor107), wpt.color);
-					data = this.StructureToByteArray(wpt8);
+						wpt107.smbl = 18;
+					wpt107.dspl = 0;
+					wpt107.dst = 1.0E+25F;
+					wpt107.color = Color2Byte(typeof(WptColor107), wpt.color);
+					data = this.StructureToByteArray(wpt107);
 					break;
 				case 108:
-					var wpt9 = new D108_Wpt_Type();
-					wpt9.wpt_class = 0;
-					wpt9.color = Color2Byte(typeof(WptColor108), wpt.color);
-					wpt9.dspl = 0;
-					wpt9.attr = 0x60;
+					var wpt108 = new D108_Wpt_Type();
+					wpt108.wpt_class = 0;
+					wpt108.color = Color2Byte(typeof(WptColor108), wpt.color);
+					wpt108.dspl = 0;
+					wpt108.attr = 0x60;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt9.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt108.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt9.smbl = 18;
-					wpt9.subclass = new byte[] { 0, 0, 0, 0, 0, 0, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
-					wpt9.posn = wpt.position;
-					wpt9.alt = wpt.alt;
-					wpt9.dpth = 1.0E+25F;
-					wpt9.dist = 1.0E+25F;
-					wpt9.state = String2Bytes(wpt.state, 2);
-					wpt9.cc = String2Bytes(wpt.cc, 2);
-					wpt9.ident = MergeStrings(wpt.ident, wpt.comment, null, null, null, null);
-					len = wpt9.ident.Length;
-					Array.Resize(ref wpt9.ident, 256);
-					data = this.StructureToByteArray(wpt9);
+						wpt108.smbl = (ushort)Symbol.wpt_dot;
+					wpt108.subclass = new byte[] { 0, 0, 0, 0, 0, 0, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+					wpt108.posn = wpt.position;
+					wpt108.alt = wpt.alt;
+					wpt108.dpth = 1.0E+25F;
+					wpt108.dist = 1.0E+25F;
+					wpt108.state = String2Bytes(wpt.state, 2);
+					wpt108.cc = String2Bytes(wpt.cc, 2);
+					wpt108.ident = MergeStrings(wpt.ident, wpt.comment, null, null, null, null);
+					len = wpt108.ident.Length;
+					Array.Resize(ref wpt108.ident, 256);
+					data = this.StructureToByteArray(wpt108);
 					Array.Resize(ref data, data.Length - (256 - len));
 					break;
 				case 109:
-					var wpt10 = new D109_Wpt_Type();
-					wpt10.dtyp = 1;
-					wpt10.wpt_class = 0;
-					wpt10.dspl_color = (byte)(Color2Byte(typeof(WptColor110), wpt.color) & 0x1F);
-					if (wpt10.dspl_color == 255)
-						wpt10.dspl_color = 31;
-					wpt10.attr = 64 + 0x20 + 0x10;
+					var wpt109 = new D109_Wpt_Type();
+					wpt109.dtyp = 1;
+					wpt109.wpt_class = 0;
+					wpt109.dspl_color = (byte)(Color2Byte(typeof(WptColor110), wpt.color) & 0x1F);
+					if (wpt109.dspl_color == 255)
+						wpt109.dspl_color = 31;
+					wpt109.attr = 64 + 0x20 + 0x10;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt10.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt109.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt10.smbl = 18;
-					wpt10.subclass = new byte[] { 0, 0, 0, 0, 0, 0, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
-					wpt10.posn = wpt.position;
-					wpt10.alt = wpt.alt;
-					wpt10.dpth = 1.0E+25F;
-					wpt10.dist = 1.0E+25F;
-					wpt10.state = String2Bytes(wpt.state, 2);
-					wpt10.cc = String2Bytes(wpt.cc, 2);
-					wpt10.ete = 0xFFFFFFFF;
-					wpt10.ident = MergeStrings(wpt.ident, wpt.comment, null, null, null, null);
-					len = wpt10.ident.Length;
-					Array.Resize(ref wpt10.ident, 256);
-					data = this.StructureToByteArray(wpt10);
+						wpt109.smbl = (ushort)Symbol.wpt_dot;
+					wpt109.subclass = new byte[] { 0, 0, 0, 0, 0, 0, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+					wpt109.posn = wpt.position;
+					wpt109.alt = wpt.alt;
+					wpt109.dpth = 1.0E+25F;
+					wpt109.dist = 1.0E+25F;
+					wpt109.state = String2Bytes(wpt.state, 2);
+					wpt109.cc = String2Bytes(wpt.cc, 2);
+					wpt109.ete = 0xFFFFFFFF;
+					wpt109.ident = MergeStrings(wpt.ident, wpt.comment, null, null, null, null);
+					len = wpt109.ident.Length;
+					Array.Resize(ref wpt109.ident, 256);
+					data = this.StructureToByteArray(wpt109);
 					Array.Resize(ref data, data.Length - (256 - len));
 					break;
 				case 110:
-					var wpt11 = new D110_Wpt_Type();
-					wpt11.dtyp = 1;
-					wpt11.wpt_class = 0;
-					wpt11.dspl_color = (byte)(Color2Byte(typeof(WptColor110), wpt.color) & 0x1F);
-					wpt11.attr = 64 + 0x20 + 0x20;
+					var wpt110 = new D110_Wpt_Type();
+					wpt110.dtyp = 1;
+					wpt110.wpt_class = 0;
+					wpt110.dspl_color = (byte)(Color2Byte(typeof(WptColor110), wpt.color) & 0x1F);
+					wpt110.attr = 64 + 0x20 + 0x20;
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt11.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt110.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt11.smbl = 18;
-					wpt11.subclass = new byte[] { 0, 0, 0, 0, 0, 0, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
-					wpt11.posn = wpt.position;
-					wpt11.alt = wpt.alt;
-					wpt11.dpth = 1.0E+25F;
-					wpt11.dist = 1.0E+25F;
-					wpt11.state = String2Bytes(wpt.state, 2);
-					wpt11.cc = String2Bytes(wpt.cc, 2);
-					wpt11.ete = 0xFFFFFFFF;
-					wpt11.temp = 1.0E+25F;
-					wpt11.time = 0xFFFFFFFF;
-					wpt11.wpt_cat = 0;
-					wpt11.ident = MergeStrings(wpt.ident, wpt.comment, null, null, null, null);
-					len = wpt11.ident.Length;
-					Array.Resize(ref wpt11.ident, 256);
-					data = this.StructureToByteArray(wpt11);
+						wpt110.smbl = (ushort)Symbol.wpt_dot;
+					wpt110.subclass = new byte[] { 0, 0, 0, 0, 0, 0, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+					wpt110.posn = wpt.position;
+					wpt110.alt = wpt.alt;
+					wpt110.dpth = 1.0E+25F;
+					wpt110.dist = 1.0E+25F;
+					wpt110.state = String2Bytes(wpt.state, 2);
+					wpt110.cc = String2Bytes(wpt.cc, 2);
+					wpt110.ete = 0xFFFFFFFF;
+					wpt110.temp = 1.0E+25F;
+					wpt110.time = 0xFFFFFFFF;
+					wpt110.wpt_cat = 0;
+					wpt110.ident = MergeStrings(wpt.ident, wpt.comment, null, null, null, null);
+					len = wpt110.ident.Length;
+					Array.Resize(ref wpt110.ident, 256);
+					data = this.StructureToByteArray(wpt110);
 					Array.Resize(ref data, data.Length - (256 - len));
 					break;
 				case 120:
@@ -1023,90 +1023,90 @@ namespace GarminDevice
 					data = this.StructureToByteArray(cat120);
 					break;
 				case 150:
-					var wpt12 = new D150_Wpt_Type();
-					wpt12.ident = String2Bytes(wpt.ident, 6);
-					wpt12.cc = String2Bytes(wpt.cc, 2);
-					wpt12.wpt_class = 4; // PBN USER (0->A100/Wpt)
-					wpt12.posn = wpt.position;
-					wpt12.alt = (Int16)wpt.alt;
-					wpt12.city = String2Bytes(wpt.city, 24);
-					wpt12.state = String2Bytes(wpt.state, 2);
-					wpt12.name = String2Bytes(wpt.facility, 30);
-					wpt12.cmnt = String2Bytes(wpt.comment, 40);
-					data = this.StructureToByteArray(wpt12);
+					var wpt150 = new D150_Wpt_Type();
+					wpt150.ident = String2Bytes(wpt.ident, 6);
+					wpt150.cc = String2Bytes(wpt.cc, 2);
+					wpt150.wpt_class = 4; // PBN USER (0->A100/Wpt)
+					wpt150.posn = wpt.position;
+					wpt150.alt = (Int16)wpt.alt;
+					wpt150.city = String2Bytes(wpt.city, 24);
+					wpt150.state = String2Bytes(wpt.state, 2);
+					wpt150.name = String2Bytes(wpt.facility, 30);
+					wpt150.cmnt = String2Bytes(wpt.comment, 40);
+					data = this.StructureToByteArray(wpt150);
 					break;
 				case 151: // 'A100'
-					var wpt13 = new D151_Wpt_Type();
-					wpt13.ident = String2Bytes(wpt.ident, 6);
-					wpt13.posn = wpt.position;
-					wpt13.unused = 0;
-					wpt13.cmnt = String2Bytes(wpt.comment, 40);
-					wpt13.dst = 1.0E+25F;
-					wpt13.name = String2Bytes(wpt.facility, 30);
-					wpt13.city = String2Bytes(wpt.city, 24);
-					wpt13.state = String2Bytes(wpt.state, 2);
-					wpt13.alt = (Int16)wpt.alt;
-					wpt13.cc = String2Bytes(wpt.cc, 2);
-					wpt13.unused2 = 0;
-					wpt13.wpt_class = 2;
-					data = this.StructureToByteArray(wpt13);
+					var wpt151 = new D151_Wpt_Type();
+					wpt151.ident = String2Bytes(wpt.ident, 6);
+					wpt151.posn = wpt.position;
+					wpt151.unused = 0;
+					wpt151.cmnt = String2Bytes(wpt.comment, 40);
+					wpt151.dst = 1.0E+25F;
+					wpt151.name = String2Bytes(wpt.facility, 30);
+					wpt151.city = String2Bytes(wpt.city, 24);
+					wpt151.state = String2Bytes(wpt.state, 2);
+					wpt151.alt = (Int16)wpt.alt;
+					wpt151.cc = String2Bytes(wpt.cc, 2);
+					wpt151.unused2 = 0;
+					wpt151.wpt_class = 2;
+					data = this.StructureToByteArray(wpt151);
 					break;
 				case 152: // 'A100'
-					var wpt14 = new D152_Wpt_Type();
-					wpt14.ident = String2Bytes(wpt.ident, 6);
-					wpt14.posn = wpt.position;
-					wpt14.unused = 0;
-					wpt14.cmnt = String2Bytes(wpt.comment, 40);
-					wpt14.dst = 1.0E+25F;
-					wpt14.name = String2Bytes(wpt.facility, 30);
-					wpt14.city = String2Bytes(wpt.city, 24);
-					wpt14.state = String2Bytes(wpt.state, 2);
-					wpt14.alt = (Int16)wpt.alt;
-					wpt14.cc = String2Bytes(wpt.cc, 2);
-					wpt14.unused2 = 0;
-					wpt14.wpt_class = 4; //PBN USER (0->A100/Wpt)
-					data = this.StructureToByteArray(wpt14);
+					var wpt152 = new D152_Wpt_Type();
+					wpt152.ident = String2Bytes(wpt.ident, 6);
+					wpt152.posn = wpt.position;
+					wpt152.unused = 0;
+					wpt152.cmnt = String2Bytes(wpt.comment, 40);
+					wpt152.dst = 1.0E+25F;
+					wpt152.name = String2Bytes(wpt.facility, 30);
+					wpt152.city = String2Bytes(wpt.city, 24);
+					wpt152.state = String2Bytes(wpt.state, 2);
+					wpt152.alt = (Int16)wpt.alt;
+					wpt152.cc = String2Bytes(wpt.cc, 2);
+					wpt152.unused2 = 0;
+					wpt152.wpt_class = 4; //PBN USER (0->A100/Wpt)
+					data = this.StructureToByteArray(wpt152);
 					break;
 				case 154:
-					var wpt15 = new D154_Wpt_Type();
-					wpt15.ident = String2Bytes(wpt.ident, 6);
-					wpt15.posn = wpt.position;
-					wpt15.unused = 0;
-					wpt15.cmnt = String2Bytes(wpt.comment, 40);
-					wpt15.dst = 1.0E+25F;
-					wpt15.name = String2Bytes(wpt.facility, 30);
-					wpt15.city = String2Bytes(wpt.city, 24);
-					wpt15.state = String2Bytes(wpt.state, 2);
-					wpt15.alt = (Int16)wpt.alt;
-					wpt15.cc = String2Bytes(wpt.cc, 2);
-					wpt15.unused2 = 0;
-					wpt15.wpt_class = 4; //PBN USER (0->A100/Wpt)
+					var wpt154 = new D154_Wpt_Type();
+					wpt154.ident = String2Bytes(wpt.ident, 6);
+					wpt154.posn = wpt.position;
+					wpt154.unused = 0;
+					wpt154.cmnt = String2Bytes(wpt.comment, 40);
+					wpt154.dst = 1.0E+25F;
+					wpt154.name = String2Bytes(wpt.facility, 30);
+					wpt154.city = String2Bytes(wpt.city, 24);
+					wpt154.state = String2Bytes(wpt.state, 2);
+					wpt154.alt = (Int16)wpt.alt;
+					wpt154.cc = String2Bytes(wpt.cc, 2);
+					wpt154.unused2 = 0;
+					wpt154.wpt_class = 4; //PBN USER (0->A100/Wpt)
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt15.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt154.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt15.smbl = 18;
-					data = this.StructureToByteArray(wpt15);
+						wpt154.smbl = (ushort)Symbol.wpt_dot;
+					data = this.StructureToByteArray(wpt154);
 					break;
 				case 155:
-					var wpt16 = new D155_Wpt_Type();
-					wpt16.ident = String2Bytes(wpt.ident, 6);
-					wpt16.posn = wpt.position;
-					wpt16.unused = 0;
-					wpt16.cmnt = String2Bytes(wpt.comment, 40);
-					wpt16.dst = 1.0E+25F;
-					wpt16.name = String2Bytes(wpt.facility, 30);
-					wpt16.city = String2Bytes(wpt.city, 24);
-					wpt16.state = String2Bytes(wpt.state, 2);
-					wpt16.alt = (Int16)wpt.alt;
-					wpt16.cc = String2Bytes(wpt.cc, 2);
-					wpt16.unused2 = 0;
-					wpt16.wpt_class = 4; //PBN USER (0->A100/Wpt)
+					var wpt155 = new D155_Wpt_Type();
+					wpt155.ident = String2Bytes(wpt.ident, 6);
+					wpt155.posn = wpt.position;
+					wpt155.unused = 0;
+					wpt155.cmnt = String2Bytes(wpt.comment, 40);
+					wpt155.dst = 1.0E+25F;
+					wpt155.name = String2Bytes(wpt.facility, 30);
+					wpt155.city = String2Bytes(wpt.city, 24);
+					wpt155.state = String2Bytes(wpt.state, 2);
+					wpt155.alt = (Int16)wpt.alt;
+					wpt155.cc = String2Bytes(wpt.cc, 2);
+					wpt155.unused2 = 0;
+					wpt155.wpt_class = 4; //PBN USER (0->A100/Wpt)
 					if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
-						wpt16.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
+						wpt155.smbl = (ushort)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);
 					else
-						wpt16.smbl = 18;
-					wpt16.dspl = 3;
-					data = this.StructureToByteArray(wpt16);
+						wpt155.smbl = (ushort)Symbol.wpt_dot;
+					wpt155.dspl = 3;
+					data = this.StructureToByteArray(wpt155);
 					break;
 			}
 			return data;
@@ -1120,9 +1120,9 @@ namespace GarminDevice
 			WriteLinkCommand(CommandID.Cmnd_Abort_Transfer);
 			// get waypoint count first
 			WriteLinkCommand(CommandID.Cmnd_Transfer_Wpt);
-			byte PacketID; byte[] data;
-			ReadLink(out PacketID, out data);
-			if (PacketID != this.PacketID.Pid_Records)
+			byte packetId; byte[] data;
+			ReadLink(out packetId, out data);
+			if (packetId != this.PacketID.Pid_Records)
 			{
 				CloseLink();
 				return false;
@@ -1140,8 +1140,8 @@ namespace GarminDevice
 					break;
 				}
 
-				ReadLink(out PacketID, out data);
-				if (PacketID == this.PacketID.Pid_Wpt_Data)
+				ReadLink(out packetId, out data);
+				if (packetId == this.PacketID.Pid_Wpt_Data)
 				{
 					if (DecodeWaypoint(out wpt[index], data))
 						index++;
@@ -1149,10 +1149,10 @@ namespace GarminDevice
 			}
 			Array.Resize(ref wpt, index);
 
-			ReadLink(out PacketID, out data);
+			ReadLink(out packetId, out data);
 			CloseLink();
 
-			if (PacketID != this.PacketID.Pid_Xfer_Cmplt)
+			if (packetId != this.PacketID.Pid_Xfer_Cmplt)
 				return false;
 
 			return true;
@@ -1200,10 +1200,10 @@ namespace GarminDevice
 			HighSpeed(true);
 			// get track count first
 			rs = WriteLinkCommand(CommandID.Cmnd_Transfer_Trk);
-			byte PacketID; byte[] data;
-			rs = ReadLink(out PacketID, out data);
+			byte packetId; byte[] data;
+			rs = ReadLink(out packetId, out data);
 
-			if (PacketID != this.PacketID.Pid_Records)
+			if (packetId != this.PacketID.Pid_Records)
 			{
 				CloseLink();
 				return false;
@@ -1222,13 +1222,13 @@ namespace GarminDevice
 					break;
 				}
 
-				rs = ReadLink(out PacketID, out data);
+				rs = ReadLink(out packetId, out data);
 				if (!rs)
 				{
 					CloseLink(); return false;
 				}
 
-				if (PacketID == this.PacketID.Pid_Trk_Hdr || (i == 0 && TrackProtocol == 300))
+				if (packetId == this.PacketID.Pid_Trk_Hdr || (i == 0 && TrackProtocol == 300))
 				{
 					track = new stTrack();
 					track.points = new List<stTrackPoint>();
@@ -1255,17 +1255,17 @@ namespace GarminDevice
 							break;
 					}
 				}
-				if (PacketID == this.PacketID.Pid_Trk_Data)
+				if (packetId == this.PacketID.Pid_Trk_Data)
 				{
 					switch (TrackPointProtocol)
 					{
 						case 300:
 							var trkp300 = this.ByteArrayToStructure<D300_Trk_Point_Type>(data, 0);
-							var tp = new stTrackPoint();
-							tp.position = trkp300.posn;
-							tp.time = trkp300.time;
-							tp.new_segment = trkp300.new_trk;
-							track.points.Add(tp);
+							var tp300 = new stTrackPoint();
+							tp300.position = trkp300.posn;
+							tp300.time = trkp300.time;
+							tp300.new_segment = trkp300.new_trk;
+							track.points.Add(tp300);
 							break;
 						case 301:
 							var trkp301 = this.ByteArrayToStructure<D301_Trk_Point_Type>(data, 0);
@@ -1309,10 +1309,10 @@ namespace GarminDevice
 				}
 			}
 
-			rs = ReadLink(out PacketID, out data);
+			rs = ReadLink(out packetId, out data);
 			CloseLink();
 
-			if (PacketID != this.PacketID.Pid_Xfer_Cmplt)
+			if (packetId != this.PacketID.Pid_Xfer_Cmplt)
 				return false;
 
 			return true;
