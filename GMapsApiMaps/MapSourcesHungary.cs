@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 using SynoLix;
-using MapSource = SynoLix;
 
 namespace GMapsApiMaps
 {
@@ -32,18 +31,18 @@ namespace GMapsApiMaps
         public string MapDatum { get { return "WGS84"; } }
         public string ProjectionParameters { get { return null; } }
 
-        public MapSource.stReferencePoint[] ReferencePoints
+        public stReferencePoint[] ReferencePoints
         {
             get
             {
-                MapSource.stReferencePoint[] referencePoint = new MapSource.stReferencePoint[2];
-                referencePoint[0] = default(MapSource.stReferencePoint);
+                stReferencePoint[] referencePoint = new stReferencePoint[2];
+                referencePoint[0] = default(stReferencePoint);
                 referencePoint[0].x = 0;
                 referencePoint[0].y = 0;
                 referencePoint[0].longitude = 16.0;
                 referencePoint[0].latitude = 49.0;
 
-                referencePoint[1] = default(MapSource.stReferencePoint);
+                referencePoint[1] = default(stReferencePoint);
                 int width;
                 int height;
                 bool fullGlobe;
@@ -69,7 +68,7 @@ namespace GMapsApiMaps
             return level + 7;
         }
 
-        public MapSource.Size TileSize { get { return new MapSource.Size(410, 300); } }
+        public SynoLix.Size TileSize { get { return new SynoLix.Size(410, 300); } }
         public void GetProjectionTilesCount(out int width, out int height, out bool fullGlobe)
         {
             int level = m_currentLevel;

@@ -71,8 +71,8 @@ namespace GMapsApiMaps
         }
         public float[] LevelResolutions {
             get {
-                float[] sources = { 256, 128, 64, 32, 16, 8, 4, 2 };
-                return sources;
+                float[] resolutions = { 256, 128, 64, 32, 16, 8, 4, 2 };
+                return resolutions;
             }
         }
         protected int m_currentLevel;

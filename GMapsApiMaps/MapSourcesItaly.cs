@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Text.RegularExpressions;
 
 using SynoLix;
-using MapSource = SynoLix;
 
 namespace GMapsApiMaps
 {
@@ -31,12 +30,12 @@ namespace GMapsApiMaps
             }
         }
 
-        public MapSource.stReferencePoint[] ReferencePoints
+        public stReferencePoint[] ReferencePoints
         {
             get
             {
-                MapSource.stReferencePoint[] referencePoint = new MapSource.stReferencePoint[3];
-                referencePoint[0] = default(MapSource.stReferencePoint);
+                stReferencePoint[] referencePoint = new stReferencePoint[3];
+                referencePoint[0] = default(stReferencePoint);
                 referencePoint[0].x = 1884941;
                 referencePoint[0].y = 2700160;
                 referencePoint[0].longitude = 7.723951;
@@ -51,7 +50,7 @@ namespace GMapsApiMaps
                     referencePoint[0].x *= 1 << (m_currentLevel - 12);
                     referencePoint[0].y *= 1 << (m_currentLevel - 12);
                 }
-                referencePoint[1] = default(MapSource.stReferencePoint);
+                referencePoint[1] = default(stReferencePoint);
                 referencePoint[1].x = 2696378;
                 referencePoint[1].y = 3152336;
                 referencePoint[1].longitude = 18.508685;
@@ -66,7 +65,7 @@ namespace GMapsApiMaps
                     referencePoint[1].x *= 1 << (m_currentLevel - 12);
                     referencePoint[1].y *= 1 << (m_currentLevel - 12);
                 }
-                referencePoint[2] = default(MapSource.stReferencePoint);
+                referencePoint[2] = default(stReferencePoint);
                 referencePoint[2].x = 3867082;
                 referencePoint[2].y = 6595631;
                 referencePoint[2].longitude = 8.470251;
@@ -100,7 +99,7 @@ namespace GMapsApiMaps
             set { m_currentLevel = value; }
         }
 
-        public MapSource.Size TileSize { get { return new MapSource.Size(256, 256); } }
+        public SynoLix.Size TileSize { get { return new SynoLix.Size(256, 256); } }
 
         public void GetTilesCropFrame(out int left, out int top, out int right, out int bottom)
         {

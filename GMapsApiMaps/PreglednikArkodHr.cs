@@ -217,17 +217,17 @@ namespace GMapsApiMaps
 		protected virtual string GetMapTileCode(int x, int y, int level)
 		{
 			string result;
-			string decodeX = "X";
+			string numberFormat = "X";
 			if (level < 9)
-				decodeX = "X";
+				numberFormat = "X";
 			else
 			if (level < 13)
-				decodeX = "X02";
+				numberFormat = "X02";
 			else
 			if (level < 17)
-				decodeX = "X03";
+				numberFormat = "X03";
 			else
-				decodeX = "X04";
+				numberFormat = "X04";
 
 			switch (level)
 			{
@@ -243,7 +243,7 @@ namespace GMapsApiMaps
 					result = "H" + (char)(65 + level - 10);
 					break;
 			}
-			result += x.ToString(decodeX) + y.ToString(decodeX);
+			result += x.ToString(numberFormat) + y.ToString(numberFormat);
 			string folder = string.Empty;
 			for (int i = 0; i < result.Length - 2; i += 2)
 				folder += result.Substring(i, 2) + "/";

@@ -216,9 +216,9 @@ namespace GMapsApiMaps
 		protected virtual string GetTileUrl(string code)
 		{
 			Random rnd = new Random();
-			string str = "https://heatmap-external-" + (char)('a' + rnd.Next(0, 3)) + ".strava.com";
+			string server = "https://heatmap-external-" + (char)('a' + rnd.Next(0, 3)) + ".strava.com";
 
-			string url = str + "/tiles/" + typeIndx + '/' + colorIndx + '/' + code + ".png";
+			string url = server + "/tiles/" + typeIndx + '/' + colorIndx + '/' + code + ".png";
 			url += "?v=" + version;
 			return url;
 		}

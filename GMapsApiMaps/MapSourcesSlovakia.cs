@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using System.Security.Cryptography;
 
 using SynoLix;
-using MapSource = SynoLix;
 
 namespace GMapsApiMaps
 {
@@ -50,7 +49,7 @@ namespace GMapsApiMaps
         public string MapProjection { get { return "Mercator"; } }
         public string MapDatum { get { return "WGS84"; } }
         public string ProjectionParameters { get { return null; } }
-        public MapSource.stReferencePoint[] ReferencePoints { get { return null; } }
+        public stReferencePoint[] ReferencePoints { get { return null; } }
 
         public void GetProjectionTilesCount(out int width, out int height, out bool fullGlobe)
         {
@@ -68,26 +67,26 @@ namespace GMapsApiMaps
             set { m_currentLevel = value; }
         }
 
-        public MapSource.Size TileSize { get { return new MapSource.Size(256, 256); } }
+        public SynoLix.Size TileSize { get { return new SynoLix.Size(256, 256); } }
 
         public void GetTilesCropFrame(out int left, out int top, out int right, out int bottom)
         {
             int realLevel = GetRealLevel(m_currentLevel);
             if (realLevel >= 13)
             {
-                int RealZoomper = 1 << (realLevel - 13);
-                left = 4476 * RealZoomper;
-                top = 2790 * RealZoomper;
-                right = 4612 * RealZoomper;
-                bottom = 2860 * RealZoomper;
+                int zoomFactor = 1 << (realLevel - 13);
+                left = 4476 * zoomFactor;
+                top = 2790 * zoomFactor;
+                right = 4612 * zoomFactor;
+                bottom = 2860 * zoomFactor;
             }
             else
             {
-                int RealZoomper = 1 << (13 - realLevel);
-                left = 4476 / RealZoomper;
-                top = 2790 / RealZoomper;
-                right = 4612 / RealZoomper;
-                bottom = 2860 / RealZoomper;
+                int zoomFactor = 1 << (13 - realLevel);
+                left = 4476 / zoomFactor;
+                top = 2790 / zoomFactor;
+                right = 4612 / zoomFactor;
+                bottom = 2860 / zoomFactor;
             }
         }
 
@@ -105,8 +104,8 @@ namespace GMapsApiMaps
         protected override stTileDownload GenerateTileStructure(int x, int y, int level)
         {
             stTileDownload tileItem = new stTileDownload();
-            int RealLevel = GetRealLevel(level);
-            int maxtile = (1 << RealLevel) - 1;
+            int realLevel = GetRealLevel(level);
+            int maxtile = (1 << realLevel) - 1;
             tileItem.X = x;
             tileItem.Y = y;
             tileItem.level = level;
