@@ -29,8 +29,7 @@ namespace GoogleMaps
 		public override bool SolveWebException(WebException wex)
 		{
 			SolveCaptcha solveCaptcha = new SolveCaptcha(wex.Response.ResponseUri.ToString(), MapSourcePluginWebBase.m_cookies);
-			bool solved = solveCaptcha.checkCaptcha();
-			return solved;
+			return solveCaptcha.checkCaptcha();
 		}
 
 		public bool ParseHtmlPage()

@@ -11,7 +11,7 @@ namespace GoogleMapsClassic
 {
 	public class MapSourceSatelliteClassic : MapSourcePluginWebBase, IMapSourcePlugin
 	{
-		protected struct stOverrideBLock
+		protected struct stOverrideBlock
 		{
 			public int mapType;
 
@@ -28,7 +28,7 @@ namespace GoogleMapsClassic
 
 		private static string m_startHtml = null;
 
-		protected static string[][] m_apiCallback = null;
+		protected static string[][] m_tileUris = null;
 
 		protected int m_currentLevel;
 
@@ -36,7 +36,7 @@ namespace GoogleMapsClassic
 
 		private int m_galileo;
 
-		protected static MapSourceSatelliteClassic.stOverrideBLock[] m_overrides = null;
+		protected static MapSourceSatelliteClassic.stOverrideBlock[] m_overrides = null;
 
 		protected static string m_copyright = "(c) 2015 Google";
 
@@ -93,7 +93,7 @@ namespace GoogleMapsClassic
 			this.m_started = false;
 			if (MapSourceSatelliteClassic.m_startHtml == null)
 			{
-				MapSourceSatelliteClassic.m_apiCallback = new string[][]
+				MapSourceSatelliteClassic.m_tileUris = new string[][]
 				{
 					new string[]
 					{
@@ -286,8 +286,7 @@ namespace GoogleMapsClassic
 		public override bool SolveWebException(WebException wex)
 		{
 			SolveCaptcha solveCaptcha = new SolveCaptcha(wex.Response.ResponseUri.ToString(), MapSourcePluginWebBase.m_cookies);
-			bool solved = solveCaptcha.checkCaptcha();
-			return solved;
+			return solveCaptcha.checkCaptcha();
 		}
 
 		private string GetBracketBlock(string sourceText, char startBracket, char finishBracket)
@@ -422,12 +421,12 @@ namespace GoogleMapsClassic
 					hiLng = int.Parse(hi[i].Substring(7));
 				}
 			}
-			return RectangleF.FromLTRB((float)loLng * 1E-07f, (float)loLat * 1E-07f, (float)hiLng * 1E-07f, (float)hiLat * 1E-07f);
+			return RectangleF.FromLTRB(loLng * 1E-07f, loLat * 1E-07f, hiLng * 1E-07f, hiLat * 1E-07f);
 		}
 
-		private RectangleF GetOverrideRect(string array)
+		private RectangleF GetOverrideRect(string text)
 		{
-			string[] items = this.Split2Items(array.Substring(1, array.Length - 2), ',', new char[]
+			string[] items = this.Split2Items(text.Substring(1, text.Length - 2), ',', new char[]
 			{
 				'{',
 				'[',
@@ -454,7 +453,7 @@ namespace GoogleMapsClassic
 			loLng = int.Parse(loParts[1]);
 			hiLat = int.Parse(hiParts[0]);
 			hiLng = int.Parse(hiParts[1]);
-			return RectangleF.FromLTRB((float)loLng * 1E-07f, (float)loLat * 1E-07f, (float)hiLng * 1E-07f, (float)hiLat * 1E-07f);
+			return RectangleF.FromLTRB(loLng * 1E-07f, loLat * 1E-07f, hiLng * 1E-07f, hiLat * 1E-07f);
 		}
 
 		protected override MapSourcePluginWebBase.stTileDownload GenerateTileStructure(int x, int y, int level)
@@ -504,10 +503,10 @@ namespace GoogleMapsClassic
 				{
 					if (MapSourceSatelliteClassic.m_overrides[i].mapType == mapTypeId && MapSourceSatelliteClassic.m_overrides[i].minZoom <= level && (MapSourceSatelliteClassic.m_overrides[i].maxZoom >= level || MapSourceSatelliteClassic.m_overrides[i].maxZoom == 0))
 					{
-						Rectangle[] array = MapSourceSatelliteClassic.m_overrides[i].tiles[level];
-						for (int j = 0; j < array.Length; j++)
+						Rectangle[] tiles = MapSourceSatelliteClassic.m_overrides[i].tiles[level];
+						for (int j = 0; j < tiles.Length; j++)
 						{
-							if (array[j].Left <= x && array[j].Right >= x && array[j].Top <= y && array[j].Bottom >= y)
+							if (tiles[j].Left <= x && tiles[j].Right >= x && tiles[j].Top <= y && tiles[j].Bottom >= y)
 							{
 								return MapSourceSatelliteClassic.m_overrides[i].rectUri;
 							}
@@ -515,7 +514,7 @@ namespace GoogleMapsClassic
 					}
 				}
 			}
-			return MapSourceSatelliteClassic.m_apiCallback[mapTypeId];
+			return MapSourceSatelliteClassic.m_tileUris[mapTypeId];
 		}
 
 		protected virtual int MapTypeId
