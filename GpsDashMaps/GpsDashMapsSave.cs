@@ -149,9 +149,9 @@ namespace GpsDashMaps
             elementRoot.AppendChild( elementNode );
             elementRoot = elementNode;
 
-            for ( int dummyCornerX = 0; dummyCornerX < 2; dummyCornerX++ )
+            for ( int cornerX = 0; cornerX < 2; cornerX++ )
             {
-                for ( int dummyCornerY = 0; dummyCornerY < 2; dummyCornerY++ )
+                for ( int cornerY = 0; cornerY < 2; cornerY++ )
                 {
                     // Reference Point
                     XmlElement elementRefPoint = xmlDoc.CreateElement( "RefPoint" );
@@ -159,14 +159,14 @@ namespace GpsDashMaps
 
                     // Raster position
                     elementNode = xmlDoc.CreateElement( "RasterPosition" );
-                    elementNode.SetAttribute( "x", ( dummyCornerX * width ).ToString( System.Globalization.CultureInfo.InvariantCulture ) );
-                    elementNode.SetAttribute( "y", ( dummyCornerY * height ).ToString( System.Globalization.CultureInfo.InvariantCulture ) );
+                    elementNode.SetAttribute( "x", ( cornerX * width ).ToString( System.Globalization.CultureInfo.InvariantCulture ) );
+                    elementNode.SetAttribute( "y", ( cornerY * height ).ToString( System.Globalization.CultureInfo.InvariantCulture ) );
                     elementRefPoint.AppendChild( elementNode );
 
                     // Geographical position
                     elementNode = xmlDoc.CreateElement( "GeoPosition" );
-                    elementNode.SetAttribute( "longitude", longitude[dummyCornerX].ToString( "F6", System.Globalization.CultureInfo.InvariantCulture ) );
-                    elementNode.SetAttribute( "latitude", latitude[dummyCornerY].ToString( "F6", System.Globalization.CultureInfo.InvariantCulture ) );
+                    elementNode.SetAttribute( "longitude", longitude[cornerX].ToString( "F6", System.Globalization.CultureInfo.InvariantCulture ) );
+                    elementNode.SetAttribute( "latitude", latitude[cornerY].ToString( "F6", System.Globalization.CultureInfo.InvariantCulture ) );
                     elementRefPoint.AppendChild( elementNode );
 
                     elementRoot.AppendChild( elementRefPoint );
