@@ -178,12 +178,12 @@ namespace MbTiles
                 top = reader.GetInt32(2);
                 bottom = reader.GetInt32(3) + 1;
 
-                int m = (1 << m_levels[m_currentLevel]);
-                int x = m - top;
-                top = m - bottom;
-                bottom = x;
+                int tilesCount = (1 << m_levels[m_currentLevel]);
+                int newBottom = tilesCount - top;
+                top = tilesCount - bottom;
+                bottom = newBottom;
 
-                m_fullGlobe = left == 0 && top == 0 && right == m && bottom == m;
+                m_fullGlobe = left == 0 && top == 0 && right == tilesCount && bottom == tilesCount;
             }
         }
         //-----------------------------------------------------------------------------
@@ -202,8 +202,8 @@ namespace MbTiles
             SQLiteDataReader reader = command.ExecuteReader();
             if (reader.Read())
             {
-                byte[] jpgImage = (byte[])reader.GetValue(0);
-                MemoryStream ms = new MemoryStream(jpgImage);
+                byte[] imageData = (byte[])reader.GetValue(0);
+                MemoryStream ms = new MemoryStream(imageData);
                 Bitmap bmp = (Bitmap)Image.FromStream(ms);
                 return bmp;
             }
@@ -233,7 +233,7 @@ namespace MbTiles
         {
             m_filenameFullPath = Path.GetFullPath(filename);
 
-            int t = FormMainUI.StatusText("Loading map " + Path.GetFileName(filename));
+            int statusHandle = FormMainUI.StatusText("Loading map " + Path.GetFileName(filename));
             FormMainUI.WaitState = true;
             Application.DoEvents();
             try
@@ -272,8 +272,8 @@ namespace MbTiles
                 reader = command.ExecuteReader();
                 if (reader.Read())
                 {
-                    int minValue = (int)reader.GetInt32(0);
-                    int maxValue = (int)reader.GetInt32(1);
+                    int minValue = reader.GetInt32(0);
+                    int maxValue = reader.GetInt32(1);
                     m_levels = new int[maxValue - minValue + 1];
                     for (int i = minValue; i <= maxValue; i++)
                         m_levels[i - minValue] = i;
@@ -290,7 +290,7 @@ namespace MbTiles
             }
             finally
             {
-                FormMainUI.StatusText(t);
+                FormMainUI.StatusText(statusHandle);
                 FormMainUI.WaitState = false;
             }
             return true;
