@@ -114,7 +114,7 @@ namespace OpenGisMaps
 
             if (m_multiplyX == 1 && m_multiplyY == 1)
             {
-                AddMapTile2(position, bmp, llBoundingBox);
+                AddKmzTile(position, bmp, llBoundingBox);
                 return;
             }
 
@@ -125,9 +125,9 @@ namespace OpenGisMaps
                     mg.AddTile(position, bmp, llBoundingBox);
                     if (mg.Full)
                     {
-                        Bitmap bmp2 = mg.ToBitmap();
-                        AddMapTile2(mg.Position, bmp2, mg.BoundingBox);
-                        bmp2.Dispose();
+                        Bitmap mergedBitmap = mg.ToBitmap();
+                        AddKmzTile(mg.Position, mergedBitmap, mg.BoundingBox);
+                        mergedBitmap.Dispose();
 
                         m_mergedTiles.Remove(mg);
                         mg.Dispose();
@@ -141,7 +141,7 @@ namespace OpenGisMaps
             m_mergedTiles.Add(mb);
         }
 
-        private void AddMapTile2(Point position, Bitmap bmp, SynoLix.RectangleD llBoundingBox)
+        private void AddKmzTile(Point position, Bitmap bmp, SynoLix.RectangleD llBoundingBox)
         {
             if (m_tileCount <= 0)
                 return;
@@ -151,8 +151,8 @@ namespace OpenGisMaps
             // add a tile to KML
             String tileName = "_" + (position.X / m_tileSize.Width) + "_" + (position.Y / m_tileSize.Height);
 
-            String sfilename = Path.GetFileNameWithoutExtension(m_filename) + tileName + "." + ((string[])m_settings["Image_Format"])[0];
-            ZipEntry imgEntry = new ZipEntry(sfilename);
+            String tileFilename = Path.GetFileNameWithoutExtension(m_filename) + tileName + "." + ((string[])m_settings["Image_Format"])[0];
+            ZipEntry imgEntry = new ZipEntry(tileFilename);
 
             imgEntry.DateTime = DateTime.Now;
             m_zipStream.PutNextEntry(imgEntry);
@@ -167,7 +167,7 @@ namespace OpenGisMaps
 
                         // Quality
                         EncoderParameters encoderParams = new EncoderParameters(1);
-                        encoderParams.Param[0] = new EncoderParameter(Encoder.Quality, (long)imageQuality);
+                        encoderParams.Param[0] = new EncoderParameter(Encoder.Quality, imageQuality);
                         bmp.Save(m_zipStream, encoder, encoderParams);
                     }
                     catch (Exception e)
@@ -196,11 +196,11 @@ namespace OpenGisMaps
             XmlElement kmlgroundOverlay = m_kmlDoc.CreateElement("GroundOverlay", kmlWork.NamespaceURI);
             kmlWork.AppendChild(kmlgroundOverlay);
 
-            XmlSimpleText(kmlgroundOverlay, "name", Path.GetFileNameWithoutExtension(sfilename));
+            XmlSimpleText(kmlgroundOverlay, "name", Path.GetFileNameWithoutExtension(tileFilename));
 
             XmlElement kmlIcon = m_kmlDoc.CreateElement("Icon", kmlgroundOverlay.NamespaceURI);
             kmlgroundOverlay.AppendChild(kmlIcon);
-            XmlSimpleText(kmlIcon, "href", sfilename);
+            XmlSimpleText(kmlIcon, "href", tileFilename);
 
             XmlElement kmlLatLongBox = m_kmlDoc.CreateElement("LatLonBox", kmlgroundOverlay.NamespaceURI);
             kmlgroundOverlay.AppendChild(kmlLatLongBox);
@@ -215,7 +215,7 @@ namespace OpenGisMaps
             foreach( MergedBitmap mg in m_mergedTiles )
             {
                 Bitmap mb = mg.ToBitmap();
-                AddMapTile2(mg.Position, mb, mg.BoundingBox);
+                AddKmzTile(mg.Position, mb, mg.BoundingBox);
                 mb.Dispose();
                 mg.Dispose();
             }
@@ -358,23 +358,23 @@ namespace OpenGisMaps
 
             public Bitmap ToBitmap()
             {
-                int width2 = 1;
-                int height2 = 1;
+                int imageWidth = 1;
+                int imageHeight = 1;
 
                 for (int i = 0; i < m_bitmaps.GetLength(0); i++)
                     for (int j = 0; j < m_bitmaps.GetLength(1); j++)
                         if( m_bitmaps[i,j] != null )
                         {
-                            int width1 = (i+1) * m_tileSize.Width;
-                            int height1 = (j+1) * m_tileSize.Height;
+                            int tileRight = (i+1) * m_tileSize.Width;
+                            int tileBottom = (j+1) * m_tileSize.Height;
 
-                            if (width1 > width2)
-                                width2 = width1;
-                            if (height1 > height2)
-                                height2 = height1;
+                            if (tileRight > imageWidth)
+                                imageWidth = tileRight;
+                            if (tileBottom > imageHeight)
+                                imageHeight = tileBottom;
                         }
 
-                Bitmap image = new Bitmap(width2, height2, PixelFormat.Format24bppRgb);
+                Bitmap image = new Bitmap(imageWidth, imageHeight, PixelFormat.Format24bppRgb);
                 Graphics dstGraph = Graphics.FromImage(image);
 
                 for (int i = 0; i < m_bitmaps.GetLength(0); i++)
