@@ -157,7 +157,7 @@ namespace OziExplorerMaps
 			ell.latitude2 = lat[1];
 			ell.longitude2 = lon[1];
 
-			mapFile.WriteLine("MM1B," + (ell.GetDistance() / Math.Sqrt((double)((long)width * width + (long)height * height))).ToString("f6", CultureInfo.InvariantCulture));
+			mapFile.WriteLine("MM1B," + (ell.GetDistance() / Math.Sqrt((long)width * width + (long)height * height)).ToString("f6", CultureInfo.InvariantCulture));
 
 			mapFile.WriteLine("MOP,Map Open Position,0,0");
 			mapFile.WriteLine("IWH,Map Image Width/Height," + width + "," + height);

@@ -99,20 +99,20 @@ namespace OziExplorerMaps
 							if (field[11]=="W") r.longitude = -r.longitude;
 						}
 						if (field[12]=="grid" && field[14].Length>0 && field[15].Length>0 && field[16].Length>0) {
-							int le = int.Parse(field[14]);
-							int no = int.Parse(field[15]);
+							int easting = int.Parse(field[14]);
+							int northing = int.Parse(field[15]);
 							if (string.IsNullOrEmpty(field[13])) {	// grid in TM
 								TM tm = new TM(mdatum.MapDatum);
 								tm.CentralMeridian = referenceLongitude;
 								tm.ScaleFactor = scaleFactor;
 								tm.FalseEasting = falseEasting;
 								tm.FalseNorthing = falseNorthing;
-								tm.EasNor2LatLon(le, no, ref r.longitude, ref r.latitude);
+								tm.EasNor2LatLon(easting, northing, ref r.longitude, ref r.latitude);
 							} else {	// grid in UTM
 								int zone = int.Parse(field[13]);
 								UTM utm = new UTM(mdatum.MapDatum);
 								string zoneName = zone + (field[16]=="S" ? "A" : "Z");
-								utm.UTM2LatLon(zoneName, le, no, ref r.longitude, ref r.latitude);
+								utm.UTM2LatLon(zoneName, easting, northing, ref r.longitude, ref r.latitude);
 							}
 						}
 						if (field[4] == "in") {	// point is in map

@@ -283,8 +283,8 @@ namespace OziExplorerMaps
 				m_bitmapBlocks = new Bitmap[cntY, cntX];
 				for(int yi=0; yi<cntY; yi++) {
 					for(int xi=0; xi<cntX; xi++) {
-						Bitmap mybmp = new Bitmap(m_tileSize.Width*m_blockMultiplier, m_tileSize.Height*m_blockMultiplier, PixelFormat.Format24bppRgb);
-						Graphics g = Graphics.FromImage(mybmp);
+						Bitmap block = new Bitmap(m_tileSize.Width*m_blockMultiplier, m_tileSize.Height*m_blockMultiplier, PixelFormat.Format24bppRgb);
+						Graphics g = Graphics.FromImage(block);
 						Rectangle rr = new Rectangle(0, 0, m_tileSize.Width*m_blockMultiplier, m_tileSize.Height*m_blockMultiplier);
 						try {
 							g.DrawImage(orig, rr,		// destination bounds
@@ -298,7 +298,7 @@ namespace OziExplorerMaps
 							f.Dispose();
 						}
 						g.Dispose();
-						m_bitmapBlocks[yi, xi] = mybmp;
+						m_bitmapBlocks[yi, xi] = block;
 					}
 				}
 			}
@@ -326,8 +326,8 @@ namespace OziExplorerMaps
 			// fill the destination rectangle with the tile we prepared
 			if (item.callback==null) return;
 
-			Bitmap bmp12 = new Bitmap(m_tileSize.Width, m_tileSize.Height, PixelFormat.Format24bppRgb);
-			Graphics g = Graphics.FromImage(bmp12);
+			Bitmap tileBitmap = new Bitmap(m_tileSize.Width, m_tileSize.Height, PixelFormat.Format24bppRgb);
+			Graphics g = Graphics.FromImage(tileBitmap);
 			
 			if ((MaxZoomDivider >> item.level)!=1) {
 				g.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -347,10 +347,10 @@ namespace OziExplorerMaps
 			
 			g.Dispose();
 			if (orig==null) {
-				bmp12.Dispose();
-				bmp12 = null;
+				tileBitmap.Dispose();
+				tileBitmap = null;
 			}
-			item.callback(item.X, item.Y, item.level, bmp12);
+			item.callback(item.X, item.Y, item.level, tileBitmap);
 		}
 
 		public override Dictionary<string, object> GetDefaultSettings()
