@@ -441,28 +441,28 @@ namespace TIMaps
 					byte[] buffer = new byte[downloadImage.Stride * m_tileSize.Height];
 					int bitmapSkipLine = tf.bitmapOffset.Y % m_tileSize.Height;
 					int tileCount = (tf.bitmapSize.Height + bitmapSkipLine) / m_tileSize.Height;
-					int reminderLines = (tf.bitmapSize.Height + bitmapSkipLine) % m_tileSize.Height;
-					if (reminderLines > 0)
+					int remainderLines = (tf.bitmapSize.Height + bitmapSkipLine) % m_tileSize.Height;
+					if (remainderLines > 0)
 						tileCount++;
 					long scanValue = downloadImage.Stride * tf.cutTop;
 					tf.tempFiles = new string[tileCount];
 					for (int i = 0; i < tileCount; i++)
 					{
-						int copyLenghth = buffer.Length;
+						int copyLength = buffer.Length;
 						if (i == 0 && bitmapSkipLine > 0)
-							copyLenghth = downloadImage.Stride * (m_tileSize.Height - bitmapSkipLine);
-						if (reminderLines > 0 && i == tileCount - 1)
-							copyLenghth = downloadImage.Stride * reminderLines;
+							copyLength = downloadImage.Stride * (m_tileSize.Height - bitmapSkipLine);
+						if (remainderLines > 0 && i == tileCount - 1)
+							copyLength = downloadImage.Stride * remainderLines;
 
-						Marshal.Copy(new IntPtr(downloadImage.Scan0.ToInt64() + scanValue), buffer, 0, copyLenghth);
-						scanValue += copyLenghth;
+						Marshal.Copy(new IntPtr(downloadImage.Scan0.ToInt64() + scanValue), buffer, 0, copyLength);
+						scanValue += copyLength;
 
 						string name = Path.Combine(m_tempPath, "map" + m_tempFileNum);
 						m_tempFileNum++;
 						tf.tempFiles[i] = name;
 						FileStream fs = new FileStream(name, FileMode.CreateNew);
 						fs.Write(BitConverter.GetBytes(downloadImage.Stride), 0, 4);
-						fs.Write(buffer, 0, copyLenghth);
+						fs.Write(buffer, 0, copyLength);
 						fs.Close();
 					}
 					downloadBitmap.UnlockBits(downloadImage);
@@ -589,8 +589,7 @@ namespace TIMaps
 					}
 					else if (fileNode.Name == "empty")
 					{
-						string cc = ((XmlElement)fileNode).GetAttribute("count");
-						if (!int.TryParse(cc, out int count))
+						if (!int.TryParse(((XmlElement)fileNode).GetAttribute("count"), out int count))
 							count = 1;
 						for (int p = 0; p < count; p++)
 						{
@@ -623,8 +622,8 @@ namespace TIMaps
 							)
 						continue;
 
-					refPoint.latitude = parseDMS(calibPoint.GetAttribute("latitude"));
-					refPoint.longitude = parseDMS(calibPoint.GetAttribute("longitude"));
+					refPoint.latitude = ParseDMS(calibPoint.GetAttribute("latitude"));
+					refPoint.longitude = ParseDMS(calibPoint.GetAttribute("longitude"));
 					if (double.IsNaN(refPoint.latitude) || double.IsNaN(refPoint.longitude))
 					{
 						if (double.TryParse(calibPoint.GetAttribute("easting"), out double easting)
@@ -713,7 +712,7 @@ namespace TIMaps
 			return true;
 		}
 
-		double parseDMS(string dms)
+		double ParseDMS(string dms)
 		{
 			string[] arr = dms.Split(' ');
 			double degree = 0;
