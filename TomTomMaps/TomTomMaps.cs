@@ -53,8 +53,7 @@ namespace TomTomMaps
         {
             get
             {
-                int[] v = (int[])m_settings["Maximum_Width"];
-                return v[0];
+                return ((int[])m_settings["Maximum_Width"])[0];
             }
         }
 
@@ -63,8 +62,7 @@ namespace TomTomMaps
         {
             get
             {
-                int[] v = (int[])m_settings["Maximum_Height"];
-                return v[0];
+                return ((int[])m_settings["Maximum_Height"])[0];
             }
         }
 
