@@ -152,28 +152,28 @@ namespace WmsMaps {
 		protected string GetMapTileCode(int x, int y, int level) {
 
 			double minLongitude = 19.153;
-			double maxLatitude = 32.4;
+			double minLatitude = 32.4;
 			double maxLongitude = 30.962;
-			double minLatitude = 41.625;
+			double maxLatitude = 41.625;
 
 			double xmeters = (x * TileSize.Width) * LevelResolutions[level];
 			double ymeters = (y * TileSize.Height) * LevelResolutions[level];
 
 			double left = minLongitude + (maxLongitude - minLongitude) / widthMeters * xmeters;
-			double bottom = minLatitude - (minLatitude - maxLatitude) / heightMeters * ymeters;
+			double top = maxLatitude - (maxLatitude - minLatitude) / heightMeters * ymeters;
 
 			xmeters = ((x + 1) * TileSize.Width) * LevelResolutions[level];
 			ymeters = ((y + 1) * TileSize.Height) * LevelResolutions[level];
 
 			double right = minLongitude + (maxLongitude - minLongitude) / widthMeters * xmeters;
-			double top = minLatitude - (minLatitude - maxLatitude) / heightMeters * ymeters;
+			double bottom = maxLatitude - (maxLatitude - minLatitude) / heightMeters * ymeters;
 
-			return left.ToString(CultureInfo.InvariantCulture) + "," + top.ToString(CultureInfo.InvariantCulture) + "," + right.ToString(CultureInfo.InvariantCulture) + "," + bottom.ToString(CultureInfo.InvariantCulture);
+			return left.ToString(CultureInfo.InvariantCulture) + "," + bottom.ToString(CultureInfo.InvariantCulture) + "," + right.ToString(CultureInfo.InvariantCulture) + "," + top.ToString(CultureInfo.InvariantCulture);
 		}
 
 		protected string GetTileUrl(string code, int level) {
-			string domainFor512Tiles = "http://gis.ktimanet.gr";
-			string url = domainFor512Tiles + "/wms/wmsopen/wmsserver.aspx?REQUEST=GetMap&layers=KTBASEMAP&srs=EPSG:4326&width=" + TileSize.Width + "&height=" +TileSize.Height + "&bbox=" + code;
+			string server = "http://gis.ktimanet.gr";
+			string url = server + "/wms/wmsopen/wmsserver.aspx?REQUEST=GetMap&layers=KTBASEMAP&srs=EPSG:4326&width=" + TileSize.Width + "&height=" +TileSize.Height + "&bbox=" + code;
 			return url;
 		}
 
