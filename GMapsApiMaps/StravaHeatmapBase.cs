@@ -178,7 +178,7 @@ namespace GMapsApiMaps
 		{
 			get
 			{
-				return "Strava" + Path.DirectorySeparatorChar + typeIndx + "_" + colorIndx + Path.DirectorySeparatorChar;
+				return "Strava" + Path.DirectorySeparatorChar + ActivityType + "_" + ColorScheme + Path.DirectorySeparatorChar;
 			}
 		}
 
@@ -218,7 +218,7 @@ namespace GMapsApiMaps
 			Random rnd = new Random();
 			string server = "https://heatmap-external-" + (char)('a' + rnd.Next(0, 3)) + ".strava.com";
 
-			string url = server + "/tiles/" + typeIndx + '/' + colorIndx + '/' + code + ".png";
+			string url = server + "/tiles/" + ActivityType + '/' + ColorScheme + '/' + code + ".png";
 			url += "?v=" + version;
 			return url;
 		}
@@ -232,113 +232,113 @@ namespace GMapsApiMaps
 		private static bool htmlParsed = false;
 		protected static string version = "19";
 
-		protected abstract string typeIndx {get;}
-		protected abstract string colorIndx { get; }
+		protected abstract string ActivityType {get;}
+		protected abstract string ColorScheme { get; }
 	}
 
 	public class StravaHeatmapAll1 : StravaHeatmapBase
 	{
 		public override string Name {get {return "All Hot";}}
-		protected override string typeIndx {get {return "all";}}
-		protected override string colorIndx { get { return "hot"; } }
+		protected override string ActivityType {get {return "all";}}
+		protected override string ColorScheme { get { return "hot"; } }
 	}
 	public class StravaHeatmapAll2 : StravaHeatmapAll1
 	{
 		public override string Name { get { return "All Blue"; } }
-		protected override string colorIndx { get { return "blue"; } }
+		protected override string ColorScheme { get { return "blue"; } }
 	}
 	public class StravaHeatmapAll3 : StravaHeatmapAll1
 	{
 		public override string Name { get { return "All Gray"; } }
-		protected override string colorIndx { get { return "gray"; } }
+		protected override string ColorScheme { get { return "gray"; } }
 	}
 	public class StravaHeatmapAll4 : StravaHeatmapAll1
 	{
 		public override string Name { get { return "All Red"; } }
-		protected override string colorIndx { get { return "bluered"; } }
+		protected override string ColorScheme { get { return "bluered"; } }
 	}
 	public class StravaHeatmapBike1 : StravaHeatmapBase
 	{
 		public override string Name { get { return "Rides Hot"; } }
-		protected override string typeIndx { get { return "ride"; } }
-		protected override string colorIndx { get { return "hot"; } }
+		protected override string ActivityType { get { return "ride"; } }
+		protected override string ColorScheme { get { return "hot"; } }
 	}
 	public class StravaHeatmapBike2 : StravaHeatmapBike1
 	{
 		public override string Name { get { return "Rides Blue"; } }
-		protected override string colorIndx { get { return "blue"; } }
+		protected override string ColorScheme { get { return "blue"; } }
 	}
 	public class StravaHeatmapBike3 : StravaHeatmapBike1
 	{
 		public override string Name { get { return "Rides Gray"; } }
-		protected override string colorIndx { get { return "gray"; } }
+		protected override string ColorScheme { get { return "gray"; } }
 	}
 	public class StravaHeatmapBike4 : StravaHeatmapBike1
 	{
 		public override string Name { get { return "Rides Red"; } }
-		protected override string colorIndx { get { return "bluered"; } }
+		protected override string ColorScheme { get { return "bluered"; } }
 	}
 	public class StravaHeatmapRun1 : StravaHeatmapBase
 	{
 		public override string Name { get { return "Runs Hot"; } }
-		protected override string typeIndx { get { return "run"; } }
-		protected override string colorIndx { get { return "hot"; } }
+		protected override string ActivityType { get { return "run"; } }
+		protected override string ColorScheme { get { return "hot"; } }
 	}
 	public class StravaHeatmapRun2 : StravaHeatmapRun1
 	{
 		public override string Name { get { return "Runs Blue"; } }
-		protected override string colorIndx { get { return "blue"; } }
+		protected override string ColorScheme { get { return "blue"; } }
 	}
 	public class StravaHeatmapRun3 : StravaHeatmapRun1
 	{
 		public override string Name { get { return "Runs Gray"; } }
-		protected override string colorIndx { get { return "gray"; } }
+		protected override string ColorScheme { get { return "gray"; } }
 	}
 	public class StravaHeatmapRun4 : StravaHeatmapRun1
 	{
 		public override string Name { get { return "Runs Red"; } }
-		protected override string colorIndx { get { return "bluered"; } }
+		protected override string ColorScheme { get { return "bluered"; } }
 	}
 	public class StravaHeatmapWater1 : StravaHeatmapBase
 	{
 		public override string Name { get { return "Water activities Hot"; } }
-		protected override string typeIndx { get { return "water"; } }
-		protected override string colorIndx { get { return "hot"; } }
+		protected override string ActivityType { get { return "water"; } }
+		protected override string ColorScheme { get { return "hot"; } }
 	}
 	public class StravaHeatmapWater2 : StravaHeatmapWater1
 	{
 		public override string Name { get { return "Water activities Blue"; } }
-		protected override string colorIndx { get { return "blue"; } }
+		protected override string ColorScheme { get { return "blue"; } }
 	}
 	public class StravaHeatmapWater3 : StravaHeatmapWater1
 	{
 		public override string Name { get { return "Water activities Gray"; } }
-		protected override string colorIndx { get { return "gray"; } }
+		protected override string ColorScheme { get { return "gray"; } }
 	}
 	public class StravaHeatmapWater4 : StravaHeatmapWater1
 	{
 		public override string Name { get { return "Water activities Red"; } }
-		protected override string colorIndx { get { return "bluered"; } }
+		protected override string ColorScheme { get { return "bluered"; } }
 	}
 	public class StravaHeatmapWinter1 : StravaHeatmapBase
 	{
 		public override string Name { get { return "Winter activities Hot"; } }
-		protected override string typeIndx { get { return "winter"; } }
-		protected override string colorIndx { get { return "hot"; } }
+		protected override string ActivityType { get { return "winter"; } }
+		protected override string ColorScheme { get { return "hot"; } }
 	}
 	public class StravaHeatmapWinter2 : StravaHeatmapWinter1
 	{
 		public override string Name { get { return "Winter activities Blue"; } }
-		protected override string colorIndx { get { return "blue"; } }
+		protected override string ColorScheme { get { return "blue"; } }
 	}
 	public class StravaHeatmapWinter3 : StravaHeatmapWinter1
 	{
 		public override string Name { get { return "Winter activities Gray"; } }
-		protected override string colorIndx { get { return "gray"; } }
+		protected override string ColorScheme { get { return "gray"; } }
 	}
 	public class StravaHeatmapWinter4 : StravaHeatmapWinter1
 	{
 		public override string Name { get { return "Winter activities Red"; } }
-		protected override string colorIndx { get { return "bluered"; } }
+		protected override string ColorScheme { get { return "bluered"; } }
 	}
 }

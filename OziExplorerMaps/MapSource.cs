@@ -40,7 +40,7 @@ namespace OziExplorerMaps
 					fileName = dialog.FileName;
 				}
 			}
-			int oldCursor = FormMainUI.StatusText("Loading map " + Path.GetFileName(fileName));
+			int statusHandle = FormMainUI.StatusText("Loading map " + Path.GetFileName(fileName));
 			FormMainUI.WaitState = true;
 			Application.DoEvents();
 			try {
@@ -148,7 +148,7 @@ namespace OziExplorerMaps
 			} catch {
 				return false;
 			} finally {
-				FormMainUI.StatusText(oldCursor);
+				FormMainUI.StatusText(statusHandle);
 				FormMainUI.WaitState = false;
 			}
 		}

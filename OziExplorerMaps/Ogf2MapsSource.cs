@@ -76,7 +76,7 @@ namespace OziExplorerMaps
 			m_filenameFullPath = null;
 			if (!StartParseMap(ref filename)) return false;
 
-			int oldCursor = FormMainUI.StatusText("Loading map " + m_MapName);
+			int statusHandle = FormMainUI.StatusText("Loading map " + m_MapName);
 			FormMainUI.WaitState = true;
 			Application.DoEvents();
 			try {
@@ -91,7 +91,7 @@ namespace OziExplorerMaps
 			} catch {
 				return false;
 			} finally {
-				FormMainUI.StatusText(oldCursor);
+				FormMainUI.StatusText(statusHandle);
 				FormMainUI.WaitState = false;
 			}
 		}

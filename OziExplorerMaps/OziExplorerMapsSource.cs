@@ -95,7 +95,7 @@ namespace OziExplorerMaps
 			m_filenameFullPath = null;
 			if (!StartParseMap(ref filename)) return false;
 
-			int oldCursor = FormMainUI.StatusText("Loading map " + m_MapName);
+			int statusHandle = FormMainUI.StatusText("Loading map " + m_MapName);
 			FormMainUI.WaitState = true;
 			Application.DoEvents();
 			try {
@@ -109,33 +109,33 @@ namespace OziExplorerMaps
 					int userWidth = ((int[])m_settings["Tile_Width"])[0];
 					int userHeight = ((int[])m_settings["Tile_Height"])[0];
 					if (userWidth<16 || userHeight<16) {	// compute them from bitmap dimensions
-						int[] s1 = { img.Width, img.Height }, s2;
+						int[] sizes = { img.Width, img.Height }, dividers;
 						int i = 0;
 						bool found = false;
 						do {
-							s2 = Primes.FindCommonDividers(s1);
-							if (s2.Length>0) {
-								if (s2[s2.Length-1] > MinTileSize) {
-									m_tileSize = new SynoLix.Size(s2[s2.Length-1], s2[s2.Length-1]);
+							dividers = Primes.FindCommonDividers(sizes);
+							if (dividers.Length>0) {
+								if (dividers[dividers.Length-1] > MinTileSize) {
+									m_tileSize = new SynoLix.Size(dividers[dividers.Length-1], dividers[dividers.Length-1]);
 									found = true;
 									break;
 								}
-								int d = Primes.FindBiggestDivider(s1, s2);
+								int d = Primes.FindBiggestDivider(sizes, dividers);
 								if (d>=MinTileSize) {
 									m_tileSize = new SynoLix.Size(d, d);
 									found = true;
 									break;
 								}
 							}
-							if ((s1[0]%2) != 0) {
-								s1[0]++;
-							} else if ((s1[1]%2) != 0) {
-								s1[1]++;
+							if ((sizes[0]%2) != 0) {
+								sizes[0]++;
+							} else if ((sizes[1]%2) != 0) {
+								sizes[1]++;
 							} else {
-								s1[i%2]++;
+								sizes[i%2]++;
 								i++;
 							}
-						} while(s1[0]<=img.Width+MinTileSize && s1[1]<=img.Height+MinTileSize);
+						} while(sizes[0]<=img.Width+MinTileSize && sizes[1]<=img.Height+MinTileSize);
 						if (!found) m_tileSize = new SynoLix.Size(MinTileSize, MinTileSize);
 					} else {
 						m_tileSize = new SynoLix.Size(userWidth, userHeight);
@@ -152,7 +152,7 @@ namespace OziExplorerMaps
 			} catch {
 				return false;
 			} finally {
-				FormMainUI.StatusText(oldCursor);
+				FormMainUI.StatusText(statusHandle);
 				FormMainUI.WaitState = false;
 			}
 		}
@@ -258,18 +258,18 @@ namespace OziExplorerMaps
 				}
 				// push the tile onto the download stack
 				if (m_downloadStack==null) m_downloadStack = new List<stTileDownload>();
-				stTileDownload stak = new stTileDownload();
-				stak.X = x;
-				stak.Y = y;
-				stak.level = level;
-				stak.callback = callback;
-				m_downloadStack.Add(stak);
+				stTileDownload download = new stTileDownload();
+				download.X = x;
+				download.Y = y;
+				download.level = level;
+				download.callback = callback;
+				m_downloadStack.Add(download);
 			}
 			return null;
 		}
 		private void BackgroundLoop(object state)
 		{
-			int oldCursor = FormMainUI.StatusText("Preparing and rescalling map " + m_MapName);
+			int statusHandle = FormMainUI.StatusText("Preparing and rescalling map " + m_MapName);
 			FormMainUI.WaitState = true;
 			// no blocks once the map is finished
 			lock (this) if (m_backgroundRunning)
@@ -302,7 +302,7 @@ namespace OziExplorerMaps
 					}
 				}
 			}
-			FormMainUI.StatusText(oldCursor);
+			FormMainUI.StatusText(statusHandle);
 			FormMainUI.WaitState = false;
 			// redraw the map
 			FormMainUI.InvalidateMapControl();

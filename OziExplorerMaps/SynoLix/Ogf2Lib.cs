@@ -45,13 +45,13 @@ namespace SynoLix
 		{
 			m_file = new FileStream(filename, FileMode.Open);
 
-			bool rez = ParseInfo();
-			if (!rez)
+			bool result = ParseInfo();
+			if (!result)
 			{
 				CloseFile();
 			}
 
-			return rez;
+			return result;
 		}
 
 		public void CloseFile()
@@ -259,8 +259,8 @@ namespace SynoLix
 		public Bitmap GetTile(int level, int x, int y)
 		{
 			// y == 0 - top of image
-			int xy = m_levels[level].countHorizontal * y + x;
-			return ReadTile(m_levels[level].tilesHeader.tiles[xy], true);
+			int tileIndex = m_levels[level].countHorizontal * y + x;
+			return ReadTile(m_levels[level].tilesHeader.tiles[tileIndex], true);
 		}
 
 		public void DumpTiles(int level, string filePrefix)
@@ -407,7 +407,7 @@ namespace SynoLix
 				unknownSumm += curval;
 			}
 			wrt.Write((uint)0);
-			wrt.Write((uint)unknownSumm);
+			wrt.Write(unknownSumm);
 
 			for (int i = (int)wrt.BaseStream.Position; i < 444; i++)
 			{
