@@ -142,8 +142,8 @@ namespace GMapsApiMaps
         protected virtual string GetTileUrl(string code)
         {
             Random rnd = new Random();
-            string serv = "http://" + (char)('a' + rnd.Next(0, 3)) + ".tile.openstreetmap.org";
-            string url = serv + "/" + code + ".png";
+            string server = "http://" + (char)('a' + rnd.Next(0, 3)) + ".tile.openstreetmap.org";
+            string url = server + "/" + code + ".png";
             return  url;
         }
 

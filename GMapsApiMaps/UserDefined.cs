@@ -89,17 +89,17 @@ namespace GMapsApiMaps
       m_tilesCrop = new System.Drawing.Rectangle[levels.Count];
       m_tilesCount = new Size[levels.Count];
       int i = 0;
-      foreach (System.Xml.XmlNode xmlnode1 in levels)
+      foreach (System.Xml.XmlNode levelNode in levels)
       {
-        m_level[i] = xmlnode1.Attributes["id"].InnerText;
-        m_levelNames[i] = xmlnode1.InnerText;
-        xmlnode = xmlnode1.Attributes["left"] ;
+        m_level[i] = levelNode.Attributes["id"].InnerText;
+        m_levelNames[i] = levelNode.InnerText;
+        xmlnode = levelNode.Attributes["left"] ;
         m_tilesCrop[i].X = (xmlnode == null) ? 0 : Int32.Parse(xmlnode.InnerText, CultureInfo.InvariantCulture);
-        xmlnode = xmlnode1.Attributes["top"];
+        xmlnode = levelNode.Attributes["top"];
         m_tilesCrop[i].Y = (xmlnode == null) ? 0 : Int32.Parse(xmlnode.InnerText, CultureInfo.InvariantCulture);
-        xmlnode = xmlnode1.Attributes["right"];
+        xmlnode = levelNode.Attributes["right"];
         m_tilesCrop[i].Width = ((xmlnode == null) ? 0 : Int32.Parse(xmlnode.InnerText, CultureInfo.InvariantCulture)) - m_tilesCrop[i].X;
-        xmlnode = xmlnode1.Attributes["bottom"];
+        xmlnode = levelNode.Attributes["bottom"];
         m_tilesCrop[i].Height = ((xmlnode == null) ? 0 : Int32.Parse(xmlnode.InnerText, CultureInfo.InvariantCulture)) - m_tilesCrop[i].Y;
         xmlnode = layerNode.SelectSingleNode("calibration/tiles[@level=" + m_level[i] + "]");
         m_tilesCount[i].Width = Int32.Parse(xmlnode.Attributes["horizontal"].InnerText, CultureInfo.InvariantCulture);
@@ -126,7 +126,7 @@ namespace GMapsApiMaps
       double halfEquatorLength = ell.GetDistance();
 
       i = 0;
-      foreach (System.Xml.XmlNode xmlnode1 in levels)
+      foreach (System.Xml.XmlNode levelNode in levels)
       {
         double distanceX, distanceY;
         distanceX = m_tilesCount[i].Width * m_tileSize.Width / 2;
@@ -138,9 +138,9 @@ namespace GMapsApiMaps
       levels = layerNode.SelectNodes("url");
       m_url = new string[levels.Count];
       i = 0;
-      foreach (System.Xml.XmlNode xmlnode1 in levels)
+      foreach (System.Xml.XmlNode urlNode in levels)
       {
-        m_url[i] = xmlnode1.InnerText;
+        m_url[i] = urlNode.InnerText;
         i++;
       }
     }
@@ -290,9 +290,9 @@ namespace GMapsApiMaps
         y = m_tilesCount[level].Height - 1 - y;
       if (url.Contains("%1x"))
       {
-        String xu = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        String xDigits = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
         for (int n = 1; url.Contains("%" + n + "x"); n++)
-          url = url.Replace("%" + n + "x", (n <= xu.Length) ? xu[xu.Length - n].ToString() : "0");
+          url = url.Replace("%" + n + "x", (n <= xDigits.Length) ? xDigits[xDigits.Length - n].ToString() : "0");
       }
       else
       {
@@ -300,9 +300,9 @@ namespace GMapsApiMaps
       }
       if (url.Contains("%1y"))
       {
-        String yu = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        String yDigits = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
         for (int n = 1; url.Contains("%" + n + "y"); n++)
-          url = url.Replace("%" + n + "y", (n <= yu.Length) ? yu[yu.Length - n].ToString() : "0");
+          url = url.Replace("%" + n + "y", (n <= yDigits.Length) ? yDigits[yDigits.Length - n].ToString() : "0");
       }
       else
       {
