@@ -189,8 +189,8 @@ namespace OziExplorerMaps
 				if (m_referencePoints==null) return null;
 				stReferencePoint[] rr2 = m_referencePoints.ToArray();
 				for(int i=0; i<rr2.Length; i++) {
-					rr2[i].x /= (4 >> m_zoomLevel);
-					rr2[i].y /= (4 >> m_zoomLevel);
+					rr2[i].x /= (MaxZoomDivider >> m_zoomLevel);
+					rr2[i].y /= (MaxZoomDivider >> m_zoomLevel);
 				}
 				return rr2;
 			}
@@ -229,10 +229,10 @@ namespace OziExplorerMaps
 				width = 0;
 				height = 0;
 			} else {
-				int mul = m_tileSize.Width * (4 >> m_zoomLevel);
+				int mul = m_tileSize.Width * (MaxZoomDivider >> m_zoomLevel);
 				width = (m_bitmapSize.Width + mul-1) / mul;
 
-				mul = m_tileSize.Height * (4 >> m_zoomLevel);
+				mul = m_tileSize.Height * (MaxZoomDivider >> m_zoomLevel);
 				height = (m_bitmapSize.Height + mul-1) / mul;
 			}
 			fullGlobe = false;
@@ -334,7 +334,7 @@ namespace OziExplorerMaps
 			}
 			RectangleF r1 = new RectangleF(0, 0, m_tileSize.Width, m_tileSize.Height);
 			RectangleF r2;
-			int d = 4 >> item.level;
+			int d = MaxZoomDivider >> item.level;
 			int w1 = m_tileSize.Width * d, h1 = m_tileSize.Height * d;
 			int x1 = item.X * d, y1 = item.Y * d;
 
