@@ -1,5 +1,5 @@
 // Stand-in for the tar-cs library (served by no package registry): a small TarWriter that writes
-// ustar entries, with only the members that TrekBuddyMapsSave calls. Compiled into 011_Projects.
+// ustar entries, with only the members that TrekBuddyMapsSave calls. Compiled into OziExplorerMaps.
 using System;
 using System.IO;
 using System.Text;
