@@ -65,6 +65,8 @@ namespace GoogleMapsClassic
                         bLabel.Dispose();
                         return bSat;
                     }
+                    if (bSat != null) bSat.Dispose();
+                    if (bLabel != null) bLabel.Dispose();
                 }
                 else if (Network.Offline)
                 {
@@ -107,7 +109,15 @@ namespace GoogleMapsClassic
             {
                 bmpHybrid = DownloadImage(sItem.downloadUrl, ref bufHybrid);
                 if (bmpHybrid == null)
+                {
+                    // keep the satellite tile that came
+                    if (bmpSatellite != null)
+                    {
+                        CachedFiles.SaveCacheFile(sItem.cacheFilenameSat, bufSatellite);
+                        bmpSatellite.Dispose();
+                    }
                     return;
+                }
             }
 
             lock (this)
@@ -134,7 +144,13 @@ namespace GoogleMapsClassic
 
                     if (item.callback != null)
                         item.callback(item.X, item.Y, item.level, bmpSatellite);
-
+                    else
+                        bmpSatellite.Dispose();
+                }
+                else
+                {
+                    if (bmpSatellite != null) bmpSatellite.Dispose();
+                    if (bmpHybrid != null) bmpHybrid.Dispose();
                 }
             }
 

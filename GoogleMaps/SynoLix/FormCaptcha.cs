@@ -56,7 +56,9 @@ namespace SynoLix
 				{
 					'='
 				})[0];
-				string value = part.Substring(name.Length + 1);
+				if (name.Trim().Length == 0)
+					continue;
+				string value = part.Length > name.Length ? part.Substring(name.Length + 1) : string.Empty;
 				string path = "/";
 				string domain = ".google.com";
 				cookieCollection.Add(new System.Net.Cookie(name.Trim(), value.Trim(), path, domain));
