@@ -130,7 +130,12 @@ namespace SynoLix
                         byte[] partBytes = null;
                         images[i] = DownloadImage(parts[i].downloadUrl, ref partBytes);
                         if (images[i] == null)
+                        {
+                            foreach (Bitmap image in images)
+                                if (image != null)
+                                    image.Dispose();
                             return;
+                        }
                         CachedFiles.SaveCacheFile(parts[i].cacheFilename, partBytes);
                     }
                 }
@@ -157,6 +162,8 @@ namespace SynoLix
             }
             if (item.callback != null)
                 item.callback(item.X, item.Y, item.level, bmp);
+            else
+                bmp.Dispose();
         }
 
         /// <summary>The image at the url, its bytes in data; null when it can't be had or isn't an image.</summary>
