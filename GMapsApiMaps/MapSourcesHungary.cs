@@ -162,9 +162,19 @@ namespace GMapsApiMaps
             bmp.Dispose();
             lock (this)
             {
-                CachedFiles.SaveCacheFile(tileItem.cacheFilename, imgBytes);
+                try
+                {
+                    CachedFiles.SaveCacheFile(tileItem.cacheFilename, imgBytes);
+                }
+                catch
+                {
+                    shadingbmp.Dispose();
+                    throw;
+                }
                 if (tileItem.callback != null)
                     tileItem.callback(tileItem.X, tileItem.Y, tileItem.level, shadingbmp);
+                else
+                    shadingbmp.Dispose();
             }
         }
     }

@@ -26,6 +26,7 @@ namespace GMapsApiMaps
     private string[] m_levelNames;
     private float[] m_levelResolutions;
     private string[] m_url;
+    private static readonly Random m_random = new Random();
     private string m_cache;
     private Rectangle[] m_tilesCrop;
     private Size[] m_tilesCount;
@@ -281,8 +282,9 @@ namespace GMapsApiMaps
 
     protected string GetTileUrl(int x, int y, int level)
     {
-      Random rand = new Random();
-      string url = m_url[rand.Next(0, m_url.Length)];
+      string url;
+      lock (m_random)
+        url = m_url[m_random.Next(0, m_url.Length)];
       url = url.Replace("%level", m_level[level]);
       if (reverseX)
         x = m_tilesCount[level].Width - 1 - x;
