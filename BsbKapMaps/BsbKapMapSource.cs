@@ -125,68 +125,75 @@ namespace BsbKapMaps
             }
 
             string tag = string.Empty;
-            foreach (string s in header) {
-                string line = s;
-                if (line.StartsWith("    "))
-                    line = tag + line.Substring(4);
-                else
-                    tag = line.Substring(0, 4);
+            try {
+                foreach (string s in header) {
+                    string line = s;
+                    if (line.StartsWith("    "))
+                        line = tag + line.Substring(4);
+                    else
+                        tag = line.Substring(0, 4);
 
-                if (line.IndexOf('!') >= 0)
-                    line = line.Substring(0, line.IndexOf('!')).Trim();
-                if (line.StartsWith("BSB/")) {
-                    int x = line.IndexOf("RA=");
-                    if (x >= 0) {
-                        string[] parms = line.Substring(x + 3).Split(',');
-                        m_bitmapSize = new Size(int.Parse(parms[0]), int.Parse(parms[1]));
+                    if (line.IndexOf('!') >= 0)
+                        line = line.Substring(0, line.IndexOf('!')).Trim();
+                    if (line.StartsWith("BSB/")) {
+                        int x = line.IndexOf("RA=");
+                        if (x >= 0) {
+                            string[] parms = line.Substring(x + 3).Split(',');
+                            m_bitmapSize = new Size(int.Parse(parms[0]), int.Parse(parms[1]));
+                        }
+                        x = line.IndexOf("NA=");
+                        if (x >= 0) {
+                            string[] parms = line.Substring(x + 3).Split(',');
+                            m_mapName = parms[0];
+                        }
+                        x = line.IndexOf("NU=");
+                        if (x >= 0) {
+                            string[] parms = line.Substring(x + 3).Split(',');
+                            if (!string.IsNullOrEmpty(parms[0]))
+                                m_mapName += " / " + parms[0];
+                        }
                     }
-                    x = line.IndexOf("NA=");
-                    if (x >= 0) {
-                        string[] parms = line.Substring(x + 3).Split(',');
-                        m_mapName = parms[0];
+                    if (line.StartsWith("REF/")) {
+                        string[] parms = line.Substring(4).Split(',');
+                        if (m_referencePoints == null)
+                            m_referencePoints = new List<stReferencePoint>();
+                        stReferencePoint p = new stReferencePoint();
+                        p.x = int.Parse(parms[1]);
+                        p.y = int.Parse(parms[2]);
+                        p.latitude = float.Parse(parms[3], System.Globalization.CultureInfo.InvariantCulture);
+                        p.longitude = float.Parse(parms[4], System.Globalization.CultureInfo.InvariantCulture);
+                        m_referencePoints.Add(p);
                     }
-                    x = line.IndexOf("NU=");
-                    if (x >= 0) {
-                        string[] parms = line.Substring(x + 3).Split(',');
-                        if (!string.IsNullOrEmpty(parms[0]))
-                            m_mapName += " / " + parms[0];
+                    if (line.StartsWith("KNP/")) {
+                        int x = line.IndexOf("DX=");
+                        if (x >= 0) {
+                            string[] parms = line.Substring(x + 3).Split(',');
+                            m_resolution = float.Parse(parms[0], CultureInfo.InvariantCulture);
+                        }
+                        x = line.IndexOf("GD=");
+                        if (x >= 0) {
+                            string[] parms = line.Substring(x + 3).Split(',');
+                            m_mapDatum = parms[0];
+                        }
+                        x = line.IndexOf("PR=");
+                        if (x >= 0) {
+                            string[] parms = line.Substring(x + 3).Split(',');
+                            m_mapProjection = parms[0];
+                        }
+                    }
+                    if (line.StartsWith("RGB/")) {
+                        string[] parms = line.Substring(4).Split(',');
+                        int i = int.Parse(parms[0]);
+                        palette[i, 0] = (byte)int.Parse(parms[1]);
+                        palette[i, 1] = (byte)int.Parse(parms[2]);
+                        palette[i, 2] = (byte)int.Parse(parms[3]);
                     }
                 }
-                if (line.StartsWith("REF/")) {
-                    string[] parms = line.Substring(4).Split(',');
-                    if (m_referencePoints == null)
-                        m_referencePoints = new List<stReferencePoint>();
-                    stReferencePoint p = new stReferencePoint();
-                    p.x = int.Parse(parms[1]);
-                    p.y = int.Parse(parms[2]);
-                    p.latitude = float.Parse(parms[3], System.Globalization.CultureInfo.InvariantCulture);
-                    p.longitude = float.Parse(parms[4], System.Globalization.CultureInfo.InvariantCulture);
-                    m_referencePoints.Add(p);
-                }
-                if (line.StartsWith("KNP/")) {
-                    int x = line.IndexOf("DX=");
-                    if (x >= 0) {
-                        string[] parms = line.Substring(x + 3).Split(',');
-                        m_resolution = float.Parse(parms[0], CultureInfo.InvariantCulture);
-                    }
-                    x = line.IndexOf("GD=");
-                    if (x >= 0) {
-                        string[] parms = line.Substring(x + 3).Split(',');
-                        m_mapDatum = parms[0];
-                    }
-                    x = line.IndexOf("PR=");
-                    if (x >= 0) {
-                        string[] parms = line.Substring(x + 3).Split(',');
-                        m_mapProjection = parms[0];
-                    }
-                }
-                if (line.StartsWith("RGB/")) {
-                    string[] parms = line.Substring(4).Split(',');
-                    int i = int.Parse(parms[0]);
-                    palette[i, 0] = (byte)int.Parse(parms[1]);
-                    palette[i, 1] = (byte)int.Parse(parms[2]);
-                    palette[i, 2] = (byte)int.Parse(parms[3]);
-                }
+            } catch {
+                // a malformed header
+                FormMainUI.StatusText(id, null);
+                FormMainUI.WaitState = false;
+                return false;
             }
             if (m_bitmapSize.Width <= 0 || m_bitmapSize.Height <= 0 ||
                 m_bitmapSize.Width > cRowBlockCacheBytes / (cTileSize * 4)) {
@@ -220,6 +227,10 @@ namespace BsbKapMaps
             } catch {
                 return false;
             } finally {
+                if (m_filenameFullPath == null) {
+                    m_fileStream.Close();
+                    m_fileStream = null;
+                }
                 FormMainUI.StatusText(id, null);
                 FormMainUI.WaitState = false;
             }
@@ -452,6 +463,9 @@ namespace BsbKapMaps
                     }
                 }
             }
+            foreach (KeyValuePair<int, Bitmap> kvp in m_bitmapBlocks)
+                if (kvp.Value != null)
+                    kvp.Value.Dispose();
             m_bitmapBlocks.Clear();
             m_maxCachedRowBlocks = 0;
         }

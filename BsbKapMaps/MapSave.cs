@@ -214,13 +214,14 @@ namespace BsbKapMaps
             int i;
             if (projection != null && projection.Length > 1 && !string.IsNullOrEmpty(projection[1]))
             {
-                for (i = 0; i < projection[1].Length; i ++)
+                string[] parameters = projection[1].Split(';');
+                for (i = 0; i < parameters.Length; i ++)
                 {
                     if (projectionParameter.Length > 0)
                     {
                         projectionParameter += ",";
                     }
-                    projectionParameter += projection[1][i];
+                    projectionParameter += parameters[i];
                 }
             }
             string datum = "WGS84";
@@ -330,7 +331,7 @@ namespace BsbKapMaps
                 cubes.Add(c2);
             }
 
-            if (cubes.Count < 2) return;
+            if (cubes.Count < 1) return;
 
             byte[][] palette = new byte[cubes.Count][];
             for (int i = 0; i < cubes.Count; i ++)

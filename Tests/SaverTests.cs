@@ -99,6 +99,26 @@ namespace Tests
         }
 
         [Fact]
+        public void BsbKapWritesAMapOfOneColourWithItsProjectionParameters()
+        {
+            string kap = Path.Combine(Host.TempFolder(), "sea.kap");
+            SynoLix.IMapSavePlugin saver = Host.Saver("BSB.KAP map");
+            saver.ReferencePoints = new[] { new SynoLix.stReferencePoint { latitude = 50, longitude = 14 }, new SynoLix.stReferencePoint { x = 256, y = 256, latitude = 49, longitude = 15 } };
+            saver.TileSize = new SynoLix.Size(256, 256);
+            saver.PrepareValues(new System.Collections.Generic.Dictionary<string, string>());
+            Assert.True(saver.Start(kap, 256, 256, new[] { "Transverse Mercator", "CentralMeridian=15;ScaleFactor=0.9996", "WGS 84" }));
+            using (Bitmap tile = new Bitmap(256, 256, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+                saver.AddMapTile(new Point(0, 0), tile, new SynoLix.RectangleD(14, 50, 1, -1));
+            saver.Finish();
+            string header = File.ReadAllText(kap);
+            Assert.Contains(",PP=CentralMeridian=15,ScaleFactor=0.9996", header);
+            Assert.Contains("RGB/1,0,0,0", header);
+            SynoLix.IMapFileSourcePlugin source = Host.Source<SynoLix.IMapFileSourcePlugin>("BSB.KAP map");
+            Assert.True(source.StartWithFile(kap));
+            source.Finish();
+        }
+
+        [Fact]
         public void OziExplorerWritesMapFileAndImageInTheChosenFormat()
         {
             string map = ExportTopHalf("OziExplorer map", "ozi.map", "--set", "Image_Format=Gif");
