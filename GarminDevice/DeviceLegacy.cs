@@ -66,7 +66,7 @@ namespace GarminDevice
                 List<TrackPoint> currentPoints = new List<TrackPoint>();
                 for (int pointIndex = 0; pointIndex < tracks[index].points.Count; pointIndex++)
                 {
-                    if (tracks[index].points[pointIndex].new_segment)
+                    if (tracks[index].points[pointIndex].new_segment || pointIndex == 0)
                     {
                         currentPoints = new List<TrackPoint>();
                         segments.Add(currentPoints);

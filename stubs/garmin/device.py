@@ -37,7 +37,7 @@ class Device:
         start = int(time.time()) - GARMIN_EPOCH - 3600
         self.waypoints = [dict(ident='HOME', comment='start', lat=semicircles(args.lat), lon=semicircles(args.lon), alt=35.0, smbl=10, color=0xFF),
                           dict(ident='PEAK', comment='', lat=semicircles(args.lat + 0.01), lon=semicircles(args.lon + 0.02), alt=412.5, smbl=18, color=0xFF)]
-        points = [dict(lat=semicircles(args.lat + i * 0.001), lon=semicircles(args.lon + i * 0.001), time=start + 60 * i, alt=100.0 + i, new=i in (0, 3)) for i in range(5)]
+        points = [dict(lat=semicircles(args.lat + i * 0.001), lon=semicircles(args.lon + i * 0.001), time=start + 60 * i, alt=100.0 + i, new=i == 3) for i in range(5)]  # the log's first point comes without the new-segment flag
         self.tracks = [dict(ident='ACTIVE LOG', color=9, dspl=True, points=points)]
         self.upload = None
         self.pvt = False
