@@ -170,21 +170,23 @@ namespace MbTiles
                 "select min(tile_column),max(tile_column),min(tile_row),max(tile_row) from tiles where zoom_level=@zoom",
                 m_connection);
             command.Parameters.AddWithValue("@zoom", m_levels[m_currentLevel]);
-            SQLiteDataReader reader = command.ExecuteReader();
-            if (reader.Read())
-            {
-                left = reader.GetInt32(0);
-                right = reader.GetInt32(1) + 1;
-                top = reader.GetInt32(2);
-                bottom = reader.GetInt32(3) + 1;
+            // no tiles at this level: no frame
+            using (command)
+            using (SQLiteDataReader reader = command.ExecuteReader())
+                if (reader.Read() && !reader.IsDBNull(0))
+                {
+                    left = reader.GetInt32(0);
+                    right = reader.GetInt32(1) + 1;
+                    top = reader.GetInt32(2);
+                    bottom = reader.GetInt32(3) + 1;
 
-                int tilesCount = (1 << m_levels[m_currentLevel]);
-                int newBottom = tilesCount - top;
-                top = tilesCount - bottom;
-                bottom = newBottom;
+                    int tilesCount = (1 << m_levels[m_currentLevel]);
+                    int newBottom = tilesCount - top;
+                    top = tilesCount - bottom;
+                    bottom = newBottom;
 
-                m_fullGlobe = left == 0 && top == 0 && right == tilesCount && bottom == tilesCount;
-            }
+                    m_fullGlobe = left == 0 && top == 0 && right == tilesCount && bottom == tilesCount;
+                }
         }
         //-----------------------------------------------------------------------------
         public Bitmap GetTileBitmap(int x, int y, int level, delegateTileDownloaded callback)
@@ -199,14 +201,15 @@ namespace MbTiles
             command.Parameters.AddWithValue("@column", x);
             command.Parameters.AddWithValue("@row", y);
             command.Parameters.AddWithValue("@zoom", m_levels[level]);
-            SQLiteDataReader reader = command.ExecuteReader();
-            if (reader.Read())
-            {
-                byte[] imageData = (byte[])reader.GetValue(0);
-                MemoryStream ms = new MemoryStream(imageData);
-                Bitmap bmp = (Bitmap)Image.FromStream(ms);
-                return bmp;
-            }
+            using (command)
+            using (SQLiteDataReader reader = command.ExecuteReader())
+                if (reader.Read())
+                {
+                    byte[] imageData = (byte[])reader.GetValue(0);
+                    MemoryStream ms = new MemoryStream(imageData);
+                    Bitmap bmp = (Bitmap)Image.FromStream(ms);
+                    return bmp;
+                }
             return null;
         }
         //-----------------------------------------------------------------------------
@@ -236,9 +239,10 @@ namespace MbTiles
             int statusHandle = FormMainUI.StatusText("Loading map " + Path.GetFileName(filename));
             FormMainUI.WaitState = true;
             Application.DoEvents();
+            SQLiteConnection connection = null;
             try
             {
-                SQLiteConnection connection = new SQLiteConnection("Data Source=" + m_filenameFullPath + ";Read Only=True");
+                connection = new SQLiteConnection("Data Source=" + m_filenameFullPath + ";Read Only=True");
                 connection.Open();
 
                 // reading tiles set metadata
@@ -285,6 +289,8 @@ namespace MbTiles
             }
             catch
             {
+                if (connection != null)
+                    connection.Dispose();
                 m_filenameFullPath = null;
                 return false;
             }
