@@ -203,7 +203,7 @@ namespace OziExplorerMaps
                 {
                     int sum = 256;
 
-                    for (int i = 0; i < 147; ++i)
+                    for (int i = 0; i < 148; ++i)
                         sum += buffer[i];
                     for (int i = 156; i < 512; ++i)
                         sum += buffer[i];

@@ -43,7 +43,7 @@ namespace SynoLix
 
 		public bool OpenFile(string filename)
 		{
-			m_file = new FileStream(filename, FileMode.Open);
+			m_file = new FileStream(filename, FileMode.Open, FileAccess.Read);
 
 			bool result = ParseInfo();
 			if (!result)
@@ -269,7 +269,7 @@ namespace SynoLix
 			{
 				byte[] buf = ReadTileBytes(m_levels[level].tilesHeader.tiles[i], true);
 				MemoryStream ms = new MemoryStream(buf);
-				FileStream fs = new FileStream(filePrefix + i + ".bmp", FileMode.OpenOrCreate);
+				FileStream fs = new FileStream(filePrefix + i + ".bmp", FileMode.Create);
 				ms.WriteTo(fs);
 				fs.Close();
 				ms.Close();
@@ -602,6 +602,7 @@ namespace SynoLix
 
 		public void Dispose()
 		{
+			CloseFile();
 			m_tileCommonHeader = null;
 			m_previewImageBuf = null;
 			m_tilesBuf = null;
