@@ -114,6 +114,7 @@ namespace TIMaps
 				m_zoomLevel = LevelResolutions.Length - 1;
 				if (!m_backgroundRunning && m_mapSize.IsEmpty)
 				{
+					m_backgroundFinished = false;
 					m_backgroundRunning = true;
 					ThreadPool.QueueUserWorkItem(new WaitCallback(BackgroundLoop));
 				}
@@ -468,8 +469,9 @@ namespace TIMaps
 					downloadBitmap.UnlockBits(downloadImage);
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				FormMainUI.MessageBox("TI map file " + tf.bitmapFile + ": " + ex.Message, MessageBoxIcon.Error);
 			}
 			FormMainUI.StatusText(statID, null);
 			FormMainUI.WaitState = false;
@@ -799,6 +801,7 @@ namespace TIMaps
 			}
 			if (!m_backgroundRunning)
 			{
+				m_backgroundFinished = false;
 				m_backgroundRunning = true;
 				ThreadPool.QueueUserWorkItem(new WaitCallback(BackgroundLoop));
 			}

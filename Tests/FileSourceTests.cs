@@ -56,11 +56,14 @@ namespace Tests
         }
 
         [Fact]
-        public void BsbKapWithoutHeaderEndDoesNotOpen()
+        public void BsbKapWithoutHeaderEndOrWithAMalformedHeaderDoesNotOpen()
         {
             string kap = Path.Combine(Host.TempFolder(), "broken.kap");
             File.WriteAllText(kap, "VER/2.0\r\nBSB/NA=x\r\n    NU=,RA=256,256,DU=72\r\nREF/1,0,0,1,1\r\n");
             Assert.False(Host.Source<IMapFileSourcePlugin>("BSB.KAP map").StartWithFile(kap));
+            File.WriteAllText(kap, "VER/2.0\r\nBSB/NA=x\r\n    NU=,RA=wide,256,DU=72\r\n\x1a\0");
+            Assert.False(Host.Source<IMapFileSourcePlugin>("BSB.KAP map").StartWithFile(kap));
+            Assert.False(FormMainUI.WaitState);
         }
 
         [Fact]
@@ -108,6 +111,25 @@ namespace Tests
             });
             Assert.True(served);
             Assert.True(Task.Run(() => source.Finish()).Wait(5000));
+            // opened again, its closing waits again for the background thread that a tile starts: the thread has removed its temporary files
+            string temporary = Path.Combine(Path.GetTempPath(), "synolix");
+            Assert.True(source.StartWithFile(tix));
+            Host.Capture(_ => source.GetTileBitmap(0, 5, 2, null));
+            for (int wait = 0; wait < 50 && !Directory.Exists(temporary); wait++)
+                Thread.Sleep(100);
+            Assert.True(Task.Run(() => source.Finish()).Wait(5000));
+            Assert.False(Directory.Exists(temporary));
+            // an image that can't be read is reported
+            File.WriteAllText(Path.Combine(folder, "map.png"), "not an image");
+            File.Copy(tix, tix = Path.Combine(folder, "broken.tix"));
+            Assert.Contains("TI map file", Host.Capture(output =>
+            {
+                Assert.True(source.StartWithFile(tix));
+                source.GetTileBitmap(0, 0, 1, (x, y, level, bmp) => { });
+                for (int wait = 0; wait < 50 && !output.ToString().Contains("TI map file"); wait++)
+                    Thread.Sleep(100);
+                Assert.True(Task.Run(() => source.Finish()).Wait(5000));
+            }));
         }
 
         [Fact]
