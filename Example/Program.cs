@@ -212,7 +212,14 @@ namespace Example
             List<string> args = arguments.ToList();
             string map = Option(args, "--map");
             for (string set = Option(args, "--set"); set != null; set = Option(args, "--set"))
+            {
+                if (set.IndexOf('=') < 0)
+                {
+                    Console.WriteLine("--set needs K=V: " + set);
+                    return false;
+                }
                 SetSetting(set);
+            }
             if (args.Remove("--offline"))
                 Network.Offline = true;
             if (args.Count != 8)
@@ -410,6 +417,7 @@ namespace Example
             if (item == null)
             {
                 Console.WriteLine("no menu item " + args[1]);
+                device.IsActive = false;
                 return false;
             }
             item.PerformClick();

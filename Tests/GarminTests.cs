@@ -67,6 +67,11 @@ namespace Tests
                 Assert.Equal("Garmin " + kind.Name + " Software Version 3.10", device.Name);
                 Waypoint home = FormMainUI.GetWaypoints().Last(w => w.name == "HOME");
                 Assert.Equal((50.0, 14.0, 35.0, "start", "house"), (Math.Round(home.latitude, 6), Math.Round(home.longitude, 6), home.elevation, home.description, home.symbol));
+                // a menu item that the device lacks leaves it inactive
+                Host.Capture(_ => Assert.False(System.Threading.Tasks.Task.Run(() => Example.Program.Device(new[] { device.Name, "Format" })).Result));
+                Assert.False(device.IsActive);
+                for (int wait = 0; wait < 50 && !device.IsEnabled; wait++)
+                    Thread.Sleep(100);
 
                 Run(device, "Import Tracks");
                 Track log = FormMainUI.GetTracks().Last(t => t.name == "ACTIVE LOG");

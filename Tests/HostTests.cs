@@ -42,6 +42,29 @@ namespace Tests
         }
 
         [Fact]
+        public void MbTilesLevelWithoutTilesHasNoCropFrame()
+        {
+            string file = Host.MakeMbTiles(Host.TempFolder());
+            using (System.Data.SQLite.SQLiteConnection connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                new System.Data.SQLite.SQLiteCommand("insert into tiles values(3, 0, 0, x'00')", connection).ExecuteNonQuery();
+            }
+            IMapFileSourcePlugin source = Host.Source<IMapFileSourcePlugin>("MbTiles");
+            Assert.True(source.StartWithFile(file));
+            try
+            {
+                source.CurrentLevel = 1;
+                source.GetTilesCropFrame(out int left, out int top, out int right, out int bottom);
+                Assert.Equal((0, 0, 0, 0), (left, top, right, bottom));
+            }
+            finally
+            {
+                source.Finish();
+            }
+        }
+
+        [Fact]
         public void MbTilesThatIsNotADatabaseDoesNotStart()
         {
             string file = Path.Combine(Host.TempFolder(), "broken.mbtiles");
@@ -87,6 +110,7 @@ namespace Tests
             string folder = Host.TempFolder();
             Exception refused = Assert.Throws<Exception>(() => Host.Export("OziExplorer map", "0", "0", "0", "1", "1", "GpsDash map", Path.Combine(folder, "o.mcx"), "--map", Host.MakeMbTiles(folder)));
             Assert.Contains("not a file of OziExplorer map", refused.Message);
+            Assert.Contains("--set needs K=V: Image_Format", Assert.Throws<Exception>(() => Host.Export("MbTiles", "0", "0", "0", "1", "1", "GpsDash map", Path.Combine(folder, "m.mcx"), "--set", "Image_Format")).Message);
         }
 
         [Fact]
