@@ -39,6 +39,8 @@ namespace Tests
         /// <summary>How many requests the stand-in answered whose line holds the text.</summary>
         public static int Requests(string text)
         {
+            // the stand-in's log line is read on another thread and may come after its answer
+            System.Threading.Thread.Sleep(300);
             lock (m_requests)
                 return m_requests.Count(r => r.Contains(text));
         }
