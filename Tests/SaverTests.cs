@@ -76,15 +76,22 @@ namespace Tests
             Assert.Equal(1, bytes[at(indexStart)]);
         }
 
+        /// <summary>The BSB.KAP saver started on a map of 256 pixels wide from 50N 14E to 49N 15E, its tiles 256 pixels.</summary>
+        static SynoLix.IMapSavePlugin StartBsbKap(string kap, int height, string[] projection)
+        {
+            SynoLix.IMapSavePlugin saver = Host.Saver("BSB.KAP map");
+            saver.ReferencePoints = new[] { new SynoLix.stReferencePoint { latitude = 50, longitude = 14 }, new SynoLix.stReferencePoint { x = 256, y = height, latitude = 49, longitude = 15 } };
+            saver.TileSize = new SynoLix.Size(256, 256);
+            saver.PrepareValues(new System.Collections.Generic.Dictionary<string, string>());
+            Assert.True(saver.Start(kap, 256, height, projection));
+            return saver;
+        }
+
         [Fact]
         public void BsbKapWritesNoRowsBelowTheImage()
         {
             string kap = Path.Combine(Host.TempFolder(), "short.kap");
-            SynoLix.IMapSavePlugin saver = Host.Saver("BSB.KAP map");
-            saver.ReferencePoints = new[] { new SynoLix.stReferencePoint { latitude = 50, longitude = 14 }, new SynoLix.stReferencePoint { x = 256, y = 300, latitude = 49, longitude = 15 } };
-            saver.TileSize = new SynoLix.Size(256, 256);
-            saver.PrepareValues(new System.Collections.Generic.Dictionary<string, string>());
-            Assert.True(saver.Start(kap, 256, 300, new[] { "Mercator", null, "WGS 84" }));
+            SynoLix.IMapSavePlugin saver = StartBsbKap(kap, 300, new[] { "Mercator", null, "WGS 84" });
             for (int y = 0; y < 2; y++)
                 using (Bitmap tile = new Bitmap(256, 256, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
                 {
@@ -102,11 +109,7 @@ namespace Tests
         public void BsbKapWritesAMapOfOneColourWithItsProjectionParameters()
         {
             string kap = Path.Combine(Host.TempFolder(), "sea.kap");
-            SynoLix.IMapSavePlugin saver = Host.Saver("BSB.KAP map");
-            saver.ReferencePoints = new[] { new SynoLix.stReferencePoint { latitude = 50, longitude = 14 }, new SynoLix.stReferencePoint { x = 256, y = 256, latitude = 49, longitude = 15 } };
-            saver.TileSize = new SynoLix.Size(256, 256);
-            saver.PrepareValues(new System.Collections.Generic.Dictionary<string, string>());
-            Assert.True(saver.Start(kap, 256, 256, new[] { "Transverse Mercator", "CentralMeridian=15;ScaleFactor=0.9996", "WGS 84" }));
+            SynoLix.IMapSavePlugin saver = StartBsbKap(kap, 256, new[] { "Transverse Mercator", "CentralMeridian=15;ScaleFactor=0.9996", "WGS 84" });
             using (Bitmap tile = new Bitmap(256, 256, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
                 saver.AddMapTile(new Point(0, 0), tile, new SynoLix.RectangleD(14, 50, 1, -1));
             saver.Finish();
